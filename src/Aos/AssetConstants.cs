@@ -1,0 +1,47 @@
+using System;
+
+namespace TorvaZa.FTAssetCentre.Aos
+{
+	/// <summary>
+	/// Defines various constants used in FT Asset Centre
+	/// </summary>
+	public class AssetConstants
+	{
+		private AssetConstants() {}
+
+		#region Constants
+
+		public static Guid	ASSETTYPE_ROOTASSET				= new Guid("{00000000-0000-0000-0000-000000000000}");
+		public static Guid	ASSETTYPE_GENERIC_CONTAINER		= new Guid("{F87F4416-504D-4924-B7B6-3D9A49BE766C}");
+		public static Guid	ASSETTYPE_ARCHIVEFOLDER			= new Guid("{2E9D0F73-C5E8-4CDB-8705-4F56D1DFED3C}");
+		public static Guid	ASSETTYPE_ARCHIVEFILE			= new Guid("{CC2746F9-8692-4F9C-86AA-28E5A618A2C3}");
+		public static Guid	ASSETTYPE_ARCHIVELINK			= new Guid("{DE4D7464-0B2B-4AEB-9621-6055B2FFA877}");
+		public static Guid	ASSETTYPE_ARCHIVEBINDER			= new Guid("45E6CEC9-CBBF-43f5-8449-B61EDEFB0F42");
+		public static Guid	ASSETTYPE_PLC3					= new Guid("{89BFFBF3-51A6-40CF-A0E8-543A776B703C}");
+		public static Guid	ASSETTYPE_PLC5					= new Guid("{F7216710-DC6D-4154-AA34-297F102C8D1D}");
+		public static Guid	ASSETTYPE_SLC					= new Guid("{B808B5A0-6DAE-47B3-BE09-9F28F6AAE6FC}");
+		public static Guid	ASSETTYPE_MICROLOGIX			= new Guid("{9E02BEE1-442C-49B5-935C-D079BE07BD4C}");
+		public static Guid	ASSETTYPE_CLX					= new Guid("{5332B6E0-AFC1-42B4-BCBF-695C4AE23479}");
+		public static Guid	ASSETTYPE_PANELVIEW				= new Guid("{1A3EE562-0EE3-44D3-B04F-597ECB5C9B63}");
+		public static Guid	ASSETTYPE_PANELVIEWME			= new Guid("{5BF22931-31B7-4C23-B0BF-61F304287BEC}");
+		public static Guid	ASSETTYPE_RAC6182				= new Guid("{4A6D7162-E9ED-4C37-AFC5-63E71BCDA671}");
+		public static Guid	ASSETTYPE_RADRIVE				= new Guid("{C364C4DA-94BB-47B0-8875-1F4B8B6796F8}");
+		public static Guid	ASSETTYPE_FANUCROBOT			= new Guid("{97D40E34-DF7D-4759-9579-7D5B012E014F}");
+		public static Guid	ASSETTYPE_KUKAROBOT				= new Guid("{177E9F41-7B90-465c-A42C-8B43F51B022D}");
+		public static Guid	ASSETTYPE_MOTOMANROBOT			= new Guid("{1E5F2303-BD59-4FCD-B4CA-6C1A41ABD343}");
+		public static Guid	ASSETTYPE_ABBROBOT				= new Guid("{CA49CCC3-A9FD-490f-940E-7733C186CC99}");
+		public static Guid	ASSETTYPE_GENERICASSET			= new Guid("{4EF7933B-F2DB-45E8-B2AA-143C8569DF96}");
+		public static Guid	ASSETTYPE_PROCESS_INSTRUMENT	= new Guid("{516F8938-A497-44A6-AAFF-F4EBB3AEEA95}");
+		public static Guid	ASSETTYPE_LOOP_INSTRUMENT		= new Guid("{C0B37E6F-4DCD-4524-95F7-A9DE8BBFF944}");
+		public static Guid	ASSETTYPE_SYSTEM_INSTRUMENT		= new Guid("{A34BABCF-3FDD-4254-936C-5420D385A8F9}");
+		public static Guid	ASSETTYPE_TEST_INSTRUMENT		= new Guid("{DF643BE7-DE36-4439-93FA-CE9D20F59C54}");
+		public static Guid	ASSETTYPE_EQUIPMENT_INSTRUMENT	= new Guid("{91C490F6-2F9B-468B-AB69-A9CF318BD1B5}");
+		public static Guid	ASSETTYPE_GENERAL_DTM_DEVICE	= new Guid("{565D38D9-ABA9-4462-8F35-260F8AC8C7ED}");
+		public static Guid	ASSETTYPE_REMOTE_COMPUTER		= new Guid("{4830B835-37E5-4fff-B0B5-06F996BAE42E}");
+		public static Guid	ASSETTYPE_S7_PROCESSOR			= new Guid("{E0EB3B92-C2DA-4E1D-98AA-9732D339CCE1}");
+		public static Guid	ASSETTYPE_S5_PROCESSOR			= new Guid("{94ACD359-9253-4954-BFA8-64F4CA9F9CF0}");
+		public static Guid	ASSETTYPE_GENERIC_FTP			= new Guid("{AD0E9F89-ED7E-4234-BA87-EDBA6EAA98E6}");
+		public static Guid	ASSETTYPE__WinCCFlex			= new Guid("{31c158ab-50b3-47c8-a523-db70a5b9f80a}");
+		#endregion
+	}
+}
