@@ -5,7 +5,7 @@ using System.Text;
 using System.Data.SqlClient;
 using System.IO;
 using TorvaZa.FTAssetCentre.AosCommon; // File Transfer for common classes
-using Res; // FTAssetCentre resources
+using TorvaZa.FTAssetCentre.Res; // FTAssetCentre resources
 using TorvaZa.FTAssetCentre.ArchiveCommon; // For AssetInfo + ArchiveProperty
 using TorvaZa.FactoryTalk.ExceptionManagement; // For handling exceptions  
 using ExceptionManager = TorvaZa.FactoryTalk.ExceptionManagement.ExceptionManager; // Resolve conflict with other method that has the same name  

@@ -158,8 +158,8 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 // When the table has an AddEditDate column, each row's value replaces the shared
                 // timestamp. The returned value is still the one taken at the start, not any row's
                 // own date.
-                if (dtPropertyData.Columns.Contains("AddEditDate"))
-                    cmd.Parameters["@AddEditDate"].Value = drProperty["AddEditDate"];
+                if (dtPropertyData.Columns.Contains("DateAddEdit"))
+                    cmd.Parameters["@AddEditDate"].Value = drProperty["DateAddEdit"];
 
                 // Parameter objects are reused across rows, so each row must set every parameter
                 // above. Otherwise a value left over from the previous row is sent.

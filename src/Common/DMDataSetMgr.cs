@@ -59,7 +59,7 @@ namespace TorvaZa.FTAssetCentre.Common
 			System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter;
 			formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
 			
-			ds = (DataSet)formatter.Deserialize(retStream, null);
+			ds = (DataSet)formatter.Deserialize(retStream);
 			
 			return(ds);
 		}

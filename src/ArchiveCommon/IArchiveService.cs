@@ -1,0 +1,92 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+
+namespace TorvaZa.FTAssetCentre.ArchiveCommon
+{
+    // The archive service's methods, as ArchService implements them.
+    public interface IArchiveService
+    {
+        bool GetFileChecksums(string fileId, string versionId, out uint checksumCRC32, out byte[] checksumSHA1);
+        void ReadFileChunkStart(string fileId, string label, ref string versionId, out int versionNumber, out uint checksumCRC32, out byte[] checksumSHA1, out long fileLength, out bool noFileImageData, out bool inUse, out string inUseUncPath);
+        void ReadFileChunk(string fileId, string versionId, int offset, int size, out byte[] buffer);
+        void ReadChunkCompleteGet(string assetPath, string assetId, string versionId, string userComments, string user, bool writeActionLogEntry);
+        byte[] ReadFileGroupChunk(DataTable fileGroupInfo);
+        void WriteFileChunkStart(Guid fileId, Guid versionId, string parentId, string fileName, bool checkIfAssetNameAlreadyExists, out bool assetNameAlreadyExists);
+        void WriteFileChunk(Guid fileId, Guid versionId, int offset, byte[] buffer);
+        void WriteFileChunkCancel(Guid fileId, string versionId);
+        void WriteFileChunkCancelAndUndoCheckOut(string fileId, string versionId);
+        void WriteFileChunkCompleteAdd(string parentAssetPath, string fileId, string versionId, string parentId, string fileName, string assetDesc, long fileLength, byte[] fileChecksumSHA1, string user, string userComments, out bool assetNameAlreadyExists);
+        void WriteFileChunkCompleteCopy(string sourceAssetPath, string destinationAssetPath, string sourceFileName, string destinationFileName, string sourceFileId, string sourceVersionId, string destinationFileId, string destinationVersionId, string destinationParentId, long fileLength, byte[] fileChecksumSHA1, string user, string userComments, out bool assetNameAlreadyExists);
+        void WriteFileGroupChunkStart(Dictionary<Guid, Guid> fileGroupInfo, string parentId, string binderName, bool checkIfAssetNameAlreadyExists, out bool assetNameAlreadyExists);
+        void WriteFileGroupChunkStartWithCheckOut(Dictionary<Guid, Guid> fileGroupInfo, string assetId, string user, string uncPath, string checkForAssetImageDataVersionId, out bool assetAlreadyCheckedOut, out DateTime checkOutDate, out bool noAssetImageDataForVersion);
+        void WriteFileGroupChunk(Dictionary<Guid, Guid> fileGroupInfo, byte[] fileGroupBuffer);
+        void WriteFileGroupChunkCancel(Dictionary<Guid, Guid> fileGroupInfo);
+        void WriteFileGroupChunkCancelAndUndoCheckOut(Dictionary<Guid, Guid> fileGroupInfo);
+        void WriteBinderChunkCompleteAdd(string parentAssetPath, Guid binderId, Guid versionId, string parentId, string binderAssetName, string assetDesc, DataSet dsBinderInfo, string user, string userComments, out bool assetNameAlreadyExists);
+        void WriteBinderChunkCompleteAddNewVersionCheckInPromote(WriteBinderChunkCompleteOperationType operationType, string assetPath, Guid assetId, Guid sourceVersionId, Guid destinationVersionId, DataSet dsBinderInfo, string user, string userComments, bool keepCheckedOut, out int promoteSourceVersionNumber, out int versionNumber);
+        void WriteBinderChunkCompleteCopy(string sourceAssetPath, string destinationAssetPath, string sourceBinderName, string destinationBinderName, Guid sourceBinderId, Guid sourceVersionId, Guid destinationBinderId, Guid destinationVersionId, string destinationParentId, DataSet dsBinderInfo, string user, string userComments, out bool assetNameAlreadyExists);
+        void Rename(string assetId, string assetParentPath, string newAssetName, string user, string userComments, out Guid assetTypeId, out string oldAssetName, out bool fileAlreadyCheckedOut, out bool assetNameAlreadyExists);
+        string GetAssetDescription(string assetId);
+        void SetAssetDescription(string assetId, string assetDesc, string user, out string oldDescription);
+        void StoreLatestVersionOnly(string assetId, string assetPath, bool isStoreLatestOnly, string user);
+        void AddFolder(string parentPath, string folderId, string parentId, string folderName, string assetDesc, string user, string userComments, out bool folderAlreadyExists);
+        void CopyFolder(string sourceAssetPath, string destinationAssetPath, string sourceFolderName, string destinationFolderName, string sourceFolderId, string destinationFolderId, string destinationParentId, string user, string userComments, out bool folderAlreadyExists);
+        void AddLink(string parentPath, string linkId, string parentId, string linkName, string assetDesc, string targetAssetId, string user, string userComments, out bool linkAlreadyExists);
+        void CopyLink(string sourceAssetPath, string destinationAssetPath, string sourceLinkName, string destinationLinkName, string sourceLinkId, string destinationLinkId, string destinationParentId, string user, string userComments, out bool linkAlreadyExists);
+        string GetTargetAssetId(string linkAssetId);
+        void SetTargetAssetId(string linkAssetId, string targetAssetId);
+        void ReadBinderStart(string binderId, string label, ref string versionId, out int versionNumber, out bool noAssetImageData, out bool inUse, out string inUseUncPath);
+        DataTable GetBinderContent(string assetId, Guid versionId, bool includeExpandedInfo);
+        DateTime SaveAssetProperties(DataTable dtAssetPropertyData);
+        void Move(string sourceAssetPath, string destinationAssetPath, string assetId, string destinationParentId, string user, string userComments, out bool assetNameAlreadyExists);
+        void Pin(string assetPath, string assetId, string versionId, string user, string userComments, out string versionNumber, out bool noFileImageData);
+        void UnPin(string assetPath, string assetId, string user, string userComments, out string versionNumber);
+        void DeleteAsset(Guid assetTypeId, string parentAssetPath, string assetId, string user, string userComments);
+        void GetAssetStateInUseInfo(string assetId, out string currentVersionId, out int currentVersionNumber, out bool inUse, out string inUseuser, out string inUseUncPath, out string assetName);
+        void ReadChunkCompleteCheckOut(string assetPath, string assetId, string versionId, string userComments, string user, string fileUncPath, out bool wasAlreadyCheckedOut, out DateTime checkOutDate);
+        void UndoCheckOut(string assetPath, string assetId, string userComments, string user);
+        void WriteFileChunkCompleteCheckIn(string assetPath, string fileId, string versionId, long fileLength, byte[] fileChecksumSHA1, string user, string userComments, bool keepCheckedOut, out int versionNumber);
+        void WriteFileChunkStartPromote(string fileId, string sourceVersionId, string destinationVersionId, string user, out string fileName, out byte[] sourceChecksumSHA1, out long sourceFileLength, out string sourceVersionNumber, out bool fileAlreadyCheckedOut, out bool noFileImageData, out DateTime checkOutDate);
+        void WriteFileChunkCompletePromote(string assetPath, string fileId, string sourceVersionId, string destinationVersionId, long fileLength, byte[] fileChecksumSHA1, string user, string userComments, out string destinationVersionNumber);
+        void WriteFileChunkStartAddNewVersion(string fileId, string versionId, string user, string fileUncPath, out bool fileAlreadyCheckedOut, out DateTime checkOutDate);
+        void WriteFileChunkCompleteAddNewVersion(string assetPath, string fileId, string versionId, long fileLength, byte[] fileChecksumSHA1, string user, string userComments, out int versionNumber);
+        bool AddLabel(DataTable assetInfo, string label, string user, string userComments, bool replaceSameLabel);
+        bool RemoveLabel(DataTable assetInfo, string label, string user, string userComments);
+        DataSet GetItemLabels(string assetId);
+        DataTable GetVersions(string assetId);
+        DataTable GetAssetActivityLogHistory(Guid assetTypeId, string assetId, int recordCount, bool versionActivitiesOnly, ref long lastId);
+        DataTable GetAssetActivityLogHistory(Guid assetTypeId, string assetId, int recordCount, DateTime fromDate, DateTime toDate, bool versionActivitiesOnly, ref long lastId);
+        void SetWorkingFolder(string containerAssetId, string user, string computerName, string workingFolder);
+        void DeleteWorkingFolder(string containerAssetId, string user, string computerName, out string workingFolder);
+        void GetWorkingFolderInfo(string containerAssetId, string user, string computerName, out string systemWorkingFolder, out string personalWorkingFolder);
+        void SetFileAssociation(string extension, string user, string applicationExe, string applicationName, bool autoCheckIn, FileAssociationMonitorTypes monitorType, string commandArgument);
+        void DeleteFileAssociation(string extension, string user, out string applicationExe, out string applicationName, out bool autoCheckIn, out FileAssociationMonitorTypes monitorType, out string commandArgument);
+        void GetFileAssociation(string extension, ref string user, out string applicationExe, out string applicationName, out bool autoCheckIn, out FileAssociationMonitorTypes monitorType, out string commandArgument);
+        DataTable GetFileAssociationList(string user);
+        int GetMonitorPollRate();
+        void SetMonitorPollRate(int pollRate);
+        DataSet GetAsset(string assetId);
+        DataSet GetAssetChildren(string assetId);
+        byte[] GetAllAssetData(string user, string computer, bool schemaOnly);
+        byte[] GetAssetSecurityDescriptor(string assetId);
+        void SaveAssetSecurityDescriptor(string assetId, string securityDescriptor);
+        int GetAssetCountTotal();
+        DataTable GetAssetTypeCounts();
+        DataTable GetAssetPropertyValue(string assetId, string propertyId);
+        DataTable GetAssetProperties(string assetId);
+        DataTable GetAssetVersionedProperties(string assetId, Guid versionId);
+        DataTable GetDistinctLabels();
+        DataTable GetDistinctUsers(string dataSourceTable);
+        DataTable ExecuteCustomSearchQuery(string queryString);
+        string GenerateQueryFromDataSet(DataSet dsQueryData, bool isCountQueryType, string dataSourceName, bool useRowCountLimit, int maxRowsReturned, double utcOffsetMinutes);
+        void GetDatabaseInformationStatistics(out string databaseVersion, out double databaseSize, out double databaseUnallocatedSpace, out double fileImageTableSize, out double activityLogSize);
+        DataTable GetValidCleanupAssetVersionInfo(string assetId, bool deleteLabels, out int deletableLabels);
+        DataTable GetDeleteAssetVersionsInfo(string assetId, int beginVersionNumber, int endVersionNumber, bool deleteLabels);
+        DataTable GetDeleteAssetVersionsInfo(string assetId, DateTime beginCreateDate, DateTime endCreateDate, int minNumberVersionsToKeep, bool deleteLabels);
+        FileCleanupFailedReason DeleteAssetVersion(string assetId, string versionId);
+        FileCleanupFailedReason DeleteBinderItemVersion(string contentItemId, string contentItemVersionId);
+        DataTable GetContainItemBinders(string contentItemId, string contentItemVersionId);
+        FileCleanupFailedReason UpdateBinderStateToDeleted(string assetId, string versionId);
+    }
+}
