@@ -134,7 +134,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             cmd.Parameters.Add("@AssetId", SqlDbType.UniqueIdentifier);
             cmd.Parameters.Add("@PropertyValue", SqlDbType.Image);
 
-            // Every row gets this one timestamp unless the table has its own AddEditDate column.
+            // Every row gets this one timestamp unless the table has its own DateAddEdit column.
             // It is taken once, before the loop, so all rows in one call share it and it matches
             // the value returned to the caller.
             cmd.Parameters.Add("@AddEditDate", SqlDbType.DateTime).Value = lastSaveTime;
@@ -155,7 +155,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 if (containsVersionId)
                     cmd.Parameters["@VersionId"].Value = new Guid(drProperty["VersionId"].ToString());
 
-                // When the table has an AddEditDate column, each row's value replaces the shared
+                // When the table has a DateAddEdit column, each row's value replaces the shared
                 // timestamp. The returned value is still the one taken at the start, not any row's
                 // own date.
                 if (dtPropertyData.Columns.Contains("DateAddEdit"))
