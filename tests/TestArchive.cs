@@ -42,7 +42,7 @@ namespace ArchiveService.Tests
         {
             string folderId = Guid.NewGuid().ToString();
             bool exists;
-            service.AddFolder("/" + name, folderId, parentId, name, "folder", User, "new folder", out exists);
+            service.AddFolder("", folderId, parentId, name, "folder", User, "new folder", out exists);
             Assert.False(exists);
             return folderId;
         }
@@ -67,7 +67,7 @@ namespace ArchiveService.Tests
             service.WriteFileChunkStart(fileId, versionId, parentId, name, true, out exists);
             Assert.False(exists);
             Upload(service, fileId, versionId, data, 5);
-            service.WriteFileChunkCompleteAdd("/" + name, fileId.ToString(), versionId.ToString(), parentId, name,
+            service.WriteFileChunkCompleteAdd("", fileId.ToString(), versionId.ToString(), parentId, name,
                 "a file", data.Length, Sha1(data), User, "added", out exists);
             Assert.False(exists);
             return fileId;

@@ -188,6 +188,9 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                                 foreach (DataColumn column in table.Columns)
                                 {
                                     column.ReadOnly = false;
+                                    // A column with a MaxLength does not binary-serialize on .NET 10,
+                                    // which DataSetCompression needs.
+                                    column.MaxLength = -1;
                                 }
                             }
                         }
