@@ -74,6 +74,24 @@ BEGIN
             WHERE t.Type IN (1, 3) OR t.AssetId = p_AssetId;
 END//
 
+-- Logs a label action (p_Action) on every labelled target of arch_tmpLabelTargets: the named asset under its
+-- given path, the others under their stored paths.
+CREATE OR REPLACE PROCEDURE arch_LogLabelTargets(p_AssetPath TEXT, p_AssetPathChecksum BIGINT, p_AssetId CHAR(36),
+    p_User VARCHAR(260), p_Action TINYINT, p_Label VARCHAR(40), p_UserComments TEXT)
+BEGIN
+    DECLARE v_VersionId CHAR(36) DEFAULT NULL;
+    DECLARE v_VersionNumber INT;
+    INSERT INTO arch_ActivityLog (AssetId, AssetPathId, VersionId, VersionNumber, ActivityDate, User, Action,
+            ActionComments, UserComments, Label)
+        SELECT AssetId, AssetPathId, VersionId, VersionNumber, UTC_TIMESTAMP(), p_User, p_Action, p_Label,
+            p_UserComments, p_Label
+        FROM arch_tmpLabelTargets WHERE AssetId <> p_AssetId AND VersionId IS NOT NULL;
+    SELECT VersionId, VersionNumber INTO v_VersionId, v_VersionNumber
+        FROM arch_tmpLabelTargets WHERE AssetId = p_AssetId;
+    CALL arch_LogActivity(p_AssetId, p_AssetPath, p_AssetPathChecksum, v_VersionId, v_VersionNumber,
+        p_User, p_Action, p_Label, p_UserComments, p_Label);
+END//
+
 -- Labels the latest version of a file or binder, or of every file and binder under a folder.
 -- p_SameLabelExists = one of them has the label already; it then moves to the latest version only
 -- when p_ReplaceSameLabel, else nothing changes. 1 = asset not found (or a link).
@@ -82,8 +100,6 @@ CREATE OR REPLACE PROCEDURE arch_AddLabel(p_AssetPath TEXT, p_AssetPathChecksum 
     p_AssetType TINYINT, p_Label VARCHAR(40), p_User VARCHAR(260), p_UserComments TEXT, p_ReplaceSameLabel TINYINT,
     OUT p_SameLabelExists TINYINT, OUT p_Result INT)
 BEGIN
-    DECLARE v_VersionId CHAR(36);
-    DECLARE v_VersionNumber INT;
     SET p_SameLabelExists = 0;
     IF NOT EXISTS (SELECT 1 FROM arch_Assets WHERE AssetId = arch_TrimId(p_AssetId) AND Type <> 2) THEN
         SET p_Result = 1;
@@ -96,15 +112,8 @@ BEGIN
             INSERT INTO arch_Labels (AssetId, VersionId, Label, User, DateAdded)
                 SELECT AssetId, VersionId, p_Label, p_User, UTC_TIMESTAMP() FROM arch_tmpLabelTargets
                 WHERE VersionId IS NOT NULL;
-            INSERT INTO arch_ActivityLog (AssetId, AssetPathId, VersionId, VersionNumber, ActivityDate, User, Action,
-                    ActionComments, UserComments, Label)
-                SELECT AssetId, AssetPathId, VersionId, VersionNumber, UTC_TIMESTAMP(), p_User, 13, p_Label,
-                    p_UserComments, p_Label
-                FROM arch_tmpLabelTargets WHERE AssetId <> arch_TrimId(p_AssetId) AND VersionId IS NOT NULL;
-            SELECT VersionId, VersionNumber INTO v_VersionId, v_VersionNumber
-                FROM arch_tmpLabelTargets WHERE AssetId = arch_TrimId(p_AssetId);
-            CALL arch_LogActivity(arch_TrimId(p_AssetId), p_AssetPath, p_AssetPathChecksum, v_VersionId, v_VersionNumber,
-                p_User, 13, p_Label, p_UserComments, p_Label);
+            CALL arch_LogLabelTargets(p_AssetPath, p_AssetPathChecksum, arch_TrimId(p_AssetId), p_User, 13, p_Label,
+                p_UserComments);
         END IF;
         DROP TEMPORARY TABLE arch_tmpLabelTargets;
         SET p_Result = 0;
@@ -117,8 +126,6 @@ CREATE OR REPLACE PROCEDURE arch_RemoveLabel(p_AssetPath TEXT, p_AssetPathChecks
     p_AssetType TINYINT, p_Label VARCHAR(40), p_User VARCHAR(260), p_UserComments TEXT,
     OUT p_LabelRemoved TINYINT, OUT p_Result INT)
 BEGIN
-    DECLARE v_VersionId CHAR(36) DEFAULT NULL;
-    DECLARE v_VersionNumber INT;
     SET p_LabelRemoved = 0;
     IF NOT EXISTS (SELECT 1 FROM arch_Assets WHERE AssetId = arch_TrimId(p_AssetId) AND Type <> 2) THEN
         SET p_Result = 1;
@@ -131,15 +138,8 @@ BEGIN
         SET p_LabelRemoved = EXISTS (SELECT 1 FROM arch_tmpLabelTargets WHERE VersionId IS NOT NULL);
         IF p_LabelRemoved THEN
             DELETE l FROM arch_Labels l JOIN arch_tmpLabelTargets t ON t.AssetId = l.AssetId WHERE l.Label = p_Label;
-            INSERT INTO arch_ActivityLog (AssetId, AssetPathId, VersionId, VersionNumber, ActivityDate, User, Action,
-                    ActionComments, UserComments, Label)
-                SELECT AssetId, AssetPathId, VersionId, VersionNumber, UTC_TIMESTAMP(), p_User, 14, p_Label,
-                    p_UserComments, p_Label
-                FROM arch_tmpLabelTargets WHERE AssetId <> arch_TrimId(p_AssetId) AND VersionId IS NOT NULL;
-            SELECT VersionId, VersionNumber INTO v_VersionId, v_VersionNumber
-                FROM arch_tmpLabelTargets WHERE AssetId = arch_TrimId(p_AssetId);
-            CALL arch_LogActivity(arch_TrimId(p_AssetId), p_AssetPath, p_AssetPathChecksum, v_VersionId, v_VersionNumber,
-                p_User, 14, p_Label, p_UserComments, p_Label);
+            CALL arch_LogLabelTargets(p_AssetPath, p_AssetPathChecksum, arch_TrimId(p_AssetId), p_User, 14, p_Label,
+                p_UserComments);
         END IF;
         DROP TEMPORARY TABLE arch_tmpLabelTargets;
         SET p_Result = 0;
