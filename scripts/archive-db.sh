@@ -26,7 +26,7 @@ if ! mariadb-admin --socket="$sock" -uroot ping >/dev/null 2>&1; then
 fi
 
 {
-    echo "CREATE DATABASE IF NOT EXISTS archive CHARACTER SET utf8mb4 COLLATE utf8mb4_general_ci;"
+    echo "CREATE DATABASE IF NOT EXISTS archive CHARACTER SET utf8mb4 COLLATE utf8mb4_uca1400_as_ci;"
     echo "CREATE USER IF NOT EXISTS 'archive'@'127.0.0.1' IDENTIFIED BY 'archive';"
     echo "GRANT ALL ON archive.* TO 'archive'@'127.0.0.1'; GRANT PROCESS ON *.* TO 'archive'@'127.0.0.1';"
     echo "USE archive;"

@@ -1,4 +1,4 @@
-// Stand-in for the FactoryTalk exception management library, which can't be had here.
+// Stand-in for the exception library that ExceptionManager belongs to, which can't be had here.
 using System;
 
 namespace TorvaZa.FactoryTalk.ExceptionManagement

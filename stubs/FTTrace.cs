@@ -1,4 +1,4 @@
-// Stand-in for the FactoryTalk trace diagnostics library, which can't be had here:
+// Stand-in for the trace library that FTTrace belongs to, which can't be had here:
 // each trace line goes to System.Diagnostics.Trace.
 namespace TorvaZa.FactoryTalk.TraceDiagnostics
 {

@@ -7,6 +7,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 using MySqlConnector;
 
 namespace System.Data.SqlClient
@@ -138,6 +139,15 @@ namespace System.Data.SqlClient
             if (Value is Guid)
             {
                 return Value.ToString();
+            }
+            // SqlClient sends at most Size characters (bytes for binary) of a value.
+            if (Size > 0 && Value is string && ((string)Value).Length > Size)
+            {
+                return ((string)Value).Substring(0, Size);
+            }
+            if (Size > 0 && Value is byte[] && ((byte[])Value).Length > Size)
+            {
+                return ((byte[])Value).AsSpan(0, Size).ToArray();
             }
             return Value;
         }
@@ -289,7 +299,7 @@ namespace System.Data.SqlClient
             _outputs.Clear();
             if (CommandType != CommandType.StoredProcedure)
             {
-                MySqlCommand text = NewCommand(CommandText);
+                MySqlCommand text = NewCommand(TransactSql.ToMariaDb(CommandText));
                 foreach (SqlParameter parameter in Parameters.All)
                 {
                     text.Parameters.AddWithValue("@" + parameter.ParameterName.Trim().TrimStart('@'), parameter.ToDb());
@@ -449,6 +459,306 @@ namespace System.Data.SqlClient
 
         public void Dispose()
         {
+        }
+    }
+
+    // Rewrites the SQL Server forms that the archive's search query generator writes (ArchiveSqlServer.8.cs
+    // and .9.cs) into MariaDB's, so that a generated search gives what SQL Server would. A text without
+    // those forms passes unchanged; quoted values are never rewritten.
+    internal sealed class TransactSql
+    {
+        private static readonly Regex _token = new Regex(
+            @"\s+|'(?:[^']|'')*'|`[^`]*`|""[^""]*""|\[[^\]]*\]|[#@]?[\w$]+|!=|<>|<=|>=|[\s\S]");
+        private static readonly string[] _statements = { "SET", "CREATE", "ALTER", "INSERT", "DROP", "SELECT" };
+        private static readonly string[] _markers = { "NOCOUNT", "ROWCOUNT", "CHARINDEX", "DATEPART", "DATEADD", "LEN" };
+        private static readonly string[] _charTypes = { "NVARCHAR", "VARCHAR", "NCHAR", "CHAR" };
+        private static readonly Dictionary<string, string> _dateParts =
+            new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { { "hh", "HOUR" }, { "mi", "MINUTE" } };
+
+        private readonly List<string> _t = new List<string>();
+
+        private TransactSql(string text)
+        {
+            foreach (Match match in _token.Matches(text))
+            {
+                _t.Add(match.Value);
+            }
+        }
+
+        public static string ToMariaDb(string text)
+        {
+            TransactSql sql = new TransactSql(text ?? "");
+            return sql.IsTransactSql() ? sql.Batch() : text;
+        }
+
+        private bool IsTransactSql()
+        {
+            for (int i = 0; i < _t.Count; i++)
+            {
+                int next = Next(i + 1);
+                if (_t[i][0] == '[' || (_t[i].Length > 1 && _t[i][0] == '#') || Is(_t[i], _markers) ||
+                    (Is(_t[i], "SELECT") && Is(At(next), "TOP")) ||
+                    (Is(_t[i], "CONVERT") && At(next) == "(" && Is(At(Next(next + 1)), _charTypes)))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        private static bool Is(string token, params string[] words)
+        {
+            return Array.Exists(words, word => string.Equals(token, word, StringComparison.OrdinalIgnoreCase));
+        }
+
+        private static bool IsBlank(string token)
+        {
+            return token.Trim().Length == 0;
+        }
+
+        private string At(int i)
+        {
+            return i < _t.Count ? _t[i] : "";
+        }
+
+        // The first token from i on that is not blank.
+        private int Next(int i)
+        {
+            while (i < _t.Count && IsBlank(_t[i]))
+            {
+                i++;
+            }
+            return i;
+        }
+
+        // The ")" that closes the "(" at i.
+        private int Close(int i)
+        {
+            for (int depth = 0; i < _t.Count; i++)
+            {
+                if (_t[i] == "(")
+                {
+                    depth++;
+                }
+                else if (_t[i] == ")" && --depth == 0)
+                {
+                    return i;
+                }
+            }
+            return _t.Count;
+        }
+
+        // Where the words stand in [s, e) outside parentheses.
+        private List<int> Find(int s, int e, params string[] words)
+        {
+            List<int> found = new List<int>();
+            for (int i = s; i < e; i++)
+            {
+                if (_t[i] == "(")
+                {
+                    i = Close(i);
+                }
+                else if (Is(_t[i], words))
+                {
+                    found.Add(i);
+                }
+            }
+            return found;
+        }
+
+        private bool IsLiteral(int s, int e)
+        {
+            s = Next(s);
+            return s < e && _t[s][0] == '\'' && Next(s + 1) >= e;
+        }
+
+        // Statements follow each other with only blanks between them. SET NOCOUNT goes; SET ROWCOUNT n
+        // limits the selects that follow; a #table is a temporary table of the connection.
+        private string Batch()
+        {
+            List<int[]> ranges = new List<int[]>();
+            int start = Next(0);
+            string last = "";
+            for (int i = start; i < _t.Count; i = Next(i + 1))
+            {
+                if (_t[i] == ";" || (i > start && Is(_t[i], _statements) && !Is(last, "UNION", "ALL")))
+                {
+                    ranges.Add(new[] { start, i });
+                    start = _t[i] == ";" ? Next(i + 1) : i;
+                }
+                i = _t[i] == "(" ? Close(i) : i;
+                last = At(i);
+            }
+            ranges.Add(new[] { start, _t.Count });
+
+            List<string> statements = new List<string>();
+            int rowCount = 0;
+            bool isString;
+            foreach (int[] range in ranges)
+            {
+                int s = range[0], second = Next(s + 1);
+                string first = At(s).ToUpperInvariant();
+                if (s >= range[1])
+                {
+                    continue;
+                }
+                if (first == "SET" && Is(At(second), "NOCOUNT", "ROWCOUNT"))
+                {
+                    rowCount = Is(_t[second], "ROWCOUNT") ? int.Parse(At(Next(second + 1)), CultureInfo.InvariantCulture) : rowCount;
+                }
+                else if (first == "SELECT")
+                {
+                    statements.Add(Select(s, range[1]) + (rowCount > 0 ? " LIMIT " + rowCount : ""));
+                }
+                else
+                {
+                    string statement = Expression(s, range[1], false, out isString);
+                    bool temporary = (first == "CREATE" || first == "DROP") && At(Next(second + 1)).StartsWith("#");
+                    statements.Add(temporary ? first + " TEMPORARY" + statement.Substring(first.Length) : statement);
+                }
+            }
+            return string.Join(";\n", statements);
+        }
+
+        // SELECT [TOP n] with 'Alias' = expr columns; in ORDER BY a quoted name is a column's.
+        private string Select(int s, int e)
+        {
+            int i = Next(s + 1);
+            string limit = "";
+            if (Is(At(i), "TOP"))
+            {
+                limit = " LIMIT " + At(Next(i + 1));
+                i = Next(i + 1) + 1;
+            }
+            List<int> from = Find(i, e, "FROM");
+            int f = from.Count > 0 ? from[0] : e;
+            List<int> order = Find(f, e, "ORDER");
+            int o = order.Count > 0 ? order[0] : e;
+            List<int> commas = Find(i, f, ",");
+            commas.Add(f);
+            List<string> columns = new List<string>();
+            bool isString;
+            foreach (int comma in commas)
+            {
+                int name = Next(i), equals = Next(name + 1);
+                columns.Add(name < comma && _t[name][0] == '\'' && At(equals) == "="
+                    ? Expression(equals + 1, comma, false, out isString).Trim() + " AS `" + _t[name].Trim('\'') + "`"
+                    : Expression(i, comma, false, out isString).Trim());
+                i = comma + 1;
+            }
+            return (_t[s] + " " + string.Join(", ", columns) + " " + Expression(f, o, false, out isString) +
+                Expression(o, e, true, out isString)).TrimEnd() + limit;
+        }
+
+        // Translates [s, e); isString tells whether it is one string value, such as SQL Server joins with +.
+        private string Expression(int s, int e, bool quotedNames, out bool isString)
+        {
+            List<int> plus = Find(s, e, "+");
+            if (plus.Count > 0)
+            {
+                List<string> operands = new List<string>();
+                bool anyString = false;
+                plus.Add(e);
+                foreach (int at in plus)
+                {
+                    operands.Add(Expression(s, at, quotedNames, out isString).Trim());
+                    anyString |= isString;
+                    s = at + 1;
+                }
+                isString = anyString;
+                return anyString ? "CONCAT(" + string.Join(", ", operands) + ")" : string.Join(" + ", operands);
+            }
+
+            StringBuilder sql = new StringBuilder();
+            int items = 0;
+            isString = false;
+            for (int i = s; i < e; i++)
+            {
+                string token = _t[i];
+                int next = Next(i + 1);
+                items += IsBlank(token) ? 0 : 1;
+                if (IsBlank(token))
+                {
+                    sql.Append(token);
+                }
+                else if (Is(token, "CLUSTERED") || (Is(token, "WITH") && Is(At(next), "NOCHECK")))
+                {
+                    i = Is(token, "WITH") ? next : i;
+                }
+                else if (token == "(")
+                {
+                    int close = Close(i);
+                    sql.Append("(").Append(Is(At(Next(i + 1)), "SELECT") ? Select(Next(i + 1), close)
+                        : Expression(i + 1, close, false, out isString)).Append(")");
+                    i = close;
+                }
+                else if (At(next) == "(" && (char.IsLetter(token[0]) || token[0] == '#' || token[0] == '_'))
+                {
+                    sql.Append(Call(i, next, out isString));
+                    i = Close(next);
+                }
+                else if (token[0] == '[' || (token[0] == '\'' && quotedNames))
+                {
+                    sql.Append('`').Append(token.Substring(1, token.Length - 2)).Append('`');
+                }
+                else
+                {
+                    isString = token[0] == '\'';
+                    sql.Append(token.Length > 1 && token[0] == '#' ? token.Substring(1) : token);
+                }
+            }
+            isString &= items == 1;
+            return sql.ToString();
+        }
+
+        private string Call(int name, int open, out bool isString)
+        {
+            int close = Close(open);
+            List<int> commas = Find(open + 1, close, ",");
+            commas.Add(close);
+            List<string> args = new List<string>();
+            List<bool> literals = new List<bool>();
+            for (int s = open + 1, k = 0; k < commas.Count; s = commas[k++] + 1)
+            {
+                args.Add(Expression(s, commas[k], false, out isString).Trim());
+                literals.Add(IsLiteral(s, commas[k]));
+            }
+            isString = false;
+            switch (_t[name].ToUpperInvariant())
+            {
+                case "CONVERT":
+                    if (Is(At(Next(open + 1)), _charTypes) && args.Count > 1)
+                    {
+                        isString = true;
+                        return args.Count == 3 && args[2] == "112" && !literals[1]
+                            ? "DATE_FORMAT(" + args[1] + ", '%Y%m%d')" : "CAST(" + args[1] + " AS CHAR)";
+                    }
+                    break;
+                case "DATEPART":
+                    return _dateParts[args[0]] + "(" + args[1] + ")";
+                case "DATEADD":
+                    return "DATE_ADD(" + args[2] + ", INTERVAL " + args[1] + " " + _dateParts[args[0]] + ")";
+                case "CHARINDEX":
+                    return "LOCATE(" + args[0] + ", " + args[1] + (args.Count == 3 ? ", GREATEST(" + args[2] + ", 1)" : "") + ")";
+                case "SUBSTRING":
+                    // SQL Server counts a start below 1 into the length.
+                    isString = true;
+                    return "SUBSTRING(" + args[0] + ", GREATEST(" + args[1] + ", 1), (" + args[1] + ") + (" + args[2] +
+                        ") - GREATEST(" + args[1] + ", 1))";
+                case "LEN":
+                    return "CHAR_LENGTH(RTRIM(" + args[0] + "))";
+                case "CAST":
+                    List<int> cast = Find(open + 1, close, "AS");
+                    bool value;
+                    string text = Expression(open + 1, cast[0], false, out value).Trim();
+                    if (Is(At(Next(cast[0] + 1)), "DATETIME") && value && !IsLiteral(open + 1, cast[0]))
+                    {
+                        return "STR_TO_DATE(" + text + ", '%Y%m%d %H:%i')";
+                    }
+                    break;
+            }
+            string function = _t[name][0] == '#' ? _t[name].Substring(1) : _t[name];
+            return function + string.Concat(_t.GetRange(name + 1, open - name - 1)) + "(" + string.Join(", ", args) + ")";
         }
     }
 }

@@ -107,6 +107,12 @@ namespace ArchiveService.Tests
             Assert.Empty(Labels(_first));
             Assert.Empty(Labels(_second));
             Assert.False(_service.RemoveLabel(AssetInfo(folder, _folderId), label, TestArchive.User, null));
+
+            // A folder's row and its file's row in one call: the label the folder's row put on the file is no clash.
+            folder.Merge(assets);
+            Assert.False(_service.AddLabel(AssetInfo(folder, _folderId, _first.ToString()), label, TestArchive.User, null, false));
+            Assert.Single(Labels(_first));
+            Assert.Single(Labels(_second));
         }
 
         [Fact]

@@ -7,8 +7,7 @@ using Xunit;
 
 namespace ArchiveService.Tests
 {
-    // Job 23: search. The generated text is T-SQL for SQL Server, checked as text; custom queries
-    // run on the stand-in against the search views.
+    // Job 23: search. Queries generated for SQL Server and custom queries run on the stand-in.
     public class SearchTests
     {
         private readonly ArchService _service = new ArchService();
@@ -73,57 +72,62 @@ namespace ArchiveService.Tests
         }
 
         [Fact]
-        public void HistoryQueryText()
+        public void GeneratedQueriesRunAsOnSqlServer()
         {
-            DataSet query = Query(
+            string user = TestArchive.Unique("searcher");
+            string first = TestArchive.Unique("first") + ".txt", second = TestArchive.Unique("second") + ".txt";
+            Guid firstVersion, secondVersion;
+            Guid firstId = TestArchive.AddFile(_service, TestArchive.Root, first, TestArchive.Content("one"), out firstVersion, user);
+            Guid secondId = TestArchive.AddFile(_service, TestArchive.Root, second, TestArchive.Content("two"), out secondVersion, user);
+            System.Threading.Thread.Sleep(1100);
+            Guid typeId;
+            string oldName;
+            bool checkedOut, exists;
+            DateTime date;
+            _service.Rename(firstId.ToString(), "", "renamed-" + first, user, "new name", out typeId, out oldName, out checkedOut, out exists);
+            _service.ReadChunkCompleteCheckOut("/" + second, secondId.ToString(), secondVersion.ToString(), "editing", user,
+                @"\\pc1\work", out checkedOut, out date);
+
+            DataSet history = Query(
                 new[] { CStringConstants.SFieldNameAssetId, CStringConstants.SFieldNameActivityDate, "User", CStringConstants.SFieldNameAction },
                 new[]
                 {
-                    new object[] { "", "User", "LIKE", "te_st", "", true },
+                    new object[] { "", "User", "LIKE", user, "", true },
                     new object[] { "AND", CStringConstants.SFieldNameActivityDate, ">=", "$NOW$1.0", "", false },
                 },
-                new[] { new[] { CStringConstants.SFieldNameActivityDate, "DESC" }, new[] { CStringConstants.SFieldNameLabel, "ASC" } });
-            string since = DateTime.UtcNow.AddDays(-1).ToString("yyyy-MM-ddTHH:00:00");
+                new[] { new[] { CStringConstants.SFieldNameActivityDate, "DESC" }, new[] { CStringConstants.SFieldNameAction, "ASC" } });
+            DataTable rows = _service.ExecuteCustomSearchQuery(
+                _service.GenerateQueryFromDataSet(history, false, CStringConstants.SDataSourceArchiveHistory, true, 3, 0));
+            Assert.Equal(new[] { "AssetId", "ActivityDate", "User", "Action" }, rows.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+            Assert.Equal(new[]
+            {
+                new object[] { "/" + second, "Checked out" },
+                new object[] { "/renamed-" + first, "Renamed from " + first + " to renamed-" + first },
+            }, rows.Rows.Cast<DataRow>().Take(2).Select(r => new[] { r["AssetId"], r["Action"] }));
+            Assert.Equal(3, rows.Rows.Count);
+            Assert.True((DateTime)rows.Rows[1]["ActivityDate"] > (DateTime)rows.Rows[2]["ActivityDate"]);
+            Assert.Equal(4L, Convert.ToInt64(_service.ExecuteCustomSearchQuery(
+                _service.GenerateQueryFromDataSet(history, true, CStringConstants.SDataSourceArchiveHistory, true, 3, 0)).Rows[0][0]));
+            history.Tables["ConditionsData"].Rows[1]["CompareOperator"] = "<";
+            Assert.Empty(_service.ExecuteCustomSearchQuery(
+                _service.GenerateQueryFromDataSet(history, false, CStringConstants.SDataSourceArchiveHistory, true, 3, 0)).Rows);
 
-            string text = _service.GenerateQueryFromDataSet(query, false, CStringConstants.SDataSourceArchiveHistory, true, 100, 0);
-            Assert.StartsWith(" SET NOCOUNT ON CREATE TABLE #tempActions ([Action] tinyint NOT NULL, ActionText nvarchar(128) NOT NULL) ", text);
-            Assert.Contains("INSERT INTO #tempActions ([Action], ActionText) VALUES (0, '", text);
-            Assert.Contains(" SET ROWCOUNT 100 SELECT 'AssetId' = (select TOP 1 CONVERT(nvarchar(4000), arch_ActivityLogAssetPath.AssetPath) ", text);
-            Assert.Contains("arch_ExpandedActivityLog.ActivityDate, arch_ExpandedActivityLog.[User], 'Action' = CASE ", text);
-            Assert.Contains(" FROM arch_ExpandedActivityLog LEFT OUTER JOIN #tempActions ON arch_ExpandedActivityLog.[Action] = #tempActions.[Action] WHERE  arch_ExpandedActivityLog.[User] LIKE UPPER('%te~_st%') ESCAPE '~' AND CAST( (CONVERT(nvarchar,arch_ExpandedActivityLog.ActivityDate,112)", text);
-            Assert.Contains(" >= CAST( (CONVERT(nvarchar, CAST('" + since + "' AS DATETIME), 112)", text);
-            Assert.EndsWith(" ORDER BY arch_ExpandedActivityLog.ActivityDate DESC  SET ROWCOUNT 0 DROP TABLE #tempActions  SET NOCOUNT OFF ", text);
-
-            string count = _service.GenerateQueryFromDataSet(query, true, CStringConstants.SDataSourceArchiveHistory, true, 100, 0);
-            Assert.Contains("')  SELECT COUNT(*)  FROM arch_ExpandedActivityLog LEFT OUTER JOIN #tempActions", count);
-            Assert.DoesNotContain("ORDER BY", count);
-        }
-
-        [Fact]
-        public void CheckOutQueryText()
-        {
-            DataSet query = Query(
-                new[] { CStringConstants.SFieldNameAssetId, CStringConstants.SFieldNameUserName, CStringConstants.SFieldNameCheckOutDate },
+            DataSet checkOuts = Query(
+                new[] { CStringConstants.SFieldNameAssetId, CStringConstants.SFieldNameUserName, CStringConstants.SFieldNameComputerLocation },
                 new[]
                 {
-                    new object[] { "", CStringConstants.SFieldNameUserName, "LIKE%", "tes", "", true },
-                    new object[] { "AND", CStringConstants.SFieldNameCheckOutDate, "<=", "$^2024-01-31$^", "", false },
-                    new object[] { "AND", CStringConstants.SFieldNameAssetId, "!=", "x", "", true },
+                    new object[] { "", CStringConstants.SFieldNameUserName, "LIKE%", user, "", true },
+                    new object[] { "AND", CStringConstants.SFieldNameCheckOutDate, ">=", "$^" + DateTime.UtcNow.AddMinutes(60).ToString("yyyy-MM-dd") + "$^", "", false },
                 },
                 new[] { new[] { CStringConstants.SFieldNameAssetId, "ASC" } });
-            string where = " FROM arch_ExpandedInUseStatus  WHERE  arch_ExpandedInUseStatus.InUseUser LIKE UPPER('tes%') ESCAPE '~' " +
-                "AND CAST(CONVERT(nvarchar,DATEADD(mi,60,arch_ExpandedInUseStatus.InUseDate),112) AS DATETIME) <= " +
-                "CAST(CONVERT(char(8), '20240131', 112) AS DATETIME)  AND arch_ExpandedInUseStatus.AssetId != UPPER('x')  ";
+            DataTable inUse = _service.ExecuteCustomSearchQuery(
+                _service.GenerateQueryFromDataSet(checkOuts, false, CStringConstants.SDataSourceArchiveCheckOutStatus, false, 0, 60));
+            Assert.Equal(new object[] { secondId, user, @"\\pc1\work" }, inUse.Rows.Cast<DataRow>().Single().ItemArray);
+            _service.UndoCheckOut("/" + second, secondId.ToString(), null, user);
 
-            Assert.Equal(" SET NOCOUNT ON  SELECT 'AssetId'=arch_ExpandedInUseStatus.AssetId, 'UserName'=arch_ExpandedInUseStatus.InUseUser, " +
-                "'CheckOutDate'=arch_ExpandedInUseStatus.InUseDate " + where + " ORDER BY arch_ExpandedInUseStatus.AssetId ASC  SET NOCOUNT OFF ",
-                _service.GenerateQueryFromDataSet(query, false, CStringConstants.SDataSourceArchiveCheckOutStatus, false, 0, 60));
-            Assert.Equal(" SET NOCOUNT ON  SELECT COUNT(*) " + where + " SET NOCOUNT OFF ",
-                _service.GenerateQueryFromDataSet(query, true, CStringConstants.SDataSourceArchiveCheckOutStatus, false, 0, 60));
-
-            query.Tables["SortByData"].Rows[0]["FieldName"] = "Label";
+            checkOuts.Tables["SortByData"].Rows[0]["FieldName"] = "Label";
             Exception error = Assert.Throws<Exception>(() =>
-                _service.GenerateQueryFromDataSet(query, false, CStringConstants.SDataSourceArchiveCheckOutStatus, false, 0, 60));
+                _service.GenerateQueryFromDataSet(checkOuts, false, CStringConstants.SDataSourceArchiveCheckOutStatus, false, 0, 60));
             Assert.Equal("Missing field = Label.", error.Message);
         }
     }

@@ -59,7 +59,8 @@ namespace ArchiveService.Tests
         }
 
         // Adds a file of the given content under the parent; returns its id and its version's id.
-        public static Guid AddFile(ArchService service, string parentId, string name, byte[] data, out Guid versionId)
+        public static Guid AddFile(ArchService service, string parentId, string name, byte[] data, out Guid versionId,
+            string user = User)
         {
             Guid fileId = Guid.NewGuid();
             versionId = Guid.NewGuid();
@@ -68,7 +69,7 @@ namespace ArchiveService.Tests
             Assert.False(exists);
             Upload(service, fileId, versionId, data, 5);
             service.WriteFileChunkCompleteAdd("", fileId.ToString(), versionId.ToString(), parentId, name,
-                "a file", data.Length, Sha1(data), User, "added", out exists);
+                "a file", data.Length, Sha1(data), user, "added", out exists);
             Assert.False(exists);
             return fileId;
         }

@@ -188,6 +188,9 @@ namespace ArchiveService.Tests
             _service.SetAssetDescription(folder, "after", User, out old);
             Assert.Equal("before", old);
             Assert.Equal("after", _service.GetAssetDescription(folder));
+            // A value longer than its parameter's size is cut to that size, as SqlClient sends it.
+            _service.SetAssetDescription(folder, new string('d', 259) + "ef", User, out old);
+            Assert.Equal(new string('d', 259) + "e", _service.GetAssetDescription(folder));
         }
 
         [Fact]
@@ -210,8 +213,11 @@ namespace ArchiveService.Tests
             _service.DeleteAsset(AssetConstants.ASSETTYPE_ARCHIVEBINDER, path, binder, User, "binder");
             AssertGone(binder);
             Assert.False(HasChecksums(item.ToString(), itemVersion));
+            _service.SetWorkingFolder(sub, "", "", "/work/sub");
             _service.DeleteAsset(AssetConstants.ASSETTYPE_ARCHIVEFOLDER, "", folder, User, "folder");
             AssertGone(folder);
+            _service.GetWorkingFolderInfo(sub, User, "pc", out string system, out _);
+            Assert.Equal("", system);
             AssertGone(sub);
             AssertGone(inner);
             Assert.False(HasChecksums(inner, innerVersion));
@@ -240,6 +246,11 @@ namespace ArchiveService.Tests
             Assert.True(Rename(y, p, "x"));
             Assert.False(_checkedOut);
             Assert.Equal("y", _oldName);
+            // Names that differ only by an accent do not clash; an unknown parent is reported as one.
+            Folder(p, pId, "ẋ");
+            Assert.False(Rename(Link(p, pId, "ÿ", x), p, "ý"));
+            _service.AddFolder(p, Guid.NewGuid().ToString(), Guid.NewGuid().ToString(), "z", null, User, null, out exists);
+            Assert.True(exists);
         }
 
         [Fact]

@@ -91,6 +91,8 @@ namespace ArchiveService.Tests
             Assert.Equal(one, Read(_file, _v1.ToString()));
             Assert.False(InUse(out int latest));
             Assert.Equal(2, latest);
+            Assert.Throws<AosDatabaseProblemException>(() => _service.WriteFileChunkStart(_file, _v1, _folder, "v.txt", false, out _));
+            Assert.Equal(one, Read(_file, _v1.ToString()));
         }
 
         [Fact]
@@ -168,6 +170,9 @@ namespace ArchiveService.Tests
             _service.UnPin("/v.txt", _file.ToString(), TestArchive.User, "unpin", out number);
             Assert.Equal("5", number);
             Assert.Equal(four, Read(_file, null));
+            long lastId = 0;
+            Assert.Equal(5, _service.GetAssetActivityLogHistory(TorvaZa.FTAssetCentre.Aos.AssetConstants.ASSETTYPE_ARCHIVEFILE,
+                _file.ToString(), 10, true, ref lastId).Rows.Count);
         }
 
         [Fact]
@@ -183,6 +188,10 @@ namespace ArchiveService.Tests
             _service.StoreLatestVersionOnly(_file.ToString(), "/v.txt", false, TestArchive.User);
             AddVersion(TestArchive.Content("three"), out _);
             Assert.Equal(two, Read(_file, v2.ToString()));
+            _service.StoreLatestVersionOnly(_file.ToString(), "/v.txt", true, TestArchive.User);
+            id = v2.ToString();
+            _service.ReadFileChunkStart(_file.ToString(), null, ref id, out _, out _, out _, out _, out noData, out _, out _);
+            Assert.True(noData);
         }
 
         [Fact]

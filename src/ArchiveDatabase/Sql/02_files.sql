@@ -2,14 +2,16 @@
 
 DELIMITER //
 
--- Starts an upload: an empty pending image under (AssetId, VersionId).
--- 2 = the parent already holds an asset of that name (checked when asked).
+-- Starts an upload: an empty pending image under (AssetId, VersionId), never over a stored one.
+-- 1 = a stored image has those ids, 2 = the parent already holds an asset of that name (checked when asked).
 CREATE OR REPLACE PROCEDURE arch_WriteFileChunkStart(p_AssetId CHAR(36), p_VersionId CHAR(36), p_ParentId VARCHAR(64),
     p_AssetName VARCHAR(512), p_CheckIfAssetNameAlreadyExists TINYINT, OUT p_Result INT)
 BEGIN
     IF p_CheckIfAssetNameAlreadyExists AND EXISTS (SELECT 1 FROM arch_Assets
             WHERE ParentId = arch_TrimId(p_ParentId) AND AssetName = p_AssetName) THEN
         SET p_Result = 2;
+    ELSEIF arch_HasData(p_AssetId, p_VersionId) THEN
+        SET p_Result = 1;
     ELSE
         REPLACE INTO arch_AssetImages (AssetId, VersionId, ImageData, Pending, ParentId, AssetName, DateCreated)
         VALUES (p_AssetId, p_VersionId, '', 1, arch_TrimId(p_ParentId), p_AssetName, UTC_TIMESTAMP());
@@ -138,12 +140,13 @@ BEGIN
     END IF;
 END//
 
--- Adds a folder. 2 = the parent already holds that name.
+-- Adds a folder. 2 = the parent is not found or already holds that name.
 CREATE OR REPLACE PROCEDURE arch_AddFolder(p_FolderAssetPath TEXT, p_ParentAssetPath TEXT, p_FolderAssetPathChecksum BIGINT,
     p_ParentAssetPathChecksum BIGINT, p_FolderId CHAR(36), p_ParentId VARCHAR(64), p_Type TINYINT,
     p_FolderName VARCHAR(512), p_AssetDesc VARCHAR(260), p_User VARCHAR(260), p_UserComments TEXT, OUT p_Result INT)
 BEGIN
-    IF EXISTS (SELECT 1 FROM arch_Assets WHERE ParentId = arch_TrimId(p_ParentId) AND AssetName = p_FolderName) THEN
+    IF EXISTS (SELECT 1 FROM arch_Assets WHERE ParentId = arch_TrimId(p_ParentId) AND AssetName = p_FolderName)
+            OR NOT EXISTS (SELECT 1 FROM arch_Assets WHERE AssetId = arch_TrimId(p_ParentId)) THEN
         SET p_Result = 2;
     ELSE
         INSERT INTO arch_Assets (AssetId, ParentId, Type, AssetName, AssetDesc, AssetPathId, DateCreated)

@@ -117,7 +117,8 @@ BEGIN
     SET p_Result = IF(p_AssetName IS NULL, 1, 0);
 END//
 
--- Checks a file out and starts the upload of its new version. 1 = asset not found, 3 = already checked out.
+-- Checks a file out and starts the upload of its new version. 1 = asset not found, 3 = already checked out,
+-- 99 = a stored image has those ids.
 CREATE OR REPLACE PROCEDURE arch_WriteFileChunkStartAddNewVersion(p_AssetId CHAR(36), p_VersionId CHAR(36),
     p_User VARCHAR(260), p_FileUncPath VARCHAR(1024), OUT p_Result INT, OUT p_CheckOutDate DATETIME)
 BEGIN
@@ -126,6 +127,8 @@ BEGIN
         SET p_Result = 1;
     ELSEIF EXISTS (SELECT 1 FROM arch_InUseStatus WHERE AssetId = p_AssetId) THEN
         SET p_Result = 3;
+    ELSEIF arch_HasData(p_AssetId, p_VersionId) THEN
+        SET p_Result = 99;
     ELSE
         INSERT INTO arch_InUseStatus (AssetId, InUseUser, InUseDate, InUseUncPath)
         VALUES (p_AssetId, IFNULL(p_User, ''), p_CheckOutDate, p_FileUncPath);
@@ -185,7 +188,8 @@ BEGIN
 END//
 
 -- Checks a file out and starts the upload of an old version's content as a new version.
--- 1 = asset or source version not found, 2 = the source version has no file data, 3 = already checked out.
+-- 1 = asset or source version not found, 2 = the source version has no file data, 3 = already checked out,
+-- 99 = a stored image has the destination's ids.
 CREATE OR REPLACE PROCEDURE arch_WriteFileChunkStartPromote(p_AssetId CHAR(36), p_SourceVersionId CHAR(36),
     p_DestinationVersionId CHAR(36), p_User VARCHAR(260), OUT p_AssetName VARCHAR(512),
     OUT p_SourceChecksumSHA1 VARCHAR(40), OUT p_SourceFileLength BIGINT, OUT p_SourceVersionNumber INT,
@@ -203,6 +207,8 @@ BEGIN
         SET p_Result = 2;
     ELSEIF EXISTS (SELECT 1 FROM arch_InUseStatus WHERE AssetId = p_AssetId) THEN
         SET p_Result = 3;
+    ELSEIF arch_HasData(p_AssetId, p_DestinationVersionId) THEN
+        SET p_Result = 99;
     ELSE
         INSERT INTO arch_InUseStatus (AssetId, InUseUser, InUseDate) VALUES (p_AssetId, IFNULL(p_User, ''), p_CheckOutDate);
         REPLACE INTO arch_AssetImages (AssetId, VersionId, ImageData, Pending, ParentId, AssetName, DateCreated)
@@ -311,7 +317,8 @@ BEGIN
     END IF;
 END//
 
--- Sets or clears latest-only: while on, adding a version drops the older versions' images. 1 = asset not found.
+-- Sets or clears latest-only: turning it on, and adding a version while on, drops the older versions' images.
+-- Only an on is logged (the action has no text for an off). 1 = asset not found.
 CREATE OR REPLACE PROCEDURE arch_StoreLatestVersionOnly(p_AssetPath TEXT, p_AssetPathChecksum BIGINT, p_AssetId CHAR(36),
     p_Flag TINYINT, p_User VARCHAR(260), OUT p_Result INT)
 BEGIN
@@ -319,7 +326,10 @@ BEGIN
         SET p_Result = 1;
     ELSE
         UPDATE arch_Assets SET StoreLatestVersionOnly = IFNULL(p_Flag, 0) WHERE AssetId = p_AssetId;
-        CALL arch_LogActivity(p_AssetId, p_AssetPath, p_AssetPathChecksum, NULL, NULL, p_User, 16, NULL, NULL, NULL);
+        CALL arch_DropOlderImages(p_AssetId);
+        IF p_Flag THEN
+            CALL arch_LogActivity(p_AssetId, p_AssetPath, p_AssetPathChecksum, NULL, NULL, p_User, 16, NULL, NULL, NULL);
+        END IF;
         SET p_Result = 0;
     END IF;
 END//

@@ -3,9 +3,10 @@
 
 DELIMITER //
 
--- The CRC that the C# sends with a path: CRC-32 of the UTF-16LE bytes of the lower-cased path.
+-- The CRC that the C# sends with a path: CRC-32 of the UTF-16LE bytes of the lower-cased path
+-- (lower-cased as .NET does: uca1400 maps U+1E9E to U+00DF, general_ci leaves it).
 CREATE OR REPLACE FUNCTION arch_AssetPathChecksum(p_AssetPath TEXT) RETURNS BIGINT DETERMINISTIC
-    RETURN CRC32(CONVERT(LOWER(p_AssetPath) USING utf16le))//
+    RETURN CRC32(CONVERT(LOWER(p_AssetPath COLLATE utf8mb4_uca1400_as_ci) USING utf16le))//
 
 -- Fills the temporary table arch_tmp_Subtree with an asset (Depth 0) and everything below it, each with
 -- its path built from p_AssetPath, the asset's own path.
@@ -34,7 +35,7 @@ BEGIN
 END//
 
 -- Copies one folder (the folder alone: the caller copies what lies below it) under the destination parent.
--- 1 = source folder not found, 2 = the destination parent already holds that name.
+-- 1 = source folder not found, 2 = the destination parent is not found or already holds that name.
 CREATE OR REPLACE PROCEDURE arch_CopyFolder(p_SourceAssetPath TEXT, p_DestinationAssetPath TEXT,
     p_DestinationFolderAssetPath TEXT, p_SourceAssetPathChecksum BIGINT, p_DestinationAssetPathChecksum BIGINT,
     p_DestinationFolderAssetPathChecksum BIGINT, p_SourceFolderName VARCHAR(512), p_DestinationFolderName VARCHAR(512),
@@ -44,7 +45,8 @@ BEGIN
     IF NOT EXISTS (SELECT 1 FROM arch_Assets WHERE AssetId = p_SourceFolderId AND Type = 0) THEN
         SET p_Result = 1;
     ELSEIF EXISTS (SELECT 1 FROM arch_Assets
-            WHERE ParentId = arch_TrimId(p_DestinationParentId) AND AssetName = p_DestinationFolderName) THEN
+            WHERE ParentId = arch_TrimId(p_DestinationParentId) AND AssetName = p_DestinationFolderName)
+            OR NOT EXISTS (SELECT 1 FROM arch_Assets WHERE AssetId = arch_TrimId(p_DestinationParentId)) THEN
         SET p_Result = 2;
     ELSE
         INSERT INTO arch_Assets (AssetId, ParentId, Type, AssetName, AssetDesc, AssetPathId, DateCreated)
@@ -57,13 +59,14 @@ BEGIN
     END IF;
 END//
 
--- Adds a link to a target asset. 2 = the parent already holds that name.
+-- Adds a link to a target asset. 2 = the parent is not found or already holds that name.
 CREATE OR REPLACE PROCEDURE arch_AddLink(p_LinkAssetPath TEXT, p_ParentAssetPath TEXT, p_LinkAssetPathChecksum BIGINT,
     p_ParentAssetPathChecksum BIGINT, p_LinkId CHAR(36), p_ParentId VARCHAR(64), p_Type TINYINT,
     p_LinkName VARCHAR(512), p_AssetDesc VARCHAR(260), p_TargetAssetId CHAR(36), p_User VARCHAR(260),
     p_UserComments TEXT, OUT p_Result INT)
 BEGIN
-    IF EXISTS (SELECT 1 FROM arch_Assets WHERE ParentId = arch_TrimId(p_ParentId) AND AssetName = p_LinkName) THEN
+    IF EXISTS (SELECT 1 FROM arch_Assets WHERE ParentId = arch_TrimId(p_ParentId) AND AssetName = p_LinkName)
+            OR NOT EXISTS (SELECT 1 FROM arch_Assets WHERE AssetId = arch_TrimId(p_ParentId)) THEN
         SET p_Result = 2;
     ELSE
         INSERT INTO arch_Assets (AssetId, ParentId, Type, AssetName, AssetDesc, AssetPathId, TargetAssetId, DateCreated)
@@ -76,7 +79,7 @@ BEGIN
 END//
 
 -- Copies a link (same target and description) under the destination parent.
--- 1 = source link not found, 2 = the destination parent already holds that name.
+-- 1 = source link not found, 2 = the destination parent is not found or already holds that name.
 CREATE OR REPLACE PROCEDURE arch_CopyLink(p_SourceAssetPath TEXT, p_DestinationAssetPath TEXT,
     p_DestinationLinkAssetPath TEXT, p_SourceAssetPathChecksum BIGINT, p_DestinationAssetPathChecksum BIGINT,
     p_DestinationLinkAssetPathChecksum BIGINT, p_SourceLinkName VARCHAR(512), p_DestinationLinkName VARCHAR(512),
@@ -86,7 +89,8 @@ BEGIN
     IF NOT EXISTS (SELECT 1 FROM arch_Assets WHERE AssetId = p_SourceLinkId AND Type = 2) THEN
         SET p_Result = 1;
     ELSEIF EXISTS (SELECT 1 FROM arch_Assets
-            WHERE ParentId = arch_TrimId(p_DestinationParentId) AND AssetName = p_DestinationLinkName) THEN
+            WHERE ParentId = arch_TrimId(p_DestinationParentId) AND AssetName = p_DestinationLinkName)
+            OR NOT EXISTS (SELECT 1 FROM arch_Assets WHERE AssetId = arch_TrimId(p_DestinationParentId)) THEN
         SET p_Result = 2;
     ELSE
         INSERT INTO arch_Assets (AssetId, ParentId, Type, AssetName, AssetDesc, AssetPathId, TargetAssetId, DateCreated)
@@ -205,8 +209,8 @@ BEGIN
     END IF;
 END//
 
--- Deletes an asset of the given type and everything below it: their versions, images, check-out, labels,
--- properties and binder content. Each deleted asset gets a Delete entry; the activity log is kept.
+-- Deletes an asset of the given type and everything below it: their versions, images, check-out, working
+-- folders, labels, properties and binder content. Each deleted asset gets a Delete entry; the activity log is kept.
 -- 1 = no asset of that id and type.
 CREATE OR REPLACE PROCEDURE arch_DeleteAssetTree(p_Type TINYINT, p_ParentAssetPath TEXT, p_AssetId CHAR(36),
     p_User VARCHAR(260), p_UserComments TEXT, OUT p_Result INT)
@@ -242,6 +246,7 @@ BEGIN
         DELETE c FROM arch_BinderContent c JOIN arch_tmp_Subtree t ON t.AssetId = c.BinderAssetId;
         DELETE x FROM arch_Versions x JOIN arch_tmp_Subtree t ON t.AssetId = x.AssetId;
         DELETE x FROM arch_InUseStatus x JOIN arch_tmp_Subtree t ON t.AssetId = x.AssetId;
+        DELETE x FROM arch_WorkingFolders x JOIN arch_tmp_Subtree t ON t.AssetId = x.ContainerAssetId;
         DELETE x FROM arch_Labels x JOIN arch_tmp_Subtree t ON t.AssetId = x.AssetId;
         DELETE x FROM arch_AssetProperties x JOIN arch_tmp_Subtree t ON t.AssetId = x.AssetId;
         DELETE x FROM arch_AssetVersionedProperties x JOIN arch_tmp_Subtree t ON t.AssetId = x.AssetId;

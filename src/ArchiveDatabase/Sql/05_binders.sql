@@ -179,7 +179,7 @@ END//
 
 -- Copies a binder version as version 1 of a new binder, in the caller's transaction. Its items are the
 -- ones written for it, or the source version's when none were.
--- 1 = source version not found, 2 = the destination parent already holds that name.
+-- 1 = source version not found, 2 = the destination parent is not found or already holds that name.
 CREATE OR REPLACE PROCEDURE arch_WriteBinderChunkCompleteCopy(p_SourceAssetPath TEXT, p_DestinationAssetPath TEXT,
     p_DestinationBinderAssetPath TEXT, p_SourceAssetPathChecksum BIGINT, p_DestinationAssetPathChecksum BIGINT,
     p_DestinationBinderAssetPathChecksum BIGINT, p_SourceAssetName VARCHAR(512), p_DestinationAssetName VARCHAR(512),
@@ -190,7 +190,8 @@ BEGIN
     IF NOT EXISTS (SELECT 1 FROM arch_Versions WHERE AssetId = p_SourceAssetId AND VersionId = p_SourceVersionId) THEN
         SET p_Result = 1;
     ELSEIF EXISTS (SELECT 1 FROM arch_Assets
-            WHERE ParentId = arch_TrimId(p_DestinationParentId) AND AssetName = p_DestinationAssetName) THEN
+            WHERE ParentId = arch_TrimId(p_DestinationParentId) AND AssetName = p_DestinationAssetName)
+            OR NOT EXISTS (SELECT 1 FROM arch_Assets WHERE AssetId = arch_TrimId(p_DestinationParentId)) THEN
         SET p_Result = 2;
     ELSE
         INSERT INTO arch_Assets (AssetId, ParentId, Type, AssetName, AssetDesc, AssetPathId, DateCreated)

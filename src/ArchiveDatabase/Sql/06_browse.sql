@@ -94,7 +94,8 @@ END//
 
 -- Labels the latest version of a file or binder, or of every file and binder under a folder.
 -- p_SameLabelExists = one of them has the label already; it then moves to the latest version only
--- when p_ReplaceSameLabel, else nothing changes. 1 = asset not found (or a link).
+-- when p_ReplaceSameLabel, else nothing changes. A label that an earlier row of the same call (the same
+-- connection: arch_tmpLabelsAdded) put on that version is no clash. 1 = asset not found (or a link).
 -- Runs in the caller's transaction.
 CREATE OR REPLACE PROCEDURE arch_AddLabel(p_AssetPath TEXT, p_AssetPathChecksum BIGINT, p_AssetId VARCHAR(64),
     p_AssetType TINYINT, p_Label VARCHAR(40), p_User VARCHAR(260), p_UserComments TEXT, p_ReplaceSameLabel TINYINT,
@@ -105,12 +106,16 @@ BEGIN
         SET p_Result = 1;
     ELSE
         CALL arch_LabelTargets(arch_TrimId(p_AssetId));
+        CREATE TEMPORARY TABLE IF NOT EXISTS arch_tmpLabelsAdded (AssetId CHAR(36), VersionId CHAR(36), Label VARCHAR(40));
         SET p_SameLabelExists = EXISTS (SELECT 1 FROM arch_tmpLabelTargets t
-            JOIN arch_Labels l ON l.AssetId = t.AssetId AND l.Label = p_Label);
+            JOIN arch_Labels l ON l.AssetId = t.AssetId AND l.Label = p_Label
+            WHERE (l.AssetId, l.VersionId, l.Label) NOT IN (SELECT AssetId, VersionId, Label FROM arch_tmpLabelsAdded));
         IF NOT p_SameLabelExists OR p_ReplaceSameLabel THEN
             DELETE l FROM arch_Labels l JOIN arch_tmpLabelTargets t ON t.AssetId = l.AssetId WHERE l.Label = p_Label;
             INSERT INTO arch_Labels (AssetId, VersionId, Label, User, DateAdded)
                 SELECT AssetId, VersionId, p_Label, p_User, UTC_TIMESTAMP() FROM arch_tmpLabelTargets
+                WHERE VersionId IS NOT NULL;
+            INSERT INTO arch_tmpLabelsAdded SELECT AssetId, VersionId, p_Label FROM arch_tmpLabelTargets
                 WHERE VersionId IS NOT NULL;
             CALL arch_LogLabelTargets(p_AssetPath, p_AssetPathChecksum, arch_TrimId(p_AssetId), p_User, 13, p_Label,
                 p_UserComments);
@@ -170,11 +175,11 @@ BEGIN
 END//
 
 -- Whether an activity-log row passes a history query's date range and version filter
--- (versions come from Add, CheckIn, AddNewVersion, Promote and Copy).
+-- (versions come from Add, CheckIn, AddNewVersion, Promote, Copy, Pin and UnPin).
 CREATE OR REPLACE FUNCTION arch_InHistory(p_Action TINYINT, p_ActivityDate DATETIME, p_FromDate DATETIME,
     p_ToDate DATETIME, p_VersionActivitiesOnly TINYINT) RETURNS TINYINT DETERMINISTIC
     RETURN (p_FromDate IS NULL OR p_ActivityDate >= p_FromDate) AND (p_ToDate IS NULL OR p_ActivityDate <= p_ToDate)
-        AND (NOT IFNULL(p_VersionActivitiesOnly, 0) OR p_Action IN (0, 4, 5, 6, 7))//
+        AND (NOT IFNULL(p_VersionActivitiesOnly, 0) OR p_Action IN (0, 4, 5, 6, 7, 11, 12))//
 
 -- One page of an asset's activity log, newest first: up to p_RecordCount rows older than p_LastId
 -- (0 or NULL: from the newest). Two result sets: the rows, then one row holding the next p_LastId

@@ -180,33 +180,39 @@ BEGIN
     SELECT DISTINCT InUseUser AS User FROM arch_InUseStatus ORDER BY InUseUser;
 END//
 
--- sp_spaceused of one table: name, rows, reserved, data, index_size, unused ("n KB").
+-- sp_spaceused of one table of arch_tmpTableSpace (filled by the caller): name, rows, reserved, data,
+-- index_size, unused ("n KB"); data is what is reserved beyond the index and the free space.
 CREATE OR REPLACE PROCEDURE arch_TableSpaceUsed(p_Table VARCHAR(64))
 BEGIN
-    SELECT TABLE_NAME AS name, TABLE_ROWS AS `rows`,
-        CONCAT((DATA_LENGTH + INDEX_LENGTH + DATA_FREE) DIV 1024, ' KB') AS reserved,
-        CONCAT(DATA_LENGTH DIV 1024, ' KB') AS data, CONCAT(INDEX_LENGTH DIV 1024, ' KB') AS index_size,
-        CONCAT(DATA_FREE DIV 1024, ' KB') AS unused
-        FROM information_schema.TABLES WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = p_Table;
+    SELECT TABLE_NAME AS name, TABLE_ROWS AS `rows`, CONCAT(Reserved DIV 1024, ' KB') AS reserved,
+        CONCAT(GREATEST(Reserved - INDEX_LENGTH - DATA_FREE, 0) DIV 1024, ' KB') AS data,
+        CONCAT(INDEX_LENGTH DIV 1024, ' KB') AS index_size, CONCAT(DATA_FREE DIV 1024, ' KB') AS unused
+        FROM arch_tmpTableSpace WHERE TABLE_NAME = p_Table;
 END//
 
 -- Six result sets, as SQL Server's @@VERSION and sp_spaceused give them: the version; the database
 -- (name, size, unallocated space in MB); its totals in KB; then the file images, the activity log
--- and the activity log paths.
+-- and the activity log paths. A table's reserved size is its file's allocated size, which follows what
+-- is stored (InnoDB's DATA_LENGTH is an estimate refreshed in the background).
 CREATE OR REPLACE PROCEDURE arch_GetDatabaseInformationStatistics()
 BEGIN
+    CREATE OR REPLACE TEMPORARY TABLE arch_tmpTableSpace AS
+        SELECT TABLE_NAME, TABLE_ROWS, INDEX_LENGTH, DATA_FREE,
+            IFNULL(s.ALLOCATED_SIZE, DATA_LENGTH + INDEX_LENGTH + DATA_FREE) AS Reserved
+        FROM information_schema.TABLES t LEFT JOIN information_schema.INNODB_SYS_TABLESPACES s
+            ON s.NAME = CONCAT(t.TABLE_SCHEMA, '/', t.TABLE_NAME)
+        WHERE TABLE_SCHEMA = DATABASE() AND TABLE_TYPE = 'BASE TABLE';
     SELECT VERSION() AS Version;
-    SELECT DATABASE() AS database_name,
-        CONCAT(ROUND(SUM(DATA_LENGTH + INDEX_LENGTH + DATA_FREE) / 1048576, 2), ' MB') AS database_size,
-        CONCAT(ROUND(SUM(DATA_FREE) / 1048576, 2), ' MB') AS `unallocated space`
-        FROM information_schema.TABLES WHERE TABLE_SCHEMA = DATABASE();
-    SELECT CONCAT(SUM(DATA_LENGTH + INDEX_LENGTH + DATA_FREE) DIV 1024, ' KB') AS reserved,
-        CONCAT(SUM(DATA_LENGTH) DIV 1024, ' KB') AS data, CONCAT(SUM(INDEX_LENGTH) DIV 1024, ' KB') AS index_size,
-        CONCAT(SUM(DATA_FREE) DIV 1024, ' KB') AS unused
-        FROM information_schema.TABLES WHERE TABLE_SCHEMA = DATABASE();
+    SELECT DATABASE() AS database_name, CONCAT(ROUND(SUM(Reserved) / 1048576, 2), ' MB') AS database_size,
+        CONCAT(ROUND(SUM(DATA_FREE) / 1048576, 2), ' MB') AS `unallocated space` FROM arch_tmpTableSpace;
+    SELECT CONCAT(SUM(Reserved) DIV 1024, ' KB') AS reserved,
+        CONCAT(SUM(GREATEST(Reserved - INDEX_LENGTH - DATA_FREE, 0)) DIV 1024, ' KB') AS data,
+        CONCAT(SUM(INDEX_LENGTH) DIV 1024, ' KB') AS index_size, CONCAT(SUM(DATA_FREE) DIV 1024, ' KB') AS unused
+        FROM arch_tmpTableSpace;
     CALL arch_TableSpaceUsed('arch_AssetImages');
     CALL arch_TableSpaceUsed('arch_ActivityLog');
     CALL arch_TableSpaceUsed('arch_ActivityLogAssetPath');
+    DROP TEMPORARY TABLE arch_tmpTableSpace;
 END//
 
 DELIMITER ;
