@@ -94,8 +94,8 @@ END//
 
 -- Labels the latest version of a file or binder, or of every file and binder under a folder.
 -- p_SameLabelExists = one of them has the label already; it then moves to the latest version only
--- when p_ReplaceSameLabel, else nothing changes. A label that an earlier row of the same call (the same
--- connection: arch_tmpLabelsAdded) put on that version is no clash. 1 = asset not found (or a link).
+-- when p_ReplaceSameLabel, else nothing changes. A version that an earlier row of the same call (the same
+-- connection: arch_tmpLabelsAdded) labelled is left as it is, and is no clash. 1 = asset not found (or a link).
 -- Runs in the caller's transaction.
 CREATE OR REPLACE PROCEDURE arch_AddLabel(p_AssetPath TEXT, p_AssetPathChecksum BIGINT, p_AssetId VARCHAR(64),
     p_AssetType TINYINT, p_Label VARCHAR(40), p_User VARCHAR(260), p_UserComments TEXT, p_ReplaceSameLabel TINYINT,
@@ -107,10 +107,11 @@ BEGIN
     ELSE
         CALL arch_LabelTargets(arch_TrimId(p_AssetId));
         CREATE TEMPORARY TABLE IF NOT EXISTS arch_tmpLabelsAdded (AssetId CHAR(36), VersionId CHAR(36), Label VARCHAR(40));
+        DELETE t FROM arch_tmpLabelTargets t JOIN arch_tmpLabelsAdded a
+            ON a.AssetId = t.AssetId AND a.VersionId = t.VersionId AND a.Label = p_Label;
         SET p_SameLabelExists = EXISTS (SELECT 1 FROM arch_tmpLabelTargets t
-            JOIN arch_Labels l ON l.AssetId = t.AssetId AND l.Label = p_Label
-            WHERE (l.AssetId, l.VersionId, l.Label) NOT IN (SELECT AssetId, VersionId, Label FROM arch_tmpLabelsAdded));
-        IF NOT p_SameLabelExists OR p_ReplaceSameLabel THEN
+            JOIN arch_Labels l ON l.AssetId = t.AssetId AND l.Label = p_Label);
+        IF EXISTS (SELECT 1 FROM arch_tmpLabelTargets) AND (NOT p_SameLabelExists OR p_ReplaceSameLabel) THEN
             DELETE l FROM arch_Labels l JOIN arch_tmpLabelTargets t ON t.AssetId = l.AssetId WHERE l.Label = p_Label;
             INSERT INTO arch_Labels (AssetId, VersionId, Label, User, DateAdded)
                 SELECT AssetId, VersionId, p_Label, p_User, UTC_TIMESTAMP() FROM arch_tmpLabelTargets
