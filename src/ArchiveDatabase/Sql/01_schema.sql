@@ -136,6 +136,11 @@ DELIMITER //
 CREATE OR REPLACE FUNCTION arch_TrimId(p_Id VARCHAR(64)) RETURNS VARCHAR(64) DETERMINISTIC
     RETURN IF(p_Id LIKE 'ASSETCENTRE\_ARCHIVE:%', SUBSTRING(p_Id, 21), p_Id)//
 
+-- Whether a new asset of that name can't go under the parent: the parent is missing or holds the name.
+CREATE OR REPLACE FUNCTION arch_CannotHold(p_ParentId VARCHAR(64), p_Name VARCHAR(512)) RETURNS TINYINT READS SQL DATA
+    RETURN NOT EXISTS (SELECT 1 FROM arch_Assets WHERE AssetId = arch_TrimId(p_ParentId))
+        OR EXISTS (SELECT 1 FROM arch_Assets WHERE ParentId = arch_TrimId(p_ParentId) AND AssetName = p_Name)//
+
 -- The arch_ActivityLogAssetPath row for a path and its CRC, made when there is none.
 CREATE OR REPLACE FUNCTION arch_AssetPathId(p_AssetPath TEXT, p_AssetPathChecksum BIGINT) RETURNS BIGINT
     MODIFIES SQL DATA

@@ -145,8 +145,7 @@ CREATE OR REPLACE PROCEDURE arch_AddFolder(p_FolderAssetPath TEXT, p_ParentAsset
     p_ParentAssetPathChecksum BIGINT, p_FolderId CHAR(36), p_ParentId VARCHAR(64), p_Type TINYINT,
     p_FolderName VARCHAR(512), p_AssetDesc VARCHAR(260), p_User VARCHAR(260), p_UserComments TEXT, OUT p_Result INT)
 BEGIN
-    IF EXISTS (SELECT 1 FROM arch_Assets WHERE ParentId = arch_TrimId(p_ParentId) AND AssetName = p_FolderName)
-            OR NOT EXISTS (SELECT 1 FROM arch_Assets WHERE AssetId = arch_TrimId(p_ParentId)) THEN
+    IF arch_CannotHold(p_ParentId, p_FolderName) THEN
         SET p_Result = 2;
     ELSE
         INSERT INTO arch_Assets (AssetId, ParentId, Type, AssetName, AssetDesc, AssetPathId, DateCreated)

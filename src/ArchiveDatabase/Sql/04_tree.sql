@@ -44,9 +44,7 @@ CREATE OR REPLACE PROCEDURE arch_CopyFolder(p_SourceAssetPath TEXT, p_Destinatio
 BEGIN
     IF NOT EXISTS (SELECT 1 FROM arch_Assets WHERE AssetId = p_SourceFolderId AND Type = 0) THEN
         SET p_Result = 1;
-    ELSEIF EXISTS (SELECT 1 FROM arch_Assets
-            WHERE ParentId = arch_TrimId(p_DestinationParentId) AND AssetName = p_DestinationFolderName)
-            OR NOT EXISTS (SELECT 1 FROM arch_Assets WHERE AssetId = arch_TrimId(p_DestinationParentId)) THEN
+    ELSEIF arch_CannotHold(p_DestinationParentId, p_DestinationFolderName) THEN
         SET p_Result = 2;
     ELSE
         INSERT INTO arch_Assets (AssetId, ParentId, Type, AssetName, AssetDesc, AssetPathId, DateCreated)
@@ -65,8 +63,7 @@ CREATE OR REPLACE PROCEDURE arch_AddLink(p_LinkAssetPath TEXT, p_ParentAssetPath
     p_LinkName VARCHAR(512), p_AssetDesc VARCHAR(260), p_TargetAssetId CHAR(36), p_User VARCHAR(260),
     p_UserComments TEXT, OUT p_Result INT)
 BEGIN
-    IF EXISTS (SELECT 1 FROM arch_Assets WHERE ParentId = arch_TrimId(p_ParentId) AND AssetName = p_LinkName)
-            OR NOT EXISTS (SELECT 1 FROM arch_Assets WHERE AssetId = arch_TrimId(p_ParentId)) THEN
+    IF arch_CannotHold(p_ParentId, p_LinkName) THEN
         SET p_Result = 2;
     ELSE
         INSERT INTO arch_Assets (AssetId, ParentId, Type, AssetName, AssetDesc, AssetPathId, TargetAssetId, DateCreated)
@@ -88,9 +85,7 @@ CREATE OR REPLACE PROCEDURE arch_CopyLink(p_SourceAssetPath TEXT, p_DestinationA
 BEGIN
     IF NOT EXISTS (SELECT 1 FROM arch_Assets WHERE AssetId = p_SourceLinkId AND Type = 2) THEN
         SET p_Result = 1;
-    ELSEIF EXISTS (SELECT 1 FROM arch_Assets
-            WHERE ParentId = arch_TrimId(p_DestinationParentId) AND AssetName = p_DestinationLinkName)
-            OR NOT EXISTS (SELECT 1 FROM arch_Assets WHERE AssetId = arch_TrimId(p_DestinationParentId)) THEN
+    ELSEIF arch_CannotHold(p_DestinationParentId, p_DestinationLinkName) THEN
         SET p_Result = 2;
     ELSE
         INSERT INTO arch_Assets (AssetId, ParentId, Type, AssetName, AssetDesc, AssetPathId, TargetAssetId, DateCreated)

@@ -189,9 +189,7 @@ CREATE OR REPLACE PROCEDURE arch_WriteBinderChunkCompleteCopy(p_SourceAssetPath 
 BEGIN
     IF NOT EXISTS (SELECT 1 FROM arch_Versions WHERE AssetId = p_SourceAssetId AND VersionId = p_SourceVersionId) THEN
         SET p_Result = 1;
-    ELSEIF EXISTS (SELECT 1 FROM arch_Assets
-            WHERE ParentId = arch_TrimId(p_DestinationParentId) AND AssetName = p_DestinationAssetName)
-            OR NOT EXISTS (SELECT 1 FROM arch_Assets WHERE AssetId = arch_TrimId(p_DestinationParentId)) THEN
+    ELSEIF arch_CannotHold(p_DestinationParentId, p_DestinationAssetName) THEN
         SET p_Result = 2;
     ELSE
         INSERT INTO arch_Assets (AssetId, ParentId, Type, AssetName, AssetDesc, AssetPathId, DateCreated)
