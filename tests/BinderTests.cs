@@ -280,11 +280,14 @@ namespace ArchiveService.Tests
             Binder first = Add();
             Binder second = first.Next();
             Assert.False(Start(second, second.Group(0), TestArchive.User));
-            Assert.True(Start(first, first.Group(), "another user"));
+            string another = "another user, " + new string('x', 40);
+            Assert.True(Start(first, first.Group(), another));
             _service.WriteFileGroupChunkCancelAndUndoCheckOut(second.Group(0));
             AssertNoPendingImage(second, 0);
             Assert.Equal(1, ReadAndCompare(first, null));
-            Assert.False(Start(first, first.Group(), "another user"));
+            Assert.False(Start(first, first.Group(), another));
+            _service.GetAssetStateInUseInfo(first.Id.ToString(), out _, out _, out _, out string inUseUser, out _, out _);
+            Assert.Equal(another, inUseUser);
         }
     }
 }

@@ -88,6 +88,14 @@ namespace ArchiveService.Tests
                 Assert.Equal(all.Tables[table.TableName].Columns.Count, table.Columns.Count);
             }
             Assert.Equal("LinkId", schema.Tables["LinkAssetProperties"].PrimaryKey[0].ColumnName);
+
+            // Received bytes build only a dataset's own types: a compressed table is refused before it is made.
+            System.IO.MemoryStream received = new System.IO.MemoryStream();
+            using (var deflate = new System.IO.Compression.DeflateStream(received, System.IO.Compression.CompressionMode.Compress))
+            {
+                new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(deflate, new DataTable("Assets"));
+            }
+            Assert.Throws<System.Runtime.Serialization.SerializationException>(() => DataSetCompression.DecompressDataSet(received.ToArray()));
         }
 
         [Fact]

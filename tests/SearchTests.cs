@@ -111,6 +111,12 @@ namespace ArchiveService.Tests
             history.Tables["ConditionsData"].Rows[1]["CompareOperator"] = "<";
             Assert.Empty(_service.ExecuteCustomSearchQuery(
                 _service.GenerateQueryFromDataSet(history, false, CStringConstants.SDataSourceArchiveHistory, true, 3, 0)).Rows);
+            // A date-only "today" is the caller's day, which this offset puts on another date than UTC's.
+            double offset = DateTime.UtcNow.Hour < 12 ? -12 * 60 : 14 * 60;
+            history.Tables["ConditionsData"].Rows[1]["CompareOperator"] = "=";
+            history.Tables["ConditionsData"].Rows[1]["FieldValue"] = "$NOW$0.0*!";
+            Assert.Equal(4L, Convert.ToInt64(_service.ExecuteCustomSearchQuery(
+                _service.GenerateQueryFromDataSet(history, true, CStringConstants.SDataSourceArchiveHistory, true, 3, offset)).Rows[0][0]));
 
             DataSet checkOuts = Query(
                 new[] { CStringConstants.SFieldNameAssetId, CStringConstants.SFieldNameUserName, CStringConstants.SFieldNameComputerLocation },

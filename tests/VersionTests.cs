@@ -79,6 +79,17 @@ namespace ArchiveService.Tests
             Assert.Equal((_v1.ToString(), 1, true, TestArchive.User, @"\\pc\v.txt"), (versionId, number, inUse, user, uncPath));
             _service.UndoCheckOut("/v.txt", _file.ToString(), "undo", TestArchive.User);
             Assert.False(InUse(out number));
+
+            // A long user name is kept whole by the check-outs that start a new version and a promote.
+            string longUser = TestArchive.User + new string('x', 40);
+            _service.WriteFileChunkStartAddNewVersion(_file.ToString(), Guid.NewGuid().ToString(), longUser, null, out _, out _);
+            _service.GetAssetStateInUseInfo(_file.ToString(), out _, out _, out _, out user, out _, out _);
+            Assert.Equal(longUser, user);
+            _service.UndoCheckOut("/v.txt", _file.ToString(), "undo", longUser);
+            _service.WriteFileChunkStartPromote(_file.ToString(), _v1.ToString(), Guid.NewGuid().ToString(), longUser,
+                out _, out _, out _, out _, out _, out _, out _);
+            _service.GetAssetStateInUseInfo(_file.ToString(), out _, out _, out _, out user, out _, out _);
+            Assert.Equal(longUser, user);
         }
 
         [Fact]

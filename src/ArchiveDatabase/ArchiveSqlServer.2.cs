@@ -228,7 +228,14 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                     // Any exception thrown inside the try is rolled back and rethrown as a general
                     // database problem with the original as inner exception. This includes the
                     // exceptions raised by the switch above.
-                    trans.Rollback();
+                    try
+                    {
+                        trans.Rollback();
+                    }
+                    catch (Exception exRollback)
+                    {
+                        TraceOut("WriteBinderChunkCompleteAdd", exRollback.Message, 2300);
+                    }
                     TraceOut("WriteBinderChunkCompleteAdd", ex.Message, 2300);
                     CheckConnectionState(conn, ex);
                     ExceptionManager.SwallowException(ex);
@@ -438,7 +445,14 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 }
                 catch (Exception ex)
                 {
-                    trans.Rollback();
+                    try
+                    {
+                        trans.Rollback();
+                    }
+                    catch (Exception exRollback)
+                    {
+                        TraceOut("WriteBinderChunkCompleteAddNewVersionCheckInPromote", exRollback.Message, 2300);
+                    }
                     TraceOut("WriteBinderChunkCompleteAddNewVersionCheckInPromote", ex.Message, 2300);
                     CheckConnectionState(conn, ex);
                     ExceptionManager.SwallowException(ex);
@@ -567,7 +581,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             cmd.CommandType = CommandType.StoredProcedure;
 
             cmd.Parameters.Add("@AssetId", SqlDbType.NVarChar, 36).Value = assetId;
-            cmd.Parameters.Add("@User", SqlDbType.NVarChar, 36).Value = user;
+            cmd.Parameters.Add("@User", SqlDbType.NVarChar, 260).Value = user;
             cmd.Parameters.Add("@FileUncPath", SqlDbType.NVarChar, 1024).Value = uncPath;
 
             // The version id is optional. When given it must parse as a Guid, or the Guid

@@ -367,7 +367,14 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 }
                 catch (Exception e)
                 {
-                    transaction.Rollback();
+                    try
+                    {
+                        transaction.Rollback();
+                    }
+                    catch (Exception eRollback)
+                    {
+                        TraceOut("WriteBinderChunkCompleteCopy", eRollback.Message, (int)TracePoint.ArchiveDatabase.ArchiveDBDatabaseProblem);
+                    }
 
                     TraceOut("WriteBinderChunkCompleteCopy", e.Message, (int)TracePoint.ArchiveDatabase.ArchiveDBDatabaseProblem);
 
@@ -795,8 +802,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             int resultValue = Convert.ToInt32(cmd.Parameters["@Result"].Value);
             TraceOut("ReadBinderStart", "RESULT = " + resultValue, (int)TracePoint.ArchiveDatabase.PossibleMethodExitData);
 
-            // Only the listed AssetDbResultEx values are handled. Any other result falls through
-            // without an exception and leaves the defaults in place.
+            // Only the listed AssetDbResultEx values are handled. Any other result is a database problem.
             switch ((AssetDbResultEx)resultValue)
             {
                 case AssetDbResultEx.Success:
@@ -818,6 +824,12 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                     noAssetImageData = true;
                     TraceOut("ReadBinderStart", "There is no binder data for this version.", (int)TracePoint.ArchiveDatabase.MethodData);
                     break;
+
+                default:
+                    TraceOut("ReadBinderStart", _databaseProblemTraceMessage, (int)TracePoint.ArchiveDatabase.ArchiveDBDatabaseProblem);
+
+                    // Some other error.  (Usually 1 = AD_E_FAIL)
+                    throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
             }
         }
 

@@ -94,8 +94,15 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 {
                     TraceOut("SaveAssetProperties", "Exception caught - " + ex.Message, 2300);
                     // Roll back before wrapping, so the connection is not disposed with an open
-                    // transaction.
-                    trans.Rollback();
+                    // transaction. A failed rollback is only traced, so the original exception is wrapped.
+                    try
+                    {
+                        trans.Rollback();
+                    }
+                    catch (Exception exRollback)
+                    {
+                        TraceOut("SaveAssetProperties", exRollback.Message, 2300);
+                    }
                     ExceptionManager.SwallowException(ex);
                     throw new AosDatabaseProblemException(Res.DatabaseResources.ErrorWritingAssetData, ex);
                 }

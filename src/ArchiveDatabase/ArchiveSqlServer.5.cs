@@ -170,7 +170,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             command.Parameters.Add("@AssetId", SqlDbType.NVarChar, 36).Value = fileId;
             command.Parameters.Add("@SourceVersionId", SqlDbType.NVarChar, 36).Value = sourceVersionId;
             command.Parameters.Add("@DestinationVersionId", SqlDbType.NVarChar, 36).Value = destinationVersionId;
-            command.Parameters.Add("@User", SqlDbType.NVarChar, 36).Value = user;
+            command.Parameters.Add("@User", SqlDbType.NVarChar, 260).Value = user;
             SqlParameter assetNameParameter = command.Parameters.Add("@AssetName", SqlDbType.NVarChar, 512);
             assetNameParameter.Direction = ParameterDirection.Output;
             SqlParameter checksumParameter = command.Parameters.Add("@SourceChecksumSHA1", SqlDbType.NVarChar, 40);
@@ -302,7 +302,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             command.CommandType = CommandType.StoredProcedure;
             command.Parameters.Add("@AssetId", SqlDbType.NVarChar, 36).Value = fileId;
             command.Parameters.Add("@VersionId", SqlDbType.NVarChar, 36).Value = versionId;
-            command.Parameters.Add("@User", SqlDbType.NVarChar, 36).Value = user;
+            command.Parameters.Add("@User", SqlDbType.NVarChar, 260).Value = user;
             command.Parameters.Add("@FileUncPath", SqlDbType.NVarChar, 1024).Value = fileUncPath;
             SqlParameter resultParameter = command.Parameters.Add("@Result", SqlDbType.Int);
             resultParameter.Direction = ParameterDirection.Output;
@@ -653,9 +653,8 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                         switch (result)
                         {
                             case 0:
-                                // labelRemoved is overwritten for each row. The returned value is
-                                // the @LabelRemoved flag from the last row processed.
-                                labelRemoved = Convert.ToBoolean(command.Parameters["@LabelRemoved"].Value);
+                                // The returned value is true when any row had its label removed.
+                                labelRemoved |= Convert.ToBoolean(command.Parameters["@LabelRemoved"].Value);
                                 break;
                             case 1:
                                 TraceOut("RemoveLabel", _assetNotFoundInDatabaseTraceMessage, 2300);

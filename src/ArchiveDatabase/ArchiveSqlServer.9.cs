@@ -82,8 +82,10 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                     areTwoRanges = true;
                 }
 
-                DateTime dateL = DateTime.UtcNow;
-                DateTime dateD = DateTime.UtcNow;
+                // A date-only range counts its days from the caller's local date, as the field it is
+                // compared with is shifted by utcOffsetMinutes.
+                DateTime dateL = isDateOnlyRange ? DateTime.UtcNow.AddMinutes(utcOffsetMinutes) : DateTime.UtcNow;
+                DateTime dateD = dateL;
 
                 try
                 {

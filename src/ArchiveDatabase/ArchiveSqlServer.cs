@@ -194,8 +194,7 @@ internal partial class ArchiveSqlServer : IArchiveDB
 
         TraceOut("ReadFileChunkStart", "RESULT = " + result.ToString(), 200);
 
-        // Results other than 0 to 3 fall through the switch silently. The outputs then keep their
-        // defaults and nothing is thrown.
+        // Results other than 0 to 3 are a database problem.
         switch (result)
         {   
             case 0:     // success
@@ -245,6 +244,10 @@ internal partial class ArchiveSqlServer : IArchiveDB
 			    noFileImageData = true;
                 TraceOut("ReadFileChunkStart", "There is no file data for this version.", 200);
 				break;
+
+            default:
+                TraceOut("ReadFileChunkStart", _databaseProblemTraceMessage, 2300);
+                throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
         }
     }
 

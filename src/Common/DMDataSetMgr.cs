@@ -58,10 +58,34 @@ namespace TorvaZa.FTAssetCentre.Common
 			ds.RemotingFormat = System.Data.SerializationFormat.Binary;
 			System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter;
 			formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+			formatter.Binder = new DataSetBinder();
 			
 			ds = (DataSet)formatter.Deserialize(retStream);
 			
 			return(ds);
+		}
+
+		/// <summary>
+		/// Lets the formatter build only the types that a serialized dataset holds,
+		/// whatever assembly the received bytes name for them.
+		/// </summary>
+		private sealed class DataSetBinder : System.Runtime.Serialization.SerializationBinder
+		{
+			private static readonly Type[] _dataSetTypes = new Type[] { typeof(DataSet), typeof(SerializationFormat),
+				typeof(PropertyCollection), typeof(Version), typeof(System.Collections.ArrayList),
+				typeof(System.Collections.BitArray), typeof(System.Collections.Hashtable), typeof(Guid) };
+
+			public override Type BindToType(string assemblyName, string typeName)
+			{
+				foreach (Type type in _dataSetTypes)
+				{
+					if (type.FullName == typeName)
+					{
+						return type;
+					}
+				}
+				throw new System.Runtime.Serialization.SerializationException("A compressed dataset does not hold the type " + typeName + ".");
+			}
 		}
 
 		#region ReadFullStream
