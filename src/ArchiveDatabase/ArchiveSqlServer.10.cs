@@ -379,6 +379,22 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         }
 
         /// <summary>
+        /// Rolls back after an error. A failed rollback is only traced under methodName, so the
+        /// caller still reports the original error.
+        /// </summary>
+        private void RollbackAfterError(SqlTransaction transaction, string methodName)
+        {
+            try
+            {
+                transaction.Rollback();
+            }
+            catch (Exception eRollback)
+            {
+                TraceOut(methodName, eRollback.Message, (int)TracePoint.ArchiveDatabase.ArchiveDBDatabaseProblem);
+            }
+        }
+
+        /// <summary>
         /// Lowercasing first makes paths that differ only in case get the same CRC, for example
         /// "Plant/Line1" and "plant/line1". ToLower uses the current culture, so the result can
         /// differ between server locales. The bytes are UTF-16 (Encoding.Unicode), so a CRC

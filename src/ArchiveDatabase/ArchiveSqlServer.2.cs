@@ -228,14 +228,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                     // Any exception thrown inside the try is rolled back and rethrown as a general
                     // database problem with the original as inner exception. This includes the
                     // exceptions raised by the switch above.
-                    try
-                    {
-                        trans.Rollback();
-                    }
-                    catch (Exception exRollback)
-                    {
-                        TraceOut("WriteBinderChunkCompleteAdd", exRollback.Message, 2300);
-                    }
+                    RollbackAfterError(trans, "WriteBinderChunkCompleteAdd");
                     TraceOut("WriteBinderChunkCompleteAdd", ex.Message, 2300);
                     CheckConnectionState(conn, ex);
                     ExceptionManager.SwallowException(ex);
@@ -445,14 +438,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 }
                 catch (Exception ex)
                 {
-                    try
-                    {
-                        trans.Rollback();
-                    }
-                    catch (Exception exRollback)
-                    {
-                        TraceOut("WriteBinderChunkCompleteAddNewVersionCheckInPromote", exRollback.Message, 2300);
-                    }
+                    RollbackAfterError(trans, "WriteBinderChunkCompleteAddNewVersionCheckInPromote");
                     TraceOut("WriteBinderChunkCompleteAddNewVersionCheckInPromote", ex.Message, 2300);
                     CheckConnectionState(conn, ex);
                     ExceptionManager.SwallowException(ex);

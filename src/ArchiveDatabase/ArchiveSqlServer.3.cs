@@ -93,16 +93,9 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 {
                     TraceOut("WriteVersionedPropertiesBackToAssetProperties", e.Message, (int)TracePoint.ArchiveDatabase.ArchiveDBDatabaseProblem);
 
-                    // The rollback has its own try, so a rollback failure is only traced and the
-                    // original exception is still the one wrapped and thrown.
-                    try
-                    {
-                        transaction.Rollback();
-                    }
-                    catch (Exception eRollpack)
-                    {
-                        TraceOut("WriteVersionedPropertiesBackToAssetProperties", eRollpack.Message, (int)TracePoint.ArchiveDatabase.ArchiveDBDatabaseProblem);
-                    }
+                    // A rollback failure is only traced, so the original exception is still the one
+                    // wrapped and thrown.
+                    RollbackAfterError(transaction, "WriteVersionedPropertiesBackToAssetProperties");
 
                     // The original exception is handed to CheckConnectionState before the generic
                     // database-problem exception is thrown.
@@ -367,14 +360,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 }
                 catch (Exception e)
                 {
-                    try
-                    {
-                        transaction.Rollback();
-                    }
-                    catch (Exception eRollback)
-                    {
-                        TraceOut("WriteBinderChunkCompleteCopy", eRollback.Message, (int)TracePoint.ArchiveDatabase.ArchiveDBDatabaseProblem);
-                    }
+                    RollbackAfterError(transaction, "WriteBinderChunkCompleteCopy");
 
                     TraceOut("WriteBinderChunkCompleteCopy", e.Message, (int)TracePoint.ArchiveDatabase.ArchiveDBDatabaseProblem);
 

@@ -95,14 +95,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                     TraceOut("SaveAssetProperties", "Exception caught - " + ex.Message, 2300);
                     // Roll back before wrapping, so the connection is not disposed with an open
                     // transaction. A failed rollback is only traced, so the original exception is wrapped.
-                    try
-                    {
-                        trans.Rollback();
-                    }
-                    catch (Exception exRollback)
-                    {
-                        TraceOut("SaveAssetProperties", exRollback.Message, 2300);
-                    }
+                    RollbackAfterError(trans, "SaveAssetProperties");
                     ExceptionManager.SwallowException(ex);
                     throw new AosDatabaseProblemException(Res.DatabaseResources.ErrorWritingAssetData, ex);
                 }
