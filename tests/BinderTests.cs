@@ -11,7 +11,7 @@ using Xunit;
 
 namespace ArchiveService.Tests
 {
-    // Jobs 11 to 14 (binders) and 21 (asset properties).
+    // Binders and asset properties.
     public class BinderTests
     {
         private readonly ArchService _service = new ArchService();

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace ArchiveService.Tests
 {
-    // Jobs 15 (labels), 16 (versions and history) and 19 (browse the asset tree).
+    // Labels, versions and history, and browsing the asset tree.
     public class BrowseTests
     {
         private readonly ArchService _service = new ArchService();

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace ArchiveService.Tests
 {
-    // Jobs 24 and 25: version cleanup and binder item cleanup.
+    // Version cleanup and binder item cleanup.
     public class CleanupTests
     {
         private readonly ArchService _service = new ArchService();

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ArchiveService.Tests
 {
-    // Jobs 1 and 2 (add a file, get a file version) and adding folders.
+    // Adding a file, getting a file version and adding folders.
     public class FileTests
     {
         private readonly ArchService _service = new ArchService();

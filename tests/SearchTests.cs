@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ArchiveService.Tests
 {
-    // Job 23: search. Queries generated for SQL Server and custom queries run on the stand-in.
+    // Search. Queries generated for SQL Server and custom queries run on the stand-in.
     public class SearchTests
     {
         private readonly ArchService _service = new ArchService();

@@ -9,8 +9,7 @@ using Xunit;
 
 namespace ArchiveService.Tests
 {
-    // Jobs 17, 18, 20 and 22: working folders, file associations and poll rate, security
-    // descriptors, statistics.
+    // Working folders, file associations and poll rate, security descriptors, statistics.
     public class SettingsTests
     {
         private readonly ArchService _service = new ArchService();

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace ArchiveService.Tests
 {
-    // Jobs 7, 8 and 9: folders, links, move, rename, descriptions and delete.
+    // Folders, links, move, rename, descriptions and delete.
     public class TreeTests
     {
         private const string User = TestArchive.User;

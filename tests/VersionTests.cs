@@ -5,7 +5,7 @@ using Xunit;
 
 namespace ArchiveService.Tests
 {
-    // Jobs 3, 4, 5, 6 and 10: check out and undo, new versions and check-in, promote, copy, pin and latest-only.
+    // Check out and undo, new versions and check-in, promote, copy, pin and latest-only.
     // Each test works on one file "v.txt" (_file, first version _v1) in a folder of its own.
     public class VersionTests
     {

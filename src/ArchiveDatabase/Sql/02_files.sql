@@ -1,4 +1,4 @@
--- Adding and reading files (jobs 1 and 2), and adding folders.
+-- Adding and reading files, and adding folders.
 
 DELIMITER //
 

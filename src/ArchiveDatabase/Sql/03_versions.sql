@@ -1,4 +1,4 @@
--- File versions (jobs 3, 4, 5, 6 and 10): check out and undo, new versions and check-in, promote,
+-- File versions: check out and undo, new versions and check-in, promote,
 -- copy, pin and latest-only. A check-out is a row in arch_InUseStatus; the latest version is the one
 -- with the highest VersionNumber; a read without a version id gets the pinned version when there is one
 -- (arch_ResolveVersionId). Pin and UnPin add a version that carries the data of the version they name.

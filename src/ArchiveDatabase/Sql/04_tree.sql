@@ -1,4 +1,4 @@
--- The asset tree (jobs 7, 8 and 9): copying folders, links, move, rename, descriptions and delete.
+-- The asset tree: copying folders, links, move, rename, descriptions and delete.
 -- Each asset keeps its current path in arch_Assets.AssetPathId; a rename or move re-points its whole subtree.
 
 DELIMITER //

@@ -1,4 +1,4 @@
--- Binders (jobs 11 to 14) and asset properties (job 21).
+-- Binders and asset properties.
 -- A binder version is a row of arch_Versions; its items are rows of arch_BinderContent; a file item's
 -- image is the arch_AssetImages row (ContentItemId, ContentItemVersionId), uploaded through
 -- arch_WriteFileChunkStart / arch_WriteFileChunk (02_files.sql) and made stored here.

@@ -1,4 +1,4 @@
--- Browsing the tree (job 19), labels (job 15), versions and history (job 16).
+-- Browsing the tree, labels, versions and history.
 
 DELIMITER //
 

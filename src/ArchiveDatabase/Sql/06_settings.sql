@@ -1,5 +1,5 @@
--- Working folders, file associations, monitor poll rate (jobs 17, 18), security descriptors (job 20)
--- and statistics (job 22).
+-- Working folders, file associations, monitor poll rate, security descriptors
+-- and statistics.
 -- A working folder or file association with User '' (and ComputerName '') is the system one, set for
 -- everybody; a personal one belongs to a user (on a computer). A NULL user or computer means ''.
 

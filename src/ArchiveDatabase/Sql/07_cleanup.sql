@@ -1,4 +1,4 @@
--- Version cleanup (job 24), binder item cleanup (job 25) and the search views (job 23).
+-- Version cleanup, binder item cleanup and the search views.
 -- A deleted version keeps its arch_Versions row and its history: a file version loses its image,
 -- a binder version gets State 1. arch_HasData (02_files.sql) tells which versions still have data.
 
