@@ -462,9 +462,10 @@ namespace System.Data.SqlClient
         }
     }
 
-    // Rewrites the SQL Server forms that the archive's search query generator writes (ArchiveSqlServer.8.cs
-    // and .9.cs) into MariaDB's, so that a generated search gives what SQL Server would. A text without
-    // those forms passes unchanged; quoted values are never rewritten.
+    // Rewrites the SQL Server forms that the archive's search query generator writes
+    // (ArchiveSqlServer.QueryGenerator.cs and .WhereClauseAndCleanup.cs) into MariaDB's, so that a
+    // generated search gives what SQL Server would. A text without those forms passes unchanged;
+    // quoted values are never rewritten.
     internal sealed class TransactSql
     {
         private static readonly Regex _token = new Regex(
