@@ -31,7 +31,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         /// <exception cref="AosDatabaseConnectionFailureException">If could not connect to database.</exception>
         public DataTable GetBinderContent(string assetId, Guid versionId, bool includeExpandedInfo)
         {
-            TraceOut("GetBinderContent", 100);
+            TraceOut("GetBinderContent", TraceConstants.VERBOSITY_INFO_LOW);
 
             var cmd = new SqlCommand("arch_GetBinderContent");
             cmd.CommandType = CommandType.StoredProcedure;
@@ -64,7 +64,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         /// <exception cref="AosDatabaseConnectionFailureException">If could not connect to database.</exception>
         public DateTime SaveAssetProperties(DataTable dtPropertyData)
         {
-            TraceOut("SaveAssetProperties", 100);
+            TraceOut("SaveAssetProperties", TraceConstants.VERBOSITY_INFO_LOW);
             // The incoming table's dates are adjusted to the time zone offset before they are sent
             // to the database.
             DataSetHelper.SetDataTableTimeZoneOffset(dtPropertyData);
@@ -78,7 +78,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 }
                 catch (Exception ex)
                 {
-                    TraceOut("SaveAssetProperties", "Error opening connection : " + ex.Message, 1300);
+                    TraceOut("SaveAssetProperties", "Error opening connection : " + ex.Message, TraceConstants.VERBOSITY_WARNING_HIGH);
                     throw new AosDatabaseConnectionFailureException(Res.DatabaseResources.ErrorOpeningDbConn, ex);
                 }
 
@@ -92,7 +92,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 }
                 catch (Exception ex)
                 {
-                    TraceOut("SaveAssetProperties", "Exception caught - " + ex.Message, 2300);
+                    TraceOut("SaveAssetProperties", "Exception caught - " + ex.Message, TraceConstants.VERBOSITY_ERROR_HIGH);
                     // Roll back before wrapping, so the connection is not disposed with an open
                     // transaction. A failed rollback is only traced, so the original exception is wrapped.
                     RollbackAfterError(trans, "SaveAssetProperties");
@@ -193,13 +193,13 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             out bool fileAlreadyCheckedOut,
             out bool assetNameAlreadyExists)
         {
-            TraceOut("Rename", 100);
+            TraceOut("Rename", TraceConstants.VERBOSITY_INFO_LOW);
 
             // Names longer than 260 characters are rejected before any database work. A null name
             // passes this check.
             if (newAssetName != null && newAssetName.Length > 260)
             {
-                TraceOut("Rename", "Name text size more than 260.", 1300);
+                TraceOut("Rename", "Name text size more than 260.", TraceConstants.VERBOSITY_WARNING_HIGH);
                 throw new ArgumentOutOfRangeException(Res.DatabaseResources.Name, Res.DatabaseResources.NameTextTooLong);
             }
 
@@ -236,17 +236,17 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             // @Result drives the outcome: 0 is success, 1 is asset not found, 2 is a name clash, 3
             // is checked out, and any other value is a database problem.
             iResult = Convert.ToInt32(cmd.Parameters["@Result"].Value);
-            TraceOut("Rename", "RESULT = " + iResult.ToString(), 200);
+            TraceOut("Rename", "RESULT = " + iResult.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
             switch (iResult)
             {
                 case 1:
-                    TraceOut("Rename", _assetNotFoundInDatabaseTraceMessage, 2300);
+                    TraceOut("Rename", _assetNotFoundInDatabaseTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AssetNotFoundInDatabaseException(Res.DatabaseResources.AssetNotFoundInDb);
 
                 case 2:
                     assetNameAlreadyExists = true;
-                    TraceOut("Rename", "Asset with that name already exists.", 200);
+                    TraceOut("Rename", "Asset with that name already exists.", TraceConstants.VERBOSITY_INFO_MEDIUM);
                     // A name clash is still a completed call. Jumping to case 0 reads the asset
                     // type and old name, which every path must assign before the method returns
                     // normally.
@@ -254,13 +254,13 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
 
                 case 3:
                     fileAlreadyCheckedOut = true;
-                    TraceOut("Rename", "File is checked out.", 200);
+                    TraceOut("Rename", "File is checked out.", TraceConstants.VERBOSITY_INFO_MEDIUM);
                     // Same as the name clash: a checked-out file still reports its type and old
                     // name through case 0.
                     goto case 0;
 
                 default:
-                    TraceOut("Rename", _databaseProblemTraceMessage, 2300);
+                    TraceOut("Rename", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
 
                 case 0:
@@ -294,7 +294,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         /// <exception cref="AosDatabaseConnectionFailureException">If could not connect to database.</exception>
         public String GetAssetDescription(string assetId)
         {
-            TraceOut("GetAssetDescription", 100);
+            TraceOut("GetAssetDescription", TraceConstants.VERBOSITY_INFO_LOW);
 
             SqlCommand cmd = new SqlCommand("arch_GetAssetDescription");
             cmd.CommandType = CommandType.StoredProcedure;
@@ -310,7 +310,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             ExecuteNonQuery(cmd);
 
             int iResult = Convert.ToInt32(cmd.Parameters["@Result"].Value);
-            TraceOut("GetAssetDescription", "RESULT = " + iResult.ToString(), 200);
+            TraceOut("GetAssetDescription", "RESULT = " + iResult.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
             // Read before the switch, but the description is only returned when the result is 0.
             string desc = Convert.ToString(cmd.Parameters["@Description"].Value);
@@ -318,11 +318,11 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             switch (iResult)
             {
                 case 1:
-                    TraceOut("GetAssetDescription", _assetNotFoundInDatabaseTraceMessage, 2300);
+                    TraceOut("GetAssetDescription", _assetNotFoundInDatabaseTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AssetNotFoundInDatabaseException(Res.DatabaseResources.AssetNotFoundInDb);
 
                 default:
-                    TraceOut("GetAssetDescription", _databaseProblemTraceMessage, 2300);
+                    TraceOut("GetAssetDescription", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
 
                 case 0:
@@ -341,7 +341,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         /// <exception cref="AosDatabaseConnectionFailureException">If could not connect to database.</exception>
         public void SetAssetDescription(string assetId, string assetDesc, string user, out string oldDescription)
         {
-            TraceOut("SetAssetDescription", 100);
+            TraceOut("SetAssetDescription", TraceConstants.VERBOSITY_INFO_LOW);
 
             SqlCommand cmd = new SqlCommand("arch_SetAssetDescription");
             cmd.CommandType = CommandType.StoredProcedure;
@@ -359,7 +359,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             ExecuteNonQuery(cmd);
 
             int iResult = Convert.ToInt32(cmd.Parameters["@Result"].Value);
-            TraceOut("SetAssetDescription", "RESULT = " + iResult.ToString(), 200);
+            TraceOut("SetAssetDescription", "RESULT = " + iResult.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
             // The old description is read whatever the result, but the caller only gets it when
             // the result is 0; every other result throws.
@@ -368,11 +368,11 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             switch (iResult)
             {
                 case 1:
-                    TraceOut("SetAssetDescription", _assetNotFoundInDatabaseTraceMessage, 2300);
+                    TraceOut("SetAssetDescription", _assetNotFoundInDatabaseTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AssetNotFoundInDatabaseException(Res.DatabaseResources.AssetNotFoundInDb);
 
                 default:
-                    TraceOut("SetAssetDescription", _databaseProblemTraceMessage, 2300);
+                    TraceOut("SetAssetDescription", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
 
                 case 0:
@@ -404,7 +404,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             out bool assetNameAlreadyExists)
         {
 
-            TraceOut("Move", 100);
+            TraceOut("Move", TraceConstants.VERBOSITY_INFO_LOW);
 
             // Cleared first, so only result 2 sets it.
             assetNameAlreadyExists = false;
@@ -430,22 +430,22 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             ExecuteNonQuery(cmd);
 
             iResult = Convert.ToInt32(cmd.Parameters["@Result"].Value);
-            TraceOut("Move", "RESULT = " + iResult.ToString(), 200);
+            TraceOut("Move", "RESULT = " + iResult.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
             switch (iResult)
             {
                 case 1:
-                    TraceOut("Move", _assetNotFoundInDatabaseTraceMessage, 2300);
+                    TraceOut("Move", _assetNotFoundInDatabaseTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AssetNotFoundInDatabaseException(Res.DatabaseResources.AssetNotFoundInDb);
 
                 // A name clash on move is reported through the out flag and does not throw.
                 case 2:
                     assetNameAlreadyExists = true;
-                    TraceOut("Move", "Asset with that name already exists.", 200);
+                    TraceOut("Move", "Asset with that name already exists.", TraceConstants.VERBOSITY_INFO_MEDIUM);
                     break;
 
                 default:
-                    TraceOut("Move", _databaseProblemTraceMessage, 2300);
+                    TraceOut("Move", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
 
                 case 0:
@@ -476,7 +476,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             out bool noAssetImageData)
         {
 
-            TraceOut("Pin", 100);
+            TraceOut("Pin", TraceConstants.VERBOSITY_INFO_LOW);
 
             // Cleared first, so only result 2 sets it.
             noAssetImageData = false;
@@ -502,17 +502,17 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             ExecuteNonQuery(cmd);
 
             iResult = Convert.ToInt32(cmd.Parameters["@Result"].Value);
-            TraceOut("Pin", "RESULT = " + iResult.ToString(), 200);
+            TraceOut("Pin", "RESULT = " + iResult.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
             switch (iResult)
             {
                 case 1:
-                    TraceOut("Pin", _assetNotFoundInDatabaseTraceMessage, 2300);
+                    TraceOut("Pin", _assetNotFoundInDatabaseTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AssetNotFoundInDatabaseException(Res.DatabaseResources.AssetNotFoundInDb);
 
                 case 2:
                     noAssetImageData = true;
-                    TraceOut("Pin", "There is no asset data for this version.", 200);
+                    TraceOut("Pin", "There is no asset data for this version.", TraceConstants.VERBOSITY_INFO_MEDIUM);
                     // No image data is still a successful pin. Jumping to case 0 reads the new
                     // version number so the out value is assigned.
                     goto case 0;
@@ -520,11 +520,11 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 // Result 3 means the given version is missing. It is raised as a database problem,
                 // not as asset-not-found.
                 case 3:
-                    TraceOut("Pin", "Asset version not found in database.", 2300);
+                    TraceOut("Pin", "Asset version not found in database.", TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AosDatabaseProblemException(Res.DatabaseResources.FileVersionNotFoundInDB);
 
                 default:
-                    TraceOut("Pin", _databaseProblemTraceMessage, 2300);
+                    TraceOut("Pin", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
 
                 case 0:
@@ -555,7 +555,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             out string versionNumber)
         {
 
-            TraceOut("UnPin", 100);
+            TraceOut("UnPin", TraceConstants.VERBOSITY_INFO_LOW);
             int iResult;
 
             SqlCommand cmd = new SqlCommand("arch_UnPin");
@@ -577,16 +577,16 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             ExecuteNonQuery(cmd);
 
             iResult = Convert.ToInt32(cmd.Parameters["@Result"].Value);
-            TraceOut("UnPin", "RESULT = " + iResult.ToString(), 200);
+            TraceOut("UnPin", "RESULT = " + iResult.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
             switch (iResult)
             {
                 case 1:
-                    TraceOut("UnPin", _assetNotFoundInDatabaseTraceMessage, 2300);
+                    TraceOut("UnPin", _assetNotFoundInDatabaseTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AssetNotFoundInDatabaseException(Res.DatabaseResources.AssetNotFoundInDb);
 
                 default:
-                    TraceOut("UnPin", _databaseProblemTraceMessage, 2300);
+                    TraceOut("UnPin", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
 
                 case 0:
@@ -614,7 +614,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             string userComments)
         {
 
-            TraceOut("DeleteAsset", 100);
+            TraceOut("DeleteAsset", TraceConstants.VERBOSITY_INFO_LOW);
             string procName;
 
             // The asset type picks a separate procedure for each kind. Any other id throws before
@@ -658,18 +658,18 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             }
 
             int iResult = Convert.ToInt32(cmd.Parameters["@Result"].Value);
-            TraceOut("DeleteAsset", "RESULT = " + iResult.ToString(), 200);
+            TraceOut("DeleteAsset", "RESULT = " + iResult.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
             switch (iResult)
             {
                 // A missing asset is not an error for delete. It is traced and the call returns,
                 // so repeating a delete does not throw.
                 case 1:
-                    TraceOut("DeleteAsset", "Asset not found in database. " + assetId, 200);
+                    TraceOut("DeleteAsset", "Asset not found in database. " + assetId, TraceConstants.VERBOSITY_INFO_MEDIUM);
                     break;
 
                 default:
-                    TraceOut("DeleteAsset", _databaseProblemTraceMessage, 2300);
+                    TraceOut("DeleteAsset", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
 
                 case 0:
@@ -699,7 +699,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             out string inUseUncPath,
             out string assetName)
         {
-            TraceOut("GetAssetStateInUseInfo", 100);
+            TraceOut("GetAssetStateInUseInfo", TraceConstants.VERBOSITY_INFO_LOW);
             
             // Preset so the value is defined even when the procedure returns no version number.
             currentVersionNumber = 0;
@@ -733,16 +733,16 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             ExecuteNonQuery(cmd);
 
             int iResult = Convert.ToInt32(cmd.Parameters["@Result"].Value);
-            TraceOut("GetAssetStateInUseInfo", "RESULT = " + iResult.ToString(), 200);
+            TraceOut("GetAssetStateInUseInfo", "RESULT = " + iResult.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
             switch (iResult)
             {
                 case 1:
-                    TraceOut("GetAssetStateInUseInfo", _assetNotFoundInDatabaseTraceMessage, 2300);
+                    TraceOut("GetAssetStateInUseInfo", _assetNotFoundInDatabaseTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AssetNotFoundInDatabaseException(Res.DatabaseResources.AssetNotFoundInDb);
 
                 default:
-                    TraceOut("GetAssetStateInUseInfo", _databaseProblemTraceMessage, 2300);
+                    TraceOut("GetAssetStateInUseInfo", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
 
                 case 0:
@@ -789,7 +789,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             out bool wasAlreadyCheckedOut,
             out DateTime checkOutDate)
         {
-            TraceOut("ReadChunkCompleteCheckOut", 100);
+            TraceOut("ReadChunkCompleteCheckOut", TraceConstants.VERBOSITY_INFO_LOW);
 
             wasAlreadyCheckedOut = false;
             // When the asset was already checked out, no date is read and the caller receives
@@ -819,7 +819,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             ExecuteNonQuery(cmd);
 
             iResult = Convert.ToInt32(cmd.Parameters["@Result"].Value);
-            TraceOut("ReadChunkCompleteCheckOut", "RESULT = " + iResult.ToString(), 200);
+            TraceOut("ReadChunkCompleteCheckOut", "RESULT = " + iResult.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
             switch (iResult)
             {
@@ -829,7 +829,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                     break;
 
                 case 1:
-                    TraceOut("ReadChunkCompleteCheckOut", _assetNotFoundInDatabaseTraceMessage, 2300);
+                    TraceOut("ReadChunkCompleteCheckOut", _assetNotFoundInDatabaseTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AssetNotFoundInDatabaseException(Res.DatabaseResources.AssetNotFoundInDb);
 
                 // Result 3 means the asset is already checked out. It is reported through the out
@@ -837,11 +837,11 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 case 3:
                     wasAlreadyCheckedOut = true;
                     string msg = "Asset was already checked out.";
-                    TraceOut("ReadChunkCompleteCheckOut", msg, 200);
+                    TraceOut("ReadChunkCompleteCheckOut", msg, TraceConstants.VERBOSITY_INFO_MEDIUM);
                     break;
 
                 default:
-                    TraceOut("ReadAssetChunkCompleteCheckOut", _databaseProblemTraceMessage, 2300);
+                    TraceOut("ReadAssetChunkCompleteCheckOut", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
             }
         }

@@ -7,6 +7,7 @@ using System.IO;
 using TorvaZa.FTAssetCentre.AosCommon; // File Transfer for common classes
 using TorvaZa.FTAssetCentre.Res; // FTAssetCentre resources
 using TorvaZa.FTAssetCentre.ArchiveCommon; // For AssetInfo + ArchiveProperty
+using TorvaZa.FTAssetCentre.Common;
 using TorvaZa.FactoryTalk.ExceptionManagement; // For handling exceptions  
 using ExceptionManager = TorvaZa.FactoryTalk.ExceptionManagement.ExceptionManager; // Resolve conflict with other method that has the same name  
 using Microsoft.Win32;
@@ -23,7 +24,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             // Both DeleteBinderItemVersion and UpdateBinderStateToDeleted map the procedure's
             // @Result to a cleanup outcome: 0 means done, 1 means the file is still checked out,
             // and any other value throws AosDatabaseProblemException.
-            TraceOut("DeleteBinderItemVersion", 100);
+            TraceOut("DeleteBinderItemVersion", TraceConstants.VERBOSITY_INFO_LOW);
 
             SqlCommand cmd = new SqlCommand("arch_DeleteBinderContentItemVersion");
             cmd.CommandType = CommandType.StoredProcedure;
@@ -42,7 +43,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             // Read only after execution, because output parameters are filled in when the call
             // completes.
             int result = Convert.ToInt32(cmd.Parameters["@Result"].Value);
-            TraceOut("DeleteBinderItemVersion", "RESULT = " + result.ToString(), 200);
+            TraceOut("DeleteBinderItemVersion", "RESULT = " + result.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
             switch (result)
             {
                 case 0:
@@ -57,7 +58,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 // outcome.
                 default:
                     {
-                        TraceOut("DeleteBinderItemVersion", _databaseProblemTraceMessage, 2300);
+                        TraceOut("DeleteBinderItemVersion", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                         throw new AosDatabaseProblemException(DatabaseResources.DatabaseProblem);
                     }
             }
@@ -66,7 +67,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         // Update binder state as deleted in runtime database if a binder is in D_BINDER, but its label and versions are not in D_FILE or D_BINDER (such as deleting binder versions)
         public FileCleanupFailedReason UpdateBinderStateToDeleted(string assetId, string versionId)
         {
-            TraceOut("UpdateBinderStateToDeleted", 100);
+            TraceOut("UpdateBinderStateToDeleted", TraceConstants.VERBOSITY_INFO_LOW);
 
             SqlCommand cmd = new SqlCommand("arch_UpdateBinderStateToDeleted");
             cmd.CommandType = CommandType.StoredProcedure;
@@ -81,7 +82,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             this.ExecuteNonQuery(cmd, 0);
 
             int result = Convert.ToInt32(cmd.Parameters["@Result"].Value);
-            TraceOut("UpdateBinderStateToDeleted", "RESULT = " + result.ToString(), 200);
+            TraceOut("UpdateBinderStateToDeleted", "RESULT = " + result.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
             switch (result)
             {
                 case 0:
@@ -96,7 +97,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 // outcome.
                 default:
                     {
-                        TraceOut("UpdateBinderStateToDeleted", _databaseProblemTraceMessage, 2300);
+                        TraceOut("UpdateBinderStateToDeleted", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                         throw new AosDatabaseProblemException(DatabaseResources.DatabaseProblem);
                     }
             }
@@ -157,7 +158,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 }
                 catch (Exception ex)
                 {
-                    TraceOut("GetDataSet", "Error opening connection: " + ex.Message, 1300);
+                    TraceOut("GetDataSet", "Error opening connection: " + ex.Message, TraceConstants.VERBOSITY_WARNING_HIGH);
                     throw new AosDatabaseConnectionFailureException(DatabaseResources.ErrorOpeningDbConn, ex);
                 }
 
@@ -202,7 +203,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                     }
                     catch (Exception eX)
                     {
-                        TraceOut("GetDataSet", eX.Message, 2300);
+                        TraceOut("GetDataSet", eX.Message, TraceConstants.VERBOSITY_ERROR_HIGH);
                         // If the connection has dropped, this throws a connection failure instead
                         // of the generic database problem below.
                         this.CheckConnectionState(conn, eX);
@@ -233,7 +234,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 }
                 catch (Exception ex)
                 {
-                    TraceOut("GetDataTable", "Error opening connection: " + ex.Message, 1300);
+                    TraceOut("GetDataTable", "Error opening connection: " + ex.Message, TraceConstants.VERBOSITY_WARNING_HIGH);
                     throw new AosDatabaseConnectionFailureException(DatabaseResources.ErrorOpeningDbConn, ex);
                 }
 
@@ -250,7 +251,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                     }
                     catch (Exception eX)
                     {
-                        TraceOut("GetDataTable", eX.Message, 2300);
+                        TraceOut("GetDataTable", eX.Message, TraceConstants.VERBOSITY_ERROR_HIGH);
                         this.CheckConnectionState(conn, eX);
 
                         ExceptionManager.SwallowException(eX);
@@ -290,7 +291,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 }
                 catch (Exception eX)
                 {
-                    TraceOut("ExecuteNonQuery", "Error opening connection: " + eX.Message, 1300);
+                    TraceOut("ExecuteNonQuery", "Error opening connection: " + eX.Message, TraceConstants.VERBOSITY_WARNING_HIGH);
                     throw new AosDatabaseConnectionFailureException(DatabaseResources.ErrorOpeningDbConn, eX);
                 }
 
@@ -314,7 +315,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 }
                 catch (Exception eX)
                 {
-                    TraceOut("ExecuteNonQuery", eX.Message, 2300);
+                    TraceOut("ExecuteNonQuery", eX.Message, TraceConstants.VERBOSITY_ERROR_HIGH);
                     // A dropped connection is reported as a connection failure and not as a query
                     // failure.
                     CheckConnectionState(conn, eX);
@@ -341,7 +342,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 }
                 catch (Exception eX)
                 {
-                    TraceOut("ExecuteScalar", "Error opening connection : " + eX.Message, 1300);
+                    TraceOut("ExecuteScalar", "Error opening connection : " + eX.Message, TraceConstants.VERBOSITY_WARNING_HIGH);
                     throw new AosDatabaseConnectionFailureException(DatabaseResources.ErrorOpeningDbConn, eX);
                 }
 
@@ -355,7 +356,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 }
                 catch (Exception eX)
                 {
-                    TraceOut("ExecuteScalar", eX.Message, 2300);
+                    TraceOut("ExecuteScalar", eX.Message, TraceConstants.VERBOSITY_ERROR_HIGH);
                     this.CheckConnectionState(conn, eX);
 
                     ExceptionManager.SwallowException(eX);
@@ -373,7 +374,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         {
             if (conn.State != System.Data.ConnectionState.Open)
             {
-                TraceOut("CheckConnectionState", "Error opening connection : " + eX.Message, 1300);
+                TraceOut("CheckConnectionState", "Error opening connection : " + eX.Message, TraceConstants.VERBOSITY_WARNING_HIGH);
                 throw new AosDatabaseConnectionFailureException(DatabaseResources.ErrorOpeningDbConn, eX);
             }
         }
@@ -460,7 +461,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             }
             catch (Exception eX)
             {
-                TraceOut("OrphanedAssetImageCleanup", _databaseProblemTraceMessage + " " + eX.Message, 2300);
+                TraceOut("OrphanedAssetImageCleanup", _databaseProblemTraceMessage + " " + eX.Message, TraceConstants.VERBOSITY_ERROR_HIGH);
             }
         }
 

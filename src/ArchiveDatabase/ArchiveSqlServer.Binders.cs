@@ -94,10 +94,10 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                         case 1:
                             // Result 1 (checksum mismatch) is handled only for files. For folders
                             // any non-zero result is a general database problem.
-                            TraceOut("WriteBinderChunkComplete", _checksumMismatchTraceMessage, 2300);
+                            TraceOut("WriteBinderChunkComplete", _checksumMismatchTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                             throw new AosDatabaseProblemException(Res.DatabaseResources.ChecksumMismatch);
                         default:
-                            TraceOut("WriteBinderChunkComplete", _databaseProblemTraceMessage, 2300);
+                            TraceOut("WriteBinderChunkComplete", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                             throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
                     }
                 }
@@ -120,7 +120,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                             }
                             break;
                         default:
-                            TraceOut("WriteBinderChunkComplete", _databaseProblemTraceMessage, 2300);
+                            TraceOut("WriteBinderChunkComplete", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                             throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
                     }
                 }
@@ -133,7 +133,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         #region Archive DB Methods (Direct Archive)
         public void WriteBinderChunkCompleteAdd(string parentAssetPath, Guid binderId, Guid versionId, string parentId, string binderAssetName, string assetDesc, DataSet dsBinderInfo, string user, string userComments, out bool assetNameAlreadyExists)
         {
-            TraceOut("WriteBinderChunkCompleteAdd", 100);
+            TraceOut("WriteBinderChunkCompleteAdd", TraceConstants.VERBOSITY_INFO_LOW);
 
             // The asset path is the parent path joined with the binder name by "/". Both paths are
             // also sent as CRC checksums alongside the NText values.
@@ -160,7 +160,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 }
                 catch (Exception ex)
                 {
-                    TraceOut("WriteBinderChunkCompleteAdd", "Error opening connection: " + ex.Message, 1300);
+                    TraceOut("WriteBinderChunkCompleteAdd", "Error opening connection: " + ex.Message, TraceConstants.VERBOSITY_WARNING_HIGH);
                     throw new AosDatabaseConnectionFailureException(Res.DatabaseResources.ErrorOpeningDbConn, ex);
                 }
 
@@ -204,7 +204,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                     cmd.ExecuteNonQuery();
 
                     intResult = Convert.ToInt32(cmd.Parameters["@Result"].Value);
-                    TraceOut("WriteBinderChunkCompleteAdd", "RESULT = " + intResult.ToString(), 200);
+                    TraceOut("WriteBinderChunkCompleteAdd", "RESULT = " + intResult.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
                     switch (intResult)
                     {
@@ -216,10 +216,10 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                         case 2:
                             assetNameAlreadyExists = true;
                             trans.Rollback();
-                            TraceOut("WriteBinderChunkCompleteAdd", "Asset with that name already exists.", 1200);
+                            TraceOut("WriteBinderChunkCompleteAdd", "Asset with that name already exists.", TraceConstants.VERBOSITY_WARNING_MEDIUM);
                             break;
                         default:
-                            TraceOut("WriteBinderChunkCompleteAdd", _databaseProblemTraceMessage, 2300);
+                            TraceOut("WriteBinderChunkCompleteAdd", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                             throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
                     }
                 }
@@ -229,7 +229,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                     // database problem with the original as inner exception. This includes the
                     // exceptions raised by the switch above.
                     RollbackAfterError(trans, "WriteBinderChunkCompleteAdd");
-                    TraceOut("WriteBinderChunkCompleteAdd", ex.Message, 2300);
+                    TraceOut("WriteBinderChunkCompleteAdd", ex.Message, TraceConstants.VERBOSITY_ERROR_HIGH);
                     CheckConnectionState(conn, ex);
                     ExceptionManager.SwallowException(ex);
                     throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem, ex);
@@ -243,7 +243,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
 
         public void WriteBinderChunkCompleteAddNewVersionCheckInPromote(WriteBinderChunkCompleteOperationType operationType, string assetPath, Guid assetId, Guid sourceVersionId, Guid destinationVersionId, DataSet dsBinderInfo, string user, string userComments, bool keepCheckedOut, out int promoteSourceVersionNumber, out int versionNumber)
         {
-            TraceOut("WriteBinderChunkCompleteAddNewVersionCheckInPromote", 100);
+            TraceOut("WriteBinderChunkCompleteAddNewVersionCheckInPromote", TraceConstants.VERBOSITY_INFO_LOW);
 
             bool contentChange = false;
             DataSetHelper.AdjustDataSetTimeZone(dsBinderInfo);
@@ -265,7 +265,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 }
                 catch (Exception ex)
                 {
-                    TraceOut("WriteBinderChunkCompleteAddNewVersionCheckInPromote", "Error opening connection: " + ex.Message, 1300);
+                    TraceOut("WriteBinderChunkCompleteAddNewVersionCheckInPromote", "Error opening connection: " + ex.Message, TraceConstants.VERBOSITY_WARNING_HIGH);
                     throw new AosDatabaseConnectionFailureException(Res.DatabaseResources.ErrorOpeningDbConn, ex);
                 }
 
@@ -411,7 +411,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                     cmd.ExecuteNonQuery();
 
                     intResult = Convert.ToInt32(cmd.Parameters["@Result"].Value);
-                    TraceOut("WriteBinderChunkCompleteAddNewVersionCheckInPromote", "RESULT = " + intResult.ToString(), 200);
+                    TraceOut("WriteBinderChunkCompleteAddNewVersionCheckInPromote", "RESULT = " + intResult.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
                     // The procedure may leave the source version number null; 0 is returned then.
                     if (cmd.Parameters["@SourceVersionNumber"].Value != DBNull.Value)
@@ -432,14 +432,14 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                             trans.Commit();
                             break;
                         default:
-                            TraceOut("WriteBinderChunkCompleteAddNewVersionCheckInPromote", _databaseProblemTraceMessage, 2300);
+                            TraceOut("WriteBinderChunkCompleteAddNewVersionCheckInPromote", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                             throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
                     }
                 }
                 catch (Exception ex)
                 {
                     RollbackAfterError(trans, "WriteBinderChunkCompleteAddNewVersionCheckInPromote");
-                    TraceOut("WriteBinderChunkCompleteAddNewVersionCheckInPromote", ex.Message, 2300);
+                    TraceOut("WriteBinderChunkCompleteAddNewVersionCheckInPromote", ex.Message, TraceConstants.VERBOSITY_ERROR_HIGH);
                     CheckConnectionState(conn, ex);
                     ExceptionManager.SwallowException(ex);
                     throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem, ex);
@@ -551,7 +551,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             out bool assetAlreadyCheckedOut,
             out DateTime checkOutDate, out bool noAssetImageDataForVersion)
         {
-            TraceOut("WriteFileGroupChunkStartWithCheckOut", 100);
+            TraceOut("WriteFileGroupChunkStartWithCheckOut", TraceConstants.VERBOSITY_INFO_LOW);
 
             noAssetImageDataForVersion = true;
             bool startResult;
@@ -587,7 +587,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             ExecuteNonQuery(cmd);
 
             int intResult = Convert.ToInt32(cmd.Parameters["@Result"].Value);
-            TraceOut("WriteFileGroupChunkStartWithCheckOut", "RESULT = " + intResult.ToString(), 200);
+            TraceOut("WriteFileGroupChunkStartWithCheckOut", "RESULT = " + intResult.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
             switch (intResult)
             {
@@ -615,17 +615,17 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 case 3:
                     assetAlreadyCheckedOut = true;
                     TraceMsg = "Asset is checked out.";
-                    TraceOut("WriteFileGroupChunkStartWithCheckOut", TraceMsg, 200);
+                    TraceOut("WriteFileGroupChunkStartWithCheckOut", TraceMsg, TraceConstants.VERBOSITY_INFO_MEDIUM);
                     break;
                 default:
-                    TraceOut("WriteFileGroupChunkStartWithCheckOut", _databaseProblemTraceMessage, 2300);
+                    TraceOut("WriteFileGroupChunkStartWithCheckOut", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
             }
         }
 
         public void WriteFileGroupChunk(Dictionary<Guid, Guid> fileGroupInfo, byte[] fileGroupBuffer)
         {
-            TraceOut("WriteFileGroupChunk", 100);
+            TraceOut("WriteFileGroupChunk", TraceConstants.VERBOSITY_INFO_LOW);
             byte[] buffer = null;
 
             // extract the files from fileGroupBuffer
@@ -667,7 +667,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                     cmd.ExecuteNonQuery();
 
                     int intResult = Convert.ToInt32(cmd.Parameters["@Result"].Value);
-                    TraceOut("WriteFileGroupChunk:", "RESULT = " + intResult.ToString(), 200);
+                    TraceOut("WriteFileGroupChunk:", "RESULT = " + intResult.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
                     switch (intResult)
                     {
@@ -676,10 +676,10 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                         // Result 99 is the procedure's file chunk write failure. Every other
                         // non-zero result is a general database problem.
                         case 99:
-                            TraceOut("WriteFileGroupChunk:", "There was a problem writing a file chunk.", 2300);
+                            TraceOut("WriteFileGroupChunk:", "There was a problem writing a file chunk.", TraceConstants.VERBOSITY_ERROR_HIGH);
                             throw new AosDatabaseProblemException(Res.DatabaseResources.ProblemWritingFileChunk);
                         default:
-                            TraceOut("WriteFileGroupChunk:", _databaseProblemTraceMessage, 2300);
+                            TraceOut("WriteFileGroupChunk:", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                             throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
                     }
                 }
@@ -688,7 +688,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
 
         public void WriteFileGroupChunkCancel(Dictionary<Guid, Guid> fileGroupInfo)
         {
-            TraceOut("WriteFileGroupChunkCancel", 100);
+            TraceOut("WriteFileGroupChunkCancel", TraceConstants.VERBOSITY_INFO_LOW);
 
             // establish the connection to the database
             SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder(_connectionString);
@@ -719,7 +719,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
 
         public void WriteFileGroupChunkCancelAndUndoCheckOut(Dictionary<Guid, Guid> fileGroupInfo)
         {
-            TraceOut("WriteFileGroupChunkCancelAndUndoCheckOut", 100);
+            TraceOut("WriteFileGroupChunkCancelAndUndoCheckOut", TraceConstants.VERBOSITY_INFO_LOW);
 
             // establish the connection to the database
             SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder(_connectionString);

@@ -24,7 +24,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         /// </summary>
         public DataSet GetAsset(string assetId)
         {
-            TraceOut("GetAsset", 100);
+            TraceOut("GetAsset", TraceConstants.VERBOSITY_INFO_LOW);
             SqlCommand aCommand = new SqlCommand("arch_GetAsset");
             aCommand.CommandType = CommandType.StoredProcedure;
             aCommand.Parameters.Add("@AssetId", SqlDbType.NVarChar, 0x24).Value = assetId;
@@ -40,13 +40,13 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 dataSet.Tables[2].TableName = "LinkAssetProperties";
             }
             int num = Convert.ToInt32(aCommand.Parameters["@Result"].Value);
-            TraceOut("GetAsset", "RESULT = " + num.ToString(), 200);
+            TraceOut("GetAsset", "RESULT = " + num.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
             // Result 1 is traced on its own first, then falls into the shared return below
             // together with 0.
             switch (num)
             {
                 case 1:
-                    TraceOut("GetAsset", _assetNotFoundInDatabaseTraceMessage, 200);
+                    TraceOut("GetAsset", _assetNotFoundInDatabaseTraceMessage, TraceConstants.VERBOSITY_INFO_MEDIUM);
                     break;
             }
             // Any result other than 0 or 1 is treated as a database problem.
@@ -57,7 +57,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                     DataSetHelper.SetDataSetTimeZoneOffset(dataSet);
                     return dataSet;
             }
-            TraceOut("GetAsset", _databaseProblemTraceMessage, 0x8fc);
+            TraceOut("GetAsset", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
             throw new AosDatabaseProblemException(TorvaZa.FTAssetCentre.Res.DatabaseResources.DatabaseProblem);
         }
 
@@ -68,7 +68,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         public DataTable GetAssetActivityLogHistory(Guid assetTypeId, string assetId, int recordCount, bool versionActivitiesOnly, ref long lastId)
         {
             SqlCommand aCommand;
-            TraceOut("GetAssetActivityLogHistory", 100);
+            TraceOut("GetAssetActivityLogHistory", TraceConstants.VERBOSITY_INFO_LOW);
             // File and binder assets share the versioned procedure. Folder and link assets each
             // have their own, and any other type id is rejected before anything is sent to the
             // database.
@@ -118,20 +118,20 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 }
             }
             int num = Convert.ToInt32(aCommand.Parameters["@Result"].Value);
-            TraceOut("GetAssetActivityLogHistory", "RESULT = " + num.ToString(), 200);
+            TraceOut("GetAssetActivityLogHistory", "RESULT = " + num.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
             // Unlike GetAsset, a result of 1 here throws AssetNotFoundInDatabaseException instead
             // of returning data.
             switch (num)
             {
                 case 1:
-                    TraceOut("GetAssetActivityLogHistory", TorvaZa.FTAssetCentre.Res.DatabaseResources.AssetNotFoundInDb, 0x8fc);
+                    TraceOut("GetAssetActivityLogHistory", TorvaZa.FTAssetCentre.Res.DatabaseResources.AssetNotFoundInDb, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AssetNotFoundInDatabaseException(TorvaZa.FTAssetCentre.Res.DatabaseResources.AssetNotFoundInDb);
 
                 case 0:
                     DataSetHelper.SetDataTableTimeZoneOffset(dataSet.Tables[0]);
                     return dataSet.Tables[0];
             }
-            TraceOut("GetAssetActivityLogHistory", _databaseProblemTraceMessage, 0x8fc);
+            TraceOut("GetAssetActivityLogHistory", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
             throw new AosDatabaseProblemException(TorvaZa.FTAssetCentre.Res.DatabaseResources.DatabaseProblem);
         }
 
@@ -143,7 +143,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         public DataTable GetAssetActivityLogHistory(Guid assetTypeId, string assetId, int recordCount, DateTime fromDate, DateTime toDate, bool versionActivitiesOnly, ref long lastId)
         {
             SqlCommand aCommand;
-            TraceOut("GetAssetActivityLogHistory", 100);
+            TraceOut("GetAssetActivityLogHistory", TraceConstants.VERBOSITY_INFO_LOW);
             if ((assetTypeId == AssetConstants.ASSETTYPE_ARCHIVEFILE) || (assetTypeId == AssetConstants.ASSETTYPE_ARCHIVEBINDER))
             {
                 aCommand = new SqlCommand("arch_GetVersionedAssetActivityLogHistory");
@@ -187,18 +187,18 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 }
             }
             int num = Convert.ToInt32(aCommand.Parameters["@Result"].Value);
-            TraceOut("GetAssetActivityLogHistory", "RESULT = " + num.ToString(), 200);
+            TraceOut("GetAssetActivityLogHistory", "RESULT = " + num.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
             switch (num)
             {
                 case 1:
-                    TraceOut("GetAssetActivityLogHistory", _assetNotFoundInDatabaseTraceMessage, 0x8fc);
+                    TraceOut("GetAssetActivityLogHistory", _assetNotFoundInDatabaseTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AssetNotFoundInDatabaseException(TorvaZa.FTAssetCentre.Res.DatabaseResources.AssetNotFoundInDb);
 
                 case 0:
                     DataSetHelper.SetDataTableTimeZoneOffset(dataSet.Tables[0]);
                     return dataSet.Tables[0];
             }
-            TraceOut("GetAssetActivityLogHistory", _databaseProblemTraceMessage, 0x8fc);
+            TraceOut("GetAssetActivityLogHistory", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
             throw new AosDatabaseProblemException(TorvaZa.FTAssetCentre.Res.DatabaseResources.DatabaseProblem);
         }
 
@@ -208,7 +208,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         /// </summary>
         public DataSet GetItemLabels(string assetId)
         {
-            TraceOut("GetItemLabels", 100);
+            TraceOut("GetItemLabels", TraceConstants.VERBOSITY_INFO_LOW);
             SqlCommand aCommand = new SqlCommand("arch_GetItemLabels");
             aCommand.CommandType = CommandType.StoredProcedure;
             aCommand.Parameters.Add("@AssetId", SqlDbType.NVarChar, 0x24).Value = assetId;
@@ -221,18 +221,18 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 dataSet.Tables[0].TableName = "ItemLabels";
             }
             int num = Convert.ToInt32(aCommand.Parameters["@Result"].Value);
-            TraceOut("GetItemLabels", "RESULT = " + num.ToString(), 200);
+            TraceOut("GetItemLabels", "RESULT = " + num.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
             switch (num)
             {
                 case 1:
-                    TraceOut("GetItemLabels", _assetNotFoundInDatabaseTraceMessage, 0x8fc);
+                    TraceOut("GetItemLabels", _assetNotFoundInDatabaseTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AssetNotFoundInDatabaseException(TorvaZa.FTAssetCentre.Res.DatabaseResources.AssetNotFoundInDb);
 
                 case 0:
                     DataSetHelper.SetDataSetTimeZoneOffset(dataSet);
                     return dataSet;
             }
-            TraceOut("GetItemLabels", _databaseProblemTraceMessage, 0x8fc);
+            TraceOut("GetItemLabels", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
             throw new AosDatabaseProblemException(TorvaZa.FTAssetCentre.Res.DatabaseResources.DatabaseProblem);
         }
 
@@ -242,7 +242,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         /// </summary>
         public int GetMonitorPollRate()
         {
-            TraceOut("GetMonitorPollRate", 100);
+            TraceOut("GetMonitorPollRate", TraceConstants.VERBOSITY_INFO_LOW);
             try
             {
                 return Convert.ToInt32(ExecuteScalar(new SqlCommand("arch_GetMonitorPollRate")
@@ -252,7 +252,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             }
             catch (Exception exception)
             {
-                TraceOut("GetMonitorPollRate", exception.Message, 0x8fc);
+                TraceOut("GetMonitorPollRate", exception.Message, TraceConstants.VERBOSITY_ERROR_HIGH);
                 ExceptionManager.SwallowException(exception);
                 throw new AosDatabaseProblemException(TorvaZa.FTAssetCentre.Res.DatabaseResources.DatabaseProblem, exception);
             }
@@ -264,7 +264,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         /// </summary>
         public void GetWorkingFolderInfo(string containerAssetId, string user, string computerName, out string systemWorkingFolder, out string personalWorkingFolder)
         {
-            TraceOut("GetWorkingFolderInfo", 100);
+            TraceOut("GetWorkingFolderInfo", TraceConstants.VERBOSITY_INFO_LOW);
             try
             {
                 SqlCommand aCommand = new SqlCommand("arch_GetWorkingFolderInfo");
@@ -298,7 +298,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             }
             catch (Exception exception)
             {
-                TraceOut("GetWorkingFolder", exception.Message, 0x8fc);
+                TraceOut("GetWorkingFolder", exception.Message, TraceConstants.VERBOSITY_ERROR_HIGH);
                 ExceptionManager.SwallowException(exception);
                 throw new AosDatabaseProblemException(TorvaZa.FTAssetCentre.Res.DatabaseResources.DatabaseProblem, exception);
             }
@@ -311,7 +311,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         /// </summary>
         public void GetFileAssociation(string extension, ref string user, out string applicationExe, out string applicationName, out bool autoCheckIn, out FileAssociationMonitorTypes monitorType, out string commandArgument)
         {
-            TraceOut("GetFileAssociation", 100);
+            TraceOut("GetFileAssociation", TraceConstants.VERBOSITY_INFO_LOW);
             try
             {
                 SqlCommand aCommand = new SqlCommand("arch_GetFileAssociation");
@@ -388,7 +388,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             }
             catch (Exception exception)
             {
-                TraceOut("GetFileAssociation", exception.Message, 0x8fc);
+                TraceOut("GetFileAssociation", exception.Message, TraceConstants.VERBOSITY_ERROR_HIGH);
                 ExceptionManager.SwallowException(exception);
                 throw new AosDatabaseProblemException(TorvaZa.FTAssetCentre.Res.DatabaseResources.DatabaseProblem, exception);
             }
@@ -400,7 +400,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         /// </summary>
         public DataTable GetFileAssociationList(string user)
         {
-            TraceOut("GetFileAssociationList", 100);
+            TraceOut("GetFileAssociationList", TraceConstants.VERBOSITY_INFO_LOW);
             DataTable dataTable = null;
             try
             {
@@ -427,7 +427,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             }
             catch (Exception exception)
             {
-                TraceOut("GetFileAssociationList", exception.Message, 0x8fc);
+                TraceOut("GetFileAssociationList", exception.Message, TraceConstants.VERBOSITY_ERROR_HIGH);
                 ExceptionManager.SwallowException(exception);
                 throw new AosDatabaseProblemException(TorvaZa.FTAssetCentre.Res.DatabaseResources.DatabaseProblem, exception);
             }
@@ -442,7 +442,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         /// </summary>
         public void SetMonitorPollRate(int pollRate)
         {
-            TraceOut("SetMonitorPollRate", 100);
+            TraceOut("SetMonitorPollRate", TraceConstants.VERBOSITY_INFO_LOW);
             UnicodeEncoding encoding = new UnicodeEncoding();
             try
             {
@@ -453,7 +453,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             }
             catch (Exception exception)
             {
-                TraceOut("SetMonitorPollRate", exception.Message, 0x8fc);
+                TraceOut("SetMonitorPollRate", exception.Message, TraceConstants.VERBOSITY_ERROR_HIGH);
                 ExceptionManager.SwallowException(exception);
                 throw new AosDatabaseProblemException(TorvaZa.FTAssetCentre.Res.DatabaseResources.DatabaseProblem, exception);
             }
@@ -461,7 +461,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
 
         public void SetWorkingFolder(string containerAssetId, string user, string computerName, string workingFolder)
         {
-            TraceOut("SetWorkingFolder", 100);
+            TraceOut("SetWorkingFolder", TraceConstants.VERBOSITY_INFO_LOW);
             SqlCommand aCommand = new SqlCommand("arch_SetWorkingFolder");
             aCommand.CommandType = CommandType.StoredProcedure;
             aCommand.Parameters.Add("@ContainerAssetId", SqlDbType.NVarChar, 0x40).Value = containerAssetId;
@@ -472,10 +472,10 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             item.Direction = ParameterDirection.Output;
             ExecuteNonQuery(aCommand);
             int num = Convert.ToInt32(aCommand.Parameters["@Result"].Value);
-            TraceOut("SetWorkingFolder", "RESULT = " + num.ToString(), 200);
+            TraceOut("SetWorkingFolder", "RESULT = " + num.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
             if (num != 0)
             {
-                TraceOut("SetWorkingFolder", _databaseProblemTraceMessage, 0x8fc);
+                TraceOut("SetWorkingFolder", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                 throw new AosDatabaseProblemException(TorvaZa.FTAssetCentre.Res.DatabaseResources.DatabaseProblem);
             }
         }
@@ -487,7 +487,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         /// </summary>
         public void SetFileAssociation(string extension, string user, string applicationExe, string applicationName, bool autoCheckIn, FileAssociationMonitorTypes monitorType, string commandArgument)
         {
-            TraceOut("SetFileAssociation", 100);
+            TraceOut("SetFileAssociation", TraceConstants.VERBOSITY_INFO_LOW);
             SqlCommand aCommand = new SqlCommand("arch_SetFileAssociation");
             aCommand.CommandType = CommandType.StoredProcedure;
             aCommand.Parameters.Add("@Extension", SqlDbType.NVarChar, 0x28).Value = extension;
@@ -503,13 +503,13 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             item.Direction = ParameterDirection.Output;
             ExecuteNonQuery(aCommand);
             int num = Convert.ToInt32(aCommand.Parameters["@Result"].Value);
-            TraceOut("SetFileAssociation", "RESULT = " + num.ToString(), 200);
+            TraceOut("SetFileAssociation", "RESULT = " + num.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
             switch (num)
             {
                 case 0:
                     return;
             }
-            TraceOut("SetFileAssociation", _databaseProblemTraceMessage, 0x8fc);
+            TraceOut("SetFileAssociation", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
             throw new AosDatabaseProblemException(TorvaZa.FTAssetCentre.Res.DatabaseResources.DatabaseProblem);
         }
 
@@ -519,7 +519,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         /// </summary>
         public void DeleteFileAssociation(string extension, string user, out string applicationExe, out string applicationName, out bool autoCheckIn, out FileAssociationMonitorTypes monitorType, out string commandArgument)
         {
-            TraceOut("DeleteFileAssociation", 100);
+            TraceOut("DeleteFileAssociation", TraceConstants.VERBOSITY_INFO_LOW);
             SqlCommand aCommand = new SqlCommand("arch_DeleteFileAssociation");
             aCommand.CommandType = CommandType.StoredProcedure;
             aCommand.Parameters.Add("@Extension", SqlDbType.NVarChar, 0x28).Value = extension;
@@ -540,7 +540,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             // not matter to the procedure.
             ExecuteNonQuery(aCommand);
             int num = Convert.ToInt32(aCommand.Parameters["@Result"].Value);
-            TraceOut("DeleteFileAssociation", "RESULT = " + num.ToString(), 200);
+            TraceOut("DeleteFileAssociation", "RESULT = " + num.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
             // All out values are filled before the result is checked. If the result is non-zero
             // they are still assigned, but the exception means the caller will not normally see
             // them.
@@ -589,7 +589,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 case 0:
                     return;
             }
-            TraceOut("DeleteFileAssociation", _databaseProblemTraceMessage, 0x8fc);
+            TraceOut("DeleteFileAssociation", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
             throw new AosDatabaseProblemException(TorvaZa.FTAssetCentre.Res.DatabaseResources.DatabaseProblem);
         }
 
@@ -599,7 +599,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         /// </summary>
         public DataTable GetVersions(string assetId)
         {
-            TraceOut("GetVersions", 100);
+            TraceOut("GetVersions", TraceConstants.VERBOSITY_INFO_LOW);
             SqlCommand aCommand = new SqlCommand("arch_GetVersions");
             aCommand.CommandType = CommandType.StoredProcedure;
             aCommand.Parameters.Add("@AssetId", SqlDbType.NVarChar, 0x24).Value = assetId;
@@ -607,24 +607,24 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             item.Direction = ParameterDirection.Output;
             DataTable dataTable = GetDataTable(aCommand);
             int num = Convert.ToInt32(aCommand.Parameters["@Result"].Value);
-            TraceOut("GetVersions", "RESULT = " + num.ToString(), 200);
+            TraceOut("GetVersions", "RESULT = " + num.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
             switch (num)
             {
                 case 1:
-                    TraceOut("GetVersions", _assetNotFoundInDatabaseTraceMessage, 0x8fc);
+                    TraceOut("GetVersions", _assetNotFoundInDatabaseTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AssetNotFoundInDatabaseException(TorvaZa.FTAssetCentre.Res.DatabaseResources.AssetNotFoundInDb);
 
                 case 0:
                     DataSetHelper.SetDataTableTimeZoneOffset(dataTable);
                     return dataTable;
             }
-            TraceOut("GetVersions", _databaseProblemTraceMessage, 0x8fc);
+            TraceOut("GetVersions", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
             throw new AosDatabaseProblemException(TorvaZa.FTAssetCentre.Res.DatabaseResources.DatabaseProblem);
         }
 
         public void DeleteWorkingFolder(string containerAssetId, string user, string computerName, out string workingFolder)
         {
-            TraceOut("DeleteWorkingFolder", 100);
+            TraceOut("DeleteWorkingFolder", TraceConstants.VERBOSITY_INFO_LOW);
             SqlCommand aCommand = new SqlCommand("arch_DeleteWorkingFolder");
             aCommand.CommandType = CommandType.StoredProcedure;
             aCommand.Parameters.Add("@ContainerAssetId", SqlDbType.NVarChar, 0x40).Value = containerAssetId;
@@ -636,13 +636,13 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             parameter2.Direction = ParameterDirection.Output;
             ExecuteNonQuery(aCommand);
             int num = Convert.ToInt32(aCommand.Parameters["@Result"].Value);
-            TraceOut("DeleteWorkingFolder", "RESULT = " + num.ToString(), 200);
+            TraceOut("DeleteWorkingFolder", "RESULT = " + num.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
             // This is read before the result check. Convert.ToString turns a DBNull output into
             // string.Empty, so workingFolder is never null.
             workingFolder = Convert.ToString(aCommand.Parameters["@WorkingFolder"].Value);
             if (num != 0)
             {
-                TraceOut("DeleteWorkingFolder", _databaseProblemTraceMessage, 0x8fc);
+                TraceOut("DeleteWorkingFolder", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                 throw new AosDatabaseProblemException(TorvaZa.FTAssetCentre.Res.DatabaseResources.DatabaseProblem);
             }
         }

@@ -3,6 +3,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Text;
 using TorvaZa.FTAssetCentre.ArchiveCommon;
+using TorvaZa.FTAssetCentre.Common;
 
 namespace TorvaZa.FTAssetCentre.ArchiveDatabase
 {
@@ -12,7 +13,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
 
 		public string GenerateQueryFromDataSet(DataSet dsQueryData, bool isCountQueryType, string dataSourceName, bool useRowCountLimit, int maxRowsReturned, double utcOffsetMinutes)
 		{
-			TraceOut("GenerateQueryFromDataSet", 100);
+			TraceOut("GenerateQueryFromDataSet", TraceConstants.VERBOSITY_INFO_LOW);
 
 			StringBuilder sbPreDataQuery = new StringBuilder();
 			StringBuilder sbPostDataQuery = new StringBuilder();
@@ -33,10 +34,10 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
 					sbPreDataQuery.Append((ArchiveCommonHelper.GetActionResourceString(actionTypeId) ?? string.Empty).Replace("'", "''"));
 					sbPreDataQuery.Append("') ");
 				}
-				TraceOut("GenerateQueryFromDataSet", "preDataQuerySql = " + sbPreDataQuery.ToString(), 200);
+				TraceOut("GenerateQueryFromDataSet", "preDataQuerySql = " + sbPreDataQuery.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
 				sbPostDataQuery.Append(" DROP TABLE #tempActions ");
-				TraceOut("GenerateQueryFromDataSet", "postDataQuerySql = " + sbPostDataQuery.ToString(), 200);
+				TraceOut("GenerateQueryFromDataSet", "postDataQuerySql = " + sbPostDataQuery.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
 				//main data query
 				if (!isCountQueryType) {
@@ -75,7 +76,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
 								break;
 							default:
 								string strErrorMessage = string.Format("Missing field = {0}.", dsQueryData.Tables[CStringConstants.STableNameIncludeInResults].Rows[nIndex]["FieldName"].ToString());
-								TraceOut("GenerateQueryFromDataSet", strErrorMessage, 2300);
+								TraceOut("GenerateQueryFromDataSet", strErrorMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
 								throw new Exception(strErrorMessage);
 						}
 						//formats the string
@@ -147,7 +148,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
 							break;
 						default:
 							string strErrorMessage = string.Format("Missing field = {0}.", strFieldName);
-							TraceOut("GenerateQueryFromDataSet", strErrorMessage, 2300);
+							TraceOut("GenerateQueryFromDataSet", strErrorMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
 							throw new Exception(strErrorMessage);
 					}
 				}
@@ -191,7 +192,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                                     break;
                                 default:
                                     string strErrorMessage = string.Format("Missing field = {0}.", dsQueryData.Tables["SortByData"].Rows[nIndex]["FieldName"].ToString());
-                                    TraceOut("GenerateQueryFromDataSet", strErrorMessage, 2300);
+                                    TraceOut("GenerateQueryFromDataSet", strErrorMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                                     throw new Exception(strErrorMessage);
                             }
 
@@ -266,7 +267,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
 								break;
 							default:
 								string strErrorMessage = string.Format("Missing field = {0}.", dsQueryData.Tables[CStringConstants.STableNameIncludeInResults].Rows[nIndex]["FieldName"].ToString());
-								TraceOut("GenerateQueryFromDataSet", strErrorMessage, 2300);
+								TraceOut("GenerateQueryFromDataSet", strErrorMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
 								throw new Exception(strErrorMessage);
 						}
 						//formats the string
@@ -322,7 +323,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
 							break;
 						default:
 							string strErrorMessage = string.Format("Missing field = {0}.", strFieldName);
-							TraceOut("GenerateQueryFromDataSet", strErrorMessage, 2300);
+							TraceOut("GenerateQueryFromDataSet", strErrorMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
 							throw new Exception(strErrorMessage);
 					}
 				}
@@ -350,7 +351,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
 								break;
 							default:
 								string strErrorMessage = string.Format("Missing field = {0}.", dsQueryData.Tables["SortByData"].Rows[nIndex]["FieldName"].ToString());
-								TraceOut("GenerateQueryFromDataSet", strErrorMessage, 2300);
+								TraceOut("GenerateQueryFromDataSet", strErrorMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
 								throw new Exception(strErrorMessage);
 						}
 						sbMainDataQuery_SortQuery.Append(" " + dsQueryData.Tables["SortByData"].Rows[nIndex]["SortOrderOption"].ToString());
@@ -383,9 +384,9 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
 				}
 				sbPostDataQuery.Append(" SET NOCOUNT OFF ");
 			}
-			TraceOut("GenerateQueryFromDataSet", "mainQuery = " + sbMainDataQuery.ToString(), 200);
+			TraceOut("GenerateQueryFromDataSet", "mainQuery = " + sbMainDataQuery.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
-			TraceOut("GenerateQueryFromDataSet", sbPreDataQuery.ToString() + sbMainDataQuery.ToString() + sbPostDataQuery.ToString(), 100);
+			TraceOut("GenerateQueryFromDataSet", sbPreDataQuery.ToString() + sbMainDataQuery.ToString() + sbPostDataQuery.ToString(), TraceConstants.VERBOSITY_INFO_LOW);
 
             return sbPreDataQuery.ToString() + sbMainDataQuery.ToString() + sbPostDataQuery.ToString();
 		}
@@ -419,7 +420,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
 						break;
 					default:
 						string strErrorMessage = string.Format("Missing field = {0}.", fieldName);
-						TraceOut("FieldToFileTableFieldName", strErrorMessage, 2300);
+						TraceOut("FieldToFileTableFieldName", strErrorMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
 						throw new Exception(strErrorMessage);
 				}
 			}
@@ -443,7 +444,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                         break;
                     default:
                         string strErrorMessage = string.Format("Missing field = {0}.", fieldName);
-                        TraceOut("FieldToFileTableFieldName", strErrorMessage, 2300);
+                        TraceOut("FieldToFileTableFieldName", strErrorMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                         throw new Exception(strErrorMessage);
                 }
             }

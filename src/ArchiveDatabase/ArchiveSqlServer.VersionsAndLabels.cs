@@ -19,7 +19,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         /// </summary>
         public void UndoCheckOut(string assetPath, string assetId, string userComments, string user)
         {
-            TraceOut("UndoCheckOut", 100);
+            TraceOut("UndoCheckOut", TraceConstants.VERBOSITY_INFO_LOW);
 
             // A failure in the binder step is only traced. The undo below still runs, so a problem
             // with that step never blocks the check-out from being released.
@@ -47,7 +47,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             }
             catch (Exception ex)
             {
-                TraceOut("UndoCheckOut", "Exception caught - " + ex.Message, 2300);
+                TraceOut("UndoCheckOut", "Exception caught - " + ex.Message, TraceConstants.VERBOSITY_ERROR_HIGH);
             }
 
             SqlCommand command = new SqlCommand("arch_UndoCheckOut");
@@ -68,17 +68,17 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             // errors. 0 means success, 1 means the asset is not found, and any other value is
             // reported as a general database problem.
             int result = Convert.ToInt32(command.Parameters["@Result"].Value);
-            TraceOut("UndoCheckOut", "RESULT = " + result.ToString(), 200);
+            TraceOut("UndoCheckOut", "RESULT = " + result.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
             switch (result)
             {
                 case 0:
                     return;
                 case 1:
-                    TraceOut("UndoCheckOut", _assetNotFoundInDatabaseTraceMessage, 2300);
+                    TraceOut("UndoCheckOut", _assetNotFoundInDatabaseTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AssetNotFoundInDatabaseException(Res.DatabaseResources.AssetNotFoundInDb);
                 default:
-                    TraceOut("UndoCheckOut", _databaseProblemTraceMessage, 2300);
+                    TraceOut("UndoCheckOut", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
             }
         }
@@ -89,7 +89,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         /// </summary>
         public void WriteFileChunkCompleteCheckIn(string assetPath, string fileId, string versionId, long fileLength, byte[] fileChecksumSHA1, string user, string userComments, bool keepCheckedOut, out int versionNumber)
         {
-            TraceOut("WriteFileChunkCompleteCheckIn", 100);
+            TraceOut("WriteFileChunkCompleteCheckIn", TraceConstants.VERBOSITY_INFO_LOW);
 
             SqlCommand command = new SqlCommand("arch_WriteFileChunkCompleteCheckIn");
             command.CommandType = CommandType.StoredProcedure;
@@ -121,7 +121,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             ExecuteNonQuery(command);
 
             int result = Convert.ToInt32(command.Parameters["@Result"].Value);
-            TraceOut("WriteFileChunkCompleteCheckIn", "RESULT = " + result.ToString(), 200);
+            TraceOut("WriteFileChunkCompleteCheckIn", "RESULT = " + result.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
             // versionNumber is read before the result switch, so it is already assigned when the
             // method throws on a nonzero result.
             versionNumber = Convert.ToInt32(command.Parameters["@VersionNumber"].Value);
@@ -136,10 +136,10 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 case 1:
                     // For this procedure, result 1 means the stored length or checksum did not
                     // match. It is reported as a checksum mismatch, not as a missing asset.
-                    TraceOut("WriteFileChunkCompleteCheckIn", _checksumMismatchTraceMessage, 2300);
+                    TraceOut("WriteFileChunkCompleteCheckIn", _checksumMismatchTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AosDatabaseProblemException(Res.DatabaseResources.ChecksumMismatch);
                 default:
-                    TraceOut("WriteFileChunkCompleteCheckIn", _databaseProblemTraceMessage, 2300);
+                    TraceOut("WriteFileChunkCompleteCheckIn", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
             }
         }
@@ -151,7 +151,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         /// </summary>
         public void WriteFileChunkStartPromote(string fileId, string sourceVersionId, string destinationVersionId, string user, out string fileName, out byte[] sourceChecksumSHA1, out long sourceFileLength, out string sourceVersionNumber, out bool fileAlreadyCheckedOut, out bool noFileImageData, out DateTime checkOutDate)
         {
-            TraceOut("WriteFileChunkStartPromote", 100);
+            TraceOut("WriteFileChunkStartPromote", TraceConstants.VERBOSITY_INFO_LOW);
 
             // All out parameters get defaults first, because the early returns for results 2 and 3
             // leave them unset by the database. Callers see an empty name, a null checksum, length
@@ -187,7 +187,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             ExecuteNonQuery(command);
 
             int result = Convert.ToInt32(command.Parameters["@Result"].Value);
-            TraceOut("WriteFileChunkStartPromote", "RESULT = " + result.ToString(), 200);
+            TraceOut("WriteFileChunkStartPromote", "RESULT = " + result.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
             switch (result)
             {
@@ -206,24 +206,24 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                     checkOutDate = Convert.ToDateTime(command.Parameters["@CheckOutDate"].Value);
                     return;
                 case 1:
-                    TraceOut("WriteFileChunkStartPromote", _assetNotFoundInDatabaseTraceMessage, 2300);
+                    TraceOut("WriteFileChunkStartPromote", _assetNotFoundInDatabaseTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AssetNotFoundInDatabaseException(Res.DatabaseResources.AssetNotFoundInDb);
                 // Result 2 returns normally with noFileImageData set. The other outputs keep their
                 // defaults.
                 case 2:
                     noFileImageData = true;
                     message = "There is no file data for this version.";
-                    TraceOut("WriteFileChunkStartPromote", message, 200);
+                    TraceOut("WriteFileChunkStartPromote", message, TraceConstants.VERBOSITY_INFO_MEDIUM);
                     return;
                 // Result 3 returns normally with fileAlreadyCheckedOut set. checkOutDate stays
                 // DateTime.MinValue on this path.
                 case 3:
                     fileAlreadyCheckedOut = true;
                     message = "File is checked out.";
-                    TraceOut("WriteFileChunkStartPromote", message, 200);
+                    TraceOut("WriteFileChunkStartPromote", message, TraceConstants.VERBOSITY_INFO_MEDIUM);
                     return;
                 default:
-                    TraceOut("WriteFileChunkStartPromote", _databaseProblemTraceMessage, 2300);
+                    TraceOut("WriteFileChunkStartPromote", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
             }
         }
@@ -235,7 +235,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         /// </summary>
         public void WriteFileChunkCompletePromote(string assetPath, string fileId, string sourceVersionId, string destinationVersionId, long fileLength, byte[] fileChecksumSHA1, string user, string userComments, out string destinationVersionNumber)
         {
-            TraceOut("WriteFileChunkCompletePromote", 100);
+            TraceOut("WriteFileChunkCompletePromote", TraceConstants.VERBOSITY_INFO_LOW);
 
             SqlCommand command = new SqlCommand("arch_WriteFileChunkCompletePromote");
             command.CommandType = CommandType.StoredProcedure;
@@ -258,7 +258,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             ExecuteNonQuery(command);
 
             int result = Convert.ToInt32(command.Parameters["@Result"].Value);
-            TraceOut("WriteFileChunkCompletePromote", "RESULT = " + result.ToString(), 200);
+            TraceOut("WriteFileChunkCompletePromote", "RESULT = " + result.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
             // The cancel runs before the switch so that both failure branches release the
             // destination version before their exceptions leave the method.
@@ -273,10 +273,10 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                     destinationVersionNumber = Convert.ToString(command.Parameters["@DestinationVersionNumber"].Value);
                     break;
                 case 1:
-                    TraceOut("WriteFileChunkCompletePromote", _checksumMismatchTraceMessage, 2300);
+                    TraceOut("WriteFileChunkCompletePromote", _checksumMismatchTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AosDatabaseProblemException(Res.DatabaseResources.ChecksumMismatch);
                 default:
-                    TraceOut("WriteFileChunkCompletePromote", _databaseProblemTraceMessage, 2300);
+                    TraceOut("WriteFileChunkCompletePromote", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
             }
 
@@ -290,7 +290,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         /// </summary>
         public void WriteFileChunkStartAddNewVersion(string fileId, string versionId, string user, string fileUncPath, out bool fileAlreadyCheckedOut, out DateTime checkOutDate)
         {
-            TraceOut("WriteFileChunkStartAddNewVersion", 100);
+            TraceOut("WriteFileChunkStartAddNewVersion", TraceConstants.VERBOSITY_INFO_LOW);
 
             // Defaults are set for the result 3 return, where checkOutDate stays
             // DateTime.MinValue.
@@ -312,7 +312,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             ExecuteNonQuery(command);
 
             int result = Convert.ToInt32(command.Parameters["@Result"].Value);
-            TraceOut("WriteFileChunkStartAddNewVersion", "RESULT = " + result.ToString(), 200);
+            TraceOut("WriteFileChunkStartAddNewVersion", "RESULT = " + result.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
             // Result 1 has no case of its own here and falls into the general database problem
             // branch.
@@ -324,10 +324,10 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 case 3:
                     fileAlreadyCheckedOut = true;
                     message = "File is checked out.";
-                    TraceOut("WriteFileChunkStartAddNewVersion", message, 200);
+                    TraceOut("WriteFileChunkStartAddNewVersion", message, TraceConstants.VERBOSITY_INFO_MEDIUM);
                     return;
                 default:
-                    TraceOut("WriteFileChunkStartAddNewVersion", _databaseProblemTraceMessage, 2300);
+                    TraceOut("WriteFileChunkStartAddNewVersion", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
             }
         }
@@ -339,7 +339,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         /// </summary>
         public void WriteFileChunkCompleteAddNewVersion(string assetPath, string fileId, string versionId, long fileLength, byte[] fileChecksumSHA1, string user, string userComments, out int versionNumber)
         {
-            TraceOut("WriteFileChunkCompleteAddNewVersion", 100);
+            TraceOut("WriteFileChunkCompleteAddNewVersion", TraceConstants.VERBOSITY_INFO_LOW);
 
             SqlCommand command = new SqlCommand("arch_WriteFileChunkCompleteAddNewVersion");
             command.CommandType = CommandType.StoredProcedure;
@@ -359,7 +359,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             ExecuteNonQuery(command);
 
             int result = Convert.ToInt32(command.Parameters["@Result"].Value);
-            TraceOut("WriteFileChunkCompleteAddNewVersion", "RESULT = " + result.ToString(), 200);
+            TraceOut("WriteFileChunkCompleteAddNewVersion", "RESULT = " + result.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
             // The cancel uses the new versionId so that the half-written version is released
             // before any exception.
@@ -374,10 +374,10 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                     versionNumber = Convert.ToInt32(command.Parameters["@VersionNumber"].Value);
                     break;
                 case 1:
-                    TraceOut("WriteFileChunkCompleteAddNewVersion", _checksumMismatchTraceMessage, 2300);
+                    TraceOut("WriteFileChunkCompleteAddNewVersion", _checksumMismatchTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AosDatabaseProblemException(Res.DatabaseResources.ChecksumMismatch);
                 default:
-                    TraceOut("WriteFileChunkCompleteAddNewVersion", _databaseProblemTraceMessage, 2300);
+                    TraceOut("WriteFileChunkCompleteAddNewVersion", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
             }
 
@@ -390,7 +390,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         /// </summary>
         public void StoreLatestVersionOnly(string assetId, string assetPath, bool flag, string user)
         {
-            TraceOut("StoreLatestVersionOnly", 100);
+            TraceOut("StoreLatestVersionOnly", TraceConstants.VERBOSITY_INFO_LOW);
 
             SqlCommand command = new SqlCommand("arch_StoreLatestVersionOnly");
             command.CommandType = CommandType.StoredProcedure;
@@ -405,17 +405,17 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             ExecuteNonQuery(command);
 
             int result = Convert.ToInt32(command.Parameters["@Result"].Value);
-            TraceOut("StoreLatestVersionOnly", "RESULT = " + result.ToString(), 200);
+            TraceOut("StoreLatestVersionOnly", "RESULT = " + result.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
             switch (result)
             {
                 case 0:
                     return;
                 case 1:
-                    TraceOut("StoreLatestVersionOnly", _assetNotFoundInDatabaseTraceMessage, 2300);
+                    TraceOut("StoreLatestVersionOnly", _assetNotFoundInDatabaseTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AssetNotFoundInDatabaseException(Res.DatabaseResources.AssetNotFoundInDb);
                 default:
-                    TraceOut("StoreLatestVersionOnly", _databaseProblemTraceMessage, 2300);
+                    TraceOut("StoreLatestVersionOnly", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                     throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
             }
         }
@@ -427,7 +427,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         /// </summary>
         public bool AddLabel(DataTable assetInfo, string label, string user, string userComments, bool replaceSameLabel)
         {
-            TraceOut("AddLabel", 100);
+            TraceOut("AddLabel", TraceConstants.VERBOSITY_INFO_LOW);
             // Row time values are adjusted before any of the rows are read.
             DataSetHelper.AdjustDataTableTimeZone(assetInfo);
 
@@ -443,7 +443,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 }
                 catch (Exception ex)
                 {
-                    TraceOut("AddLabel", "Error opening connection: " + ex.Message, 1300);
+                    TraceOut("AddLabel", "Error opening connection: " + ex.Message, TraceConstants.VERBOSITY_WARNING_HIGH);
                     throw new AosDatabaseConnectionFailureException(Res.DatabaseResources.ErrorOpeningDbConn, ex);
                 }
 
@@ -500,14 +500,14 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                         else
                         {
                             message = "Asset type does not work for labeling...";
-                            TraceOut("AddLabel", message, 2300);
+                            TraceOut("AddLabel", message, TraceConstants.VERBOSITY_ERROR_HIGH);
                             throw new Exception(message);
                         }
 
                         command.ExecuteNonQuery();
 
                         result = Convert.ToInt32(command.Parameters["@Result"].Value);
-                        TraceOut("AddLabel", "RESULT = " + result.ToString(), 200);
+                        TraceOut("AddLabel", "RESULT = " + result.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
                         // Rollback happens before the switch throws. After a rollback,
                         // transaction.Connection becomes null, and that is what stops the catch
@@ -522,10 +522,10 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                             case 0:
                                 break;
                             case 1:
-                                TraceOut("AddLabel", _assetNotFoundInDatabaseTraceMessage, 2300);
+                                TraceOut("AddLabel", _assetNotFoundInDatabaseTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                                 throw new AssetNotFoundInDatabaseException(Res.DatabaseResources.AssetNotFoundInDb);
                             default:
-                                TraceOut("AddLabel", _databaseProblemTraceMessage, 2300);
+                                TraceOut("AddLabel", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                                 throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
                         }
 
@@ -557,7 +557,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                     {
                         transaction.Rollback();
                     }
-                    TraceOut("AddLabel", ex.Message, 2300);
+                    TraceOut("AddLabel", ex.Message, TraceConstants.VERBOSITY_ERROR_HIGH);
                     // Every error, including the not-found error thrown above, is rewrapped as a
                     // database problem. Callers never see AssetNotFoundInDatabaseException from
                     // this method.
@@ -576,7 +576,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         /// </summary>
         public bool RemoveLabel(DataTable assetInfo, string label, string user, string userComments)
         {
-            TraceOut("RemoveLabel", 100);
+            TraceOut("RemoveLabel", TraceConstants.VERBOSITY_INFO_LOW);
             DataSetHelper.AdjustDataTableTimeZone(assetInfo);
 
             bool labelRemoved = false;
@@ -591,7 +591,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 }
                 catch (Exception ex)
                 {
-                    TraceOut("RemoveLabel", "Error opening connection: " + ex.Message, 1300);
+                    TraceOut("RemoveLabel", "Error opening connection: " + ex.Message, TraceConstants.VERBOSITY_WARNING_HIGH);
                     throw new AosDatabaseConnectionFailureException(Res.DatabaseResources.ErrorOpeningDbConn, ex);
                 }
 
@@ -636,14 +636,14 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                         else
                         {
                             message = "Asset type does not work for labeling...";
-                            TraceOut("RemoveLabel", message, 2300);
+                            TraceOut("RemoveLabel", message, TraceConstants.VERBOSITY_ERROR_HIGH);
                             throw new Exception(message);
                         }
 
                         command.ExecuteNonQuery();
 
                         result = Convert.ToInt32(command.Parameters["@Result"].Value);
-                        TraceOut("RemoveLabel", "RESULT = " + result.ToString(), 200);
+                        TraceOut("RemoveLabel", "RESULT = " + result.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
                         if (result != 0)
                         {
@@ -657,10 +657,10 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                                 labelRemoved |= Convert.ToBoolean(command.Parameters["@LabelRemoved"].Value);
                                 break;
                             case 1:
-                                TraceOut("RemoveLabel", _assetNotFoundInDatabaseTraceMessage, 2300);
+                                TraceOut("RemoveLabel", _assetNotFoundInDatabaseTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                                 throw new AssetNotFoundInDatabaseException(Res.DatabaseResources.AssetNotFoundInDb);
                             default:
-                                TraceOut("RemoveLabel", _databaseProblemTraceMessage, 2300);
+                                TraceOut("RemoveLabel", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                                 throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
                         }
                     }
@@ -677,7 +677,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                     {
                         transaction.Rollback();
                     }
-                    TraceOut("RemoveLabel", ex.Message, 2300);
+                    TraceOut("RemoveLabel", ex.Message, TraceConstants.VERBOSITY_ERROR_HIGH);
                     // As in AddLabel, every failure leaves as AosDatabaseProblemException, with
                     // the original exception as its inner exception.
                     CheckConnectionState(connection, ex);

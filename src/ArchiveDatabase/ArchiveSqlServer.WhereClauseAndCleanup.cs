@@ -362,7 +362,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         public void GetDatabaseInformationStatistics(out string databaseVersion, out double databaseSize, 
             out double databaseUnallocatedSpace, out double fileImageTableSize, out double activityLogSize)
         {
-            TraceOut("GetDatabaseInformationStatistics", 100);
+            TraceOut("GetDatabaseInformationStatistics", TraceConstants.VERBOSITY_INFO_LOW);
             try
             {
                 SqlCommand sqlCom = new SqlCommand("arch_GetDatabaseInformationStatistics");
@@ -396,7 +396,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             }
             catch (Exception err)
             {
-                TraceOut("GetDatabaseInformationStatistics", err.Message, 2300);
+                TraceOut("GetDatabaseInformationStatistics", err.Message, TraceConstants.VERBOSITY_ERROR_HIGH);
                 ExceptionManager.SwallowException(err);
                 throw new AosDatabaseProblemException(DatabaseResources.DatabaseProblem, err);
             }
@@ -404,7 +404,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
 
         public DataTable GetValidCleanupAssetVersionInfo(string assetId, bool deleteLabels, out int deletableLabels)
         {
-            TraceOut("GetValidCleanupAssetVersionInfo", 100);
+            TraceOut("GetValidCleanupAssetVersionInfo", TraceConstants.VERBOSITY_INFO_LOW);
 
             SqlCommand sqc = new SqlCommand("arch_GetValidCleanupAssetVersionInfo");
             sqc.CommandType = CommandType.StoredProcedure;
@@ -421,19 +421,19 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             deletableLabels = Convert.ToInt32(isLabeledSqlParameter.Value);
 
             int opResult = Convert.ToInt32(sqc.Parameters["@Result"].Value);
-            TraceOut("GetValidCleanupAssetVersionInfo", "RESULT = " + opResult.ToString(), 200);
+            TraceOut("GetValidCleanupAssetVersionInfo", "RESULT = " + opResult.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
             switch (opResult)
             {
                 case 1:
                     {
                         string msg = _assetNotFoundInDatabaseTraceMessage + assetId;
-                        TraceOut("GetValidCleanupAssetVersionInfo", msg, 1300);
+                        TraceOut("GetValidCleanupAssetVersionInfo", msg, TraceConstants.VERBOSITY_WARNING_HIGH);
                         throw new AssetNotFoundInDatabaseException(DatabaseResources.AssetNotFoundInDb);
                     }
                 default:
                     {
-                        TraceOut("GetValidCleanupAssetVersionInfo", _databaseProblemTraceMessage, 2300);
+                        TraceOut("GetValidCleanupAssetVersionInfo", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                         throw new AosDatabaseProblemException(DatabaseResources.DatabaseProblem);
                     }
                 case 0:
@@ -446,7 +446,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
 
         public DataTable GetDeleteAssetVersionsInfo(string assetId, int beginVersionNumber, int endVersionNumber, bool deleteLabels)
         {
-            TraceOut("GetDeleteAssetVersionsInfo", 100);
+            TraceOut("GetDeleteAssetVersionsInfo", TraceConstants.VERBOSITY_INFO_LOW);
 
             SqlCommand sqc = new SqlCommand("arch_GetCleanupAssetVersionInfoVersionRange");
             sqc.CommandType = CommandType.StoredProcedure;
@@ -463,17 +463,17 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             dsVersionInfo.Tables[1].TableName = "Versions";
 
             int opResult = Convert.ToInt32((sqc.Parameters["@Result"].Value));
-            TraceOut("GetDeleteAssetVersionsInfo", "RESULT = " + opResult.ToString(), 200);
+            TraceOut("GetDeleteAssetVersionsInfo", "RESULT = " + opResult.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
             switch (opResult)
             {
                 case 1:
                     {
-                        TraceOut("GetDeleteAssetVersionsInfo", "Asset not found in database. " + assetId, 1300);
+                        TraceOut("GetDeleteAssetVersionsInfo", "Asset not found in database. " + assetId, TraceConstants.VERBOSITY_WARNING_HIGH);
                         throw new AssetNotFoundInDatabaseException(DatabaseResources.AssetNotFoundInDb);
                     }
                 default:
                     {
-                        TraceOut("GetDeleteAssetVersionsInfo", _databaseProblemTraceMessage, 2300);
+                        TraceOut("GetDeleteAssetVersionsInfo", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                         throw new AosDatabaseProblemException(DatabaseResources.DatabaseProblem);
                     }
                 case 0:
@@ -488,7 +488,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         public DataTable GetDeleteAssetVersionsInfo(string assetId, DateTime beginCreateDate,
             DateTime endCreateDate, int minNumberVersionsToKeep, bool deleteLabels)
         {
-            TraceOut("GetDeleteAssetVersionsInfo", 100);
+            TraceOut("GetDeleteAssetVersionsInfo", TraceConstants.VERBOSITY_INFO_LOW);
 
             SqlCommand sqc = new SqlCommand("arch_GetCleanupAssetVersionInfoDateRange");
             sqc.CommandType = CommandType.StoredProcedure;
@@ -511,17 +511,17 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             dsVersionInfo.Tables[1].TableName = "Versions";
 
             int opResult = Convert.ToInt32((sqc.Parameters["@Result"].Value));
-            TraceOut("GetDeleteAssetVersionsInfo", "RESULT = " + opResult.ToString(), 200);
+            TraceOut("GetDeleteAssetVersionsInfo", "RESULT = " + opResult.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
             switch (opResult)
             {
                 case 1:
                     {
-                        TraceOut("GetDeleteAssetVersionsInfo", "Asset not found in database. " + assetId, 1300);
+                        TraceOut("GetDeleteAssetVersionsInfo", "Asset not found in database. " + assetId, TraceConstants.VERBOSITY_WARNING_HIGH);
                         throw new AssetNotFoundInDatabaseException(DatabaseResources.AssetNotFoundInDb);
                     }
                 default:
                     {
-                        TraceOut("GetDeleteAssetVersionsInfo", _databaseProblemTraceMessage, 2300);
+                        TraceOut("GetDeleteAssetVersionsInfo", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                         throw new AosDatabaseProblemException(DatabaseResources.DatabaseProblem);
                     }
                 case 0:
@@ -537,7 +537,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         private DataTable MarkVersionsNotToDelete(string assetId, DataSet dsVersionInfo, int minNumberVersionsToKeep,
             int preceedingVersionCount, bool isDateCriteria, bool deleteLabels)
         {
-            TraceOut("MarkVersionsNotToDelete", 100);
+            TraceOut("MarkVersionsNotToDelete", TraceConstants.VERBOSITY_INFO_LOW);
 
             dsVersionInfo.Tables["Versions"].Columns.Add("Successful", typeof(bool));
             dsVersionInfo.Tables["Versions"].Columns.Add("FailedReason", typeof(FileCleanupFailedReason));
@@ -626,7 +626,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
 
         public FileCleanupFailedReason DeleteAssetVersion(string assetId, string versionId)
         {
-            TraceOut("DeleteAssetVersion", 100);
+            TraceOut("DeleteAssetVersion", TraceConstants.VERBOSITY_INFO_LOW);
 
             SqlCommand sqc = new SqlCommand("arch_DeleteAssetVersion");
             sqc.CommandType = CommandType.StoredProcedure;
@@ -640,7 +640,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             ExecuteNonQuery(sqc, 0);
 
             int opResult = Convert.ToInt32(sqc.Parameters["@Result"].Value);
-            TraceOut("DeleteAssetVersion", "RESULT = " + opResult.ToString(), 200);
+            TraceOut("DeleteAssetVersion", "RESULT = " + opResult.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
             switch (opResult)
             {
@@ -654,7 +654,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                     }
                 default:
                     {
-                        TraceOut("DeleteAssetVersion", _databaseProblemTraceMessage, 2300);
+                        TraceOut("DeleteAssetVersion", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                         throw new AosDatabaseProblemException(DatabaseResources.DatabaseProblem);
                     }
 
@@ -663,7 +663,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
 
         public DataTable GetContainItemBinders(string contentItemId, string contentItemVersionId)
         {
-            TraceOut("GetContainItemBinders", 100);
+            TraceOut("GetContainItemBinders", TraceConstants.VERBOSITY_INFO_LOW);
 
             SqlCommand sqc = new SqlCommand("arch_GetContainItemBinders");
             sqc.CommandType = CommandType.StoredProcedure;
@@ -678,17 +678,17 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             dsVersionInfo.Tables[0].TableName = "BinderVersions";
 
             int opResult = Convert.ToInt32((sqc.Parameters["@Result"].Value));
-            TraceOut("GetContainItemBinders", "RESULT = " + opResult.ToString(), 200);
+            TraceOut("GetContainItemBinders", "RESULT = " + opResult.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
             switch (opResult)
             {
                 case 1:
                     {
-                        TraceOut("GetContainItemBinders", "Asset not found in database. " + contentItemId, 1300);
+                        TraceOut("GetContainItemBinders", "Asset not found in database. " + contentItemId, TraceConstants.VERBOSITY_WARNING_HIGH);
                         throw new AssetNotFoundInDatabaseException(DatabaseResources.AssetNotFoundInDb);
                     }
                 default:
                     {
-                        TraceOut("GetContainItemBinders", _databaseProblemTraceMessage, 2300);
+                        TraceOut("GetContainItemBinders", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                         throw new AosDatabaseProblemException(DatabaseResources.DatabaseProblem);
                     }
                 case 0:

@@ -12,6 +12,7 @@ using FTTrace = TorvaZa.FactoryTalk.TraceDiagnostics.FTTrace;
 using TorvaZa.FactoryTalk.TraceDiagnostics;
 
 using TorvaZa.FTAssetCentre.ArchiveCommon;
+using TorvaZa.FTAssetCentre.Common;
 using AosDatabaseProblemException = TorvaZa.FTAssetCentre.AosCommon.AosDatabaseProblemException;
 using AosDatabaseConnectionFailureException = TorvaZa.FTAssetCentre.AosCommon.AosDatabaseConnectionFailureException;
 using AssetNotFoundInDatabaseException = TorvaZa.FTAssetCentre.AosCommon.AssetNotFoundInDatabaseException;
@@ -67,7 +68,7 @@ internal partial class ArchiveSqlServer : IArchiveDB
 	// ************************************************************************
 	public bool GetFileChecksums(string fileId, string versionId, out uint checksumCRC32, out byte[] checksumSHA1)
 	{
-		TraceOut("GetFileChecksums", 100);
+		TraceOut("GetFileChecksums", TraceConstants.VERBOSITY_INFO_LOW);
 
 		bool found = true;
 		// UInt32.MaxValue stands for "no CRC32 stored". A stored CRC32 that really equals
@@ -112,7 +113,7 @@ internal partial class ArchiveSqlServer : IArchiveDB
 			// The lookup counts as not found only when both checksums are absent. Either one alone
 			// is enough for the caller to verify the file.
 			found = false;
-			TraceOut("GetFileChecksums", "File binary not found in database.", 2200);
+			TraceOut("GetFileChecksums", "File binary not found in database.", TraceConstants.VERBOSITY_ERROR_MEDIUM);
 		}
 
 		// A false result means neither output was filled. checksumCRC32 stays at UInt32.MaxValue
@@ -137,7 +138,7 @@ internal partial class ArchiveSqlServer : IArchiveDB
 		out string                  inUseUncPath)
     {
 
-        TraceOut("ReadFileChunkStart", 100);
+        TraceOut("ReadFileChunkStart", TraceConstants.VERBOSITY_INFO_LOW);
 
 		// Give every out value a default first. The early return and the non-success results below
 		// leave them exactly as set here.
@@ -192,7 +193,7 @@ internal partial class ArchiveSqlServer : IArchiveDB
         // Get the result
         int result = Convert.ToInt32(cmd.Parameters["@Result"].Value);
 
-        TraceOut("ReadFileChunkStart", "RESULT = " + result.ToString(), 200);
+        TraceOut("ReadFileChunkStart", "RESULT = " + result.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
         // Results other than 0 to 3 are a database problem.
         switch (result)
@@ -231,7 +232,7 @@ internal partial class ArchiveSqlServer : IArchiveDB
 				break;
 
             case 1:     // asset not found
-                TraceOut("ReadFileChunkStart", _assetNotFoundInDatabaseTraceMessage, 2300);
+                TraceOut("ReadFileChunkStart", _assetNotFoundInDatabaseTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                 // An unknown asset is an error here. By contrast, a version without file data
                 // (results 2 and 3) only sets a flag.
                 throw new AssetNotFoundInDatabaseException(Res.DatabaseResources.AssetNotFoundInDb);
@@ -242,11 +243,11 @@ internal partial class ArchiveSqlServer : IArchiveDB
 			    // back through the ref parameter so the caller can report which version had no
 			    // data.
 			    noFileImageData = true;
-                TraceOut("ReadFileChunkStart", "There is no file data for this version.", 200);
+                TraceOut("ReadFileChunkStart", "There is no file data for this version.", TraceConstants.VERBOSITY_INFO_MEDIUM);
 				break;
 
             default:
-                TraceOut("ReadFileChunkStart", _databaseProblemTraceMessage, 2300);
+                TraceOut("ReadFileChunkStart", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                 throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
         }
     }
@@ -257,7 +258,7 @@ internal partial class ArchiveSqlServer : IArchiveDB
     public void ReadFileChunk(string fileId, string versionId, int offset,
         int size, out byte[] buffer)
     {
-        TraceOut("ReadFileChunk", 100);
+        TraceOut("ReadFileChunk", TraceConstants.VERBOSITY_INFO_LOW);
 
         // Each chunk opens its own connection, which is disposed when the call returns. A caller
         // reading many chunks pays one open per chunk.
@@ -273,7 +274,7 @@ internal partial class ArchiveSqlServer : IArchiveDB
                 TraceOut(
                     "ReadFileChunk",
                     "Error opening connection : " + exc.Message,
-                    1300);
+                    TraceConstants.VERBOSITY_WARNING_HIGH);
 
                 // The open failure is wrapped as a connection failure, distinct from the database
                 // problem thrown for failures later on.
@@ -312,7 +313,7 @@ internal partial class ArchiveSqlServer : IArchiveDB
 
                         if (cbSize != size)
                         {
-                            TraceOut("ReadFileChunk", "There was a problem reading a file chunk.", 2300);
+                            TraceOut("ReadFileChunk", "There was a problem reading a file chunk.", TraceConstants.VERBOSITY_ERROR_HIGH);
 
                             // This exception is raised inside the try, so the catch below wraps it
                             // again. The outer exception is DatabaseProblem and
@@ -325,7 +326,7 @@ internal partial class ArchiveSqlServer : IArchiveDB
                 }
                 catch (Exception exc)
                 {
-                    TraceOut("ReadFileChunk", exc.Message, 2300);
+                    TraceOut("ReadFileChunk", exc.Message, TraceConstants.VERBOSITY_ERROR_HIGH);
 
                     // CheckConnectionState runs before the generic wrap, so a lost connection can
                     // be reported differently from a failed read.
@@ -350,7 +351,7 @@ internal partial class ArchiveSqlServer : IArchiveDB
     // ************************************************************************
     public void ReadChunkCompleteGet(string assetPath, string assetId, string versionId, string userComments, string user, bool writeActionLogEntry)
     {
-        TraceOut("ReadChunkCompleteGet", 100);
+        TraceOut("ReadChunkCompleteGet", TraceConstants.VERBOSITY_INFO_LOW);
 
         SqlCommand cmd = new SqlCommand("arch_ReadChunkCompleteGet");
         cmd.CommandType = CommandType.StoredProcedure;
@@ -374,7 +375,7 @@ internal partial class ArchiveSqlServer : IArchiveDB
         // Get the result
         int result = Convert.ToInt32(cmd.Parameters["@Result"].Value);
 
-        TraceOut("ReadChunkCompleteGet", "RESULT = " + result.ToString(), 200);
+        TraceOut("ReadChunkCompleteGet", "RESULT = " + result.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
         // Any non-zero result throws. Completion either succeeds fully or surfaces as a database
         // problem.
@@ -384,7 +385,7 @@ internal partial class ArchiveSqlServer : IArchiveDB
                 break;
                 // database problem
             default:
-                TraceOut("ReadChunkCompleteGet", _databaseProblemTraceMessage, 2300);
+                TraceOut("ReadChunkCompleteGet", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                 throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
         }
     }
@@ -395,7 +396,7 @@ internal partial class ArchiveSqlServer : IArchiveDB
     // ************************************************************************
     public byte[] ReadFileGroupChunk(DataTable fileGroupInfo)
     {
-        TraceOut("ReadFileGroupChunk", 100);
+        TraceOut("ReadFileGroupChunk", TraceConstants.VERBOSITY_INFO_LOW);
 
         byte[] zipFile = null;
         byte[] fileBytes = null;
@@ -449,7 +450,7 @@ internal partial class ArchiveSqlServer : IArchiveDB
                                 // A short read fails the whole group. No partial zip is returned.
                                 if (cbSize != lengthToRead)
                                 {
-                                    TraceOut("ReadFileGroupChunk", "There was a problem reading a file chunk.", 2300);
+                                    TraceOut("ReadFileGroupChunk", "There was a problem reading a file chunk.", TraceConstants.VERBOSITY_ERROR_HIGH);
 
                                     throw new AosDatabaseProblemException(Res.DatabaseResources.ProblemReadingFileChunk);
                                 }
@@ -463,7 +464,7 @@ internal partial class ArchiveSqlServer : IArchiveDB
                         }
                         catch (Exception exc)
                         {
-                            TraceOut("ReadFileGroupChunk", exc.Message, 2300);
+                            TraceOut("ReadFileGroupChunk", exc.Message, TraceConstants.VERBOSITY_ERROR_HIGH);
 
                             CheckConnectionState(conn, exc);
 
@@ -498,7 +499,7 @@ internal partial class ArchiveSqlServer : IArchiveDB
 		string fileName, bool checkIfAssetNameAlreadyExists, out bool assetNameAlreadyExists
 	)
     {
-        TraceOut("WriteFileChunkStart", 100);
+        TraceOut("WriteFileChunkStart", TraceConstants.VERBOSITY_INFO_LOW);
 
         // Initialize output parameter value
         assetNameAlreadyExists = false;
@@ -521,7 +522,7 @@ internal partial class ArchiveSqlServer : IArchiveDB
         // Get the result
         int result = Convert.ToInt32(cmd.Parameters["@Result"].Value);
 
-        TraceOut("WriteFileChunkStart", "RESULT = " + result.ToString(), 200);
+        TraceOut("WriteFileChunkStart", "RESULT = " + result.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
         // In C#, the order of case labels does not matter. Here 1 and any unknown result throw, 2
         // only sets the flag, and 0 succeeds.
@@ -531,13 +532,13 @@ internal partial class ArchiveSqlServer : IArchiveDB
 			// whether to cancel the write.
 			case 2:
 				assetNameAlreadyExists = true;
-				TraceOut("WriteFileChunkStart", "Asset with that name already exists.", 1200);
+				TraceOut("WriteFileChunkStart", "Asset with that name already exists.", TraceConstants.VERBOSITY_WARNING_MEDIUM);
                 break;
 
             // database problem
             case 1:
             default:
-                TraceOut("WriteFileChunkStart", _databaseProblemTraceMessage, 2300);
+                TraceOut("WriteFileChunkStart", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                 throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
 
             // success
@@ -552,7 +553,7 @@ internal partial class ArchiveSqlServer : IArchiveDB
     public void WriteFileChunk(Guid fileId, Guid versionId,
         int offset, byte[] buffer)
     {
-        TraceOut("WriteFileChunk:", 100);
+        TraceOut("WriteFileChunk:", TraceConstants.VERBOSITY_INFO_LOW);
 
         SqlCommand cmd = new SqlCommand("arch_WriteFileChunk");
         cmd.CommandType = CommandType.StoredProcedure;
@@ -571,7 +572,7 @@ internal partial class ArchiveSqlServer : IArchiveDB
         // Get the result
         int result = Convert.ToInt32(cmd.Parameters["@Result"].Value);
 
-        TraceOut("WriteFileChunk:", "RESULT = " + result.ToString(), 200);
+        TraceOut("WriteFileChunk:", "RESULT = " + result.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
         // Only 0 is success. Result 99 gets its own message so a buffer write failure can be told
         // apart from any other database problem.
@@ -579,12 +580,12 @@ internal partial class ArchiveSqlServer : IArchiveDB
         {   
             // problem reading buffer while writing to database file
             case 99:
-                TraceOut("WriteFileChunk:", "There was a problem writing a file chunk.", 2300);
+                TraceOut("WriteFileChunk:", "There was a problem writing a file chunk.", TraceConstants.VERBOSITY_ERROR_HIGH);
                 throw new AosDatabaseProblemException(Res.DatabaseResources.ProblemWritingFileChunk);
 
             // database problem
             default:
-                TraceOut("WriteFileChunk:", _databaseProblemTraceMessage, 2300);
+                TraceOut("WriteFileChunk:", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                 throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
 
             // success
@@ -599,7 +600,7 @@ internal partial class ArchiveSqlServer : IArchiveDB
     // ************************************************************************
     public void WriteFileChunkCancel(Guid fileId, string versionId)
     {
-        TraceOut("WriteFileChunkCancel:", 100);
+        TraceOut("WriteFileChunkCancel:", TraceConstants.VERBOSITY_INFO_LOW);
 
         SqlCommand cmd = new SqlCommand("arch_WriteFileChunkCancel");
         cmd.CommandType = CommandType.StoredProcedure;
@@ -619,7 +620,7 @@ internal partial class ArchiveSqlServer : IArchiveDB
     // ************************************************************************
     public void WriteFileChunkCancelAndUndoCheckOut(string fileId, string versionId)
     {
-        TraceOut("WriteFileChunkCancelAndUndoCheckOut:", 100);
+        TraceOut("WriteFileChunkCancelAndUndoCheckOut:", TraceConstants.VERBOSITY_INFO_LOW);
 
         SqlCommand cmd = new SqlCommand("arch_WriteFileChunkCancelAndUndoCheckOut");
         cmd.CommandType = CommandType.StoredProcedure;
@@ -637,13 +638,13 @@ internal partial class ArchiveSqlServer : IArchiveDB
         // Get the result
         int result = Convert.ToInt32(cmd.Parameters["@Result"].Value);
 
-        TraceOut("WriteFileChunkCancelAndUndoCheckOut:", "RESULT = " + result.ToString(), 200);
+        TraceOut("WriteFileChunkCancelAndUndoCheckOut:", "RESULT = " + result.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
         switch (result)
         {
             // database problem
             default:
-                TraceOut("WriteFileChunkCancelAndUndoCheckOut:", _databaseProblemTraceMessage, 2300);
+                TraceOut("WriteFileChunkCancelAndUndoCheckOut:", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                 throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
                 
             // success
@@ -665,7 +666,7 @@ internal partial class ArchiveSqlServer : IArchiveDB
 		out bool assetNameAlreadyExists
 	)
     {
-        TraceOut("WriteFileChunkCompleteAdd", 100);
+        TraceOut("WriteFileChunkCompleteAdd", TraceConstants.VERBOSITY_INFO_LOW);
 
 		// The full asset path is the parent path plus "/" plus the name. For example,
 		// "Plant/Line1" with "a.acd" gives "Plant/Line1/a.acd". The CRC below is computed on that
@@ -709,13 +710,13 @@ internal partial class ArchiveSqlServer : IArchiveDB
         // Get the result
         int result = Convert.ToInt32(cmd.Parameters["@Result"].Value);
 
-        TraceOut("WriteFileChunkCompleteAdd", "RESULT = " + result.ToString(), 200);
+        TraceOut("WriteFileChunkCompleteAdd", "RESULT = " + result.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
         switch (result)
         {
             // checksums did not match
             case 1:
-                TraceOut("WriteFileChunkCompleteAdd", _checksumMismatchTraceMessage, 2300);
+                TraceOut("WriteFileChunkCompleteAdd", _checksumMismatchTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                 throw new AosDatabaseProblemException(Res.DatabaseResources.ChecksumMismatch);
 
 			// asset with that name already exists
@@ -728,7 +729,7 @@ internal partial class ArchiveSqlServer : IArchiveDB
                     if (result == 2)
                     {
                         assetNameAlreadyExists = true;
-                        TraceOut("WriteFileChunkCompleteAdd", "Asset with that name already exists.", 1200);
+                        TraceOut("WriteFileChunkCompleteAdd", "Asset with that name already exists.", TraceConstants.VERBOSITY_WARNING_MEDIUM);
                     }
 
                     List<string> fileList = new List<string> { fileId };
@@ -739,7 +740,7 @@ internal partial class ArchiveSqlServer : IArchiveDB
 
 			// database problem
 			default:
-                TraceOut("WriteFileChunkCompleteAdd", _databaseProblemTraceMessage, 2300);
+                TraceOut("WriteFileChunkCompleteAdd", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                 throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
         }
     }
@@ -755,7 +756,7 @@ internal partial class ArchiveSqlServer : IArchiveDB
 	)
 	{
 
-		TraceOut("WriteFileChunkCompleteCopy", 100);
+		TraceOut("WriteFileChunkCompleteCopy", TraceConstants.VERBOSITY_INFO_LOW);
 
 		// Initialize output parameter value
 		assetNameAlreadyExists = false;
@@ -794,13 +795,13 @@ internal partial class ArchiveSqlServer : IArchiveDB
         // Get the result
         int result = Convert.ToInt32(cmd.Parameters["@Result"].Value);
 
-        TraceOut("WriteFileChunkCompleteCopy", "RESULT = " + result.ToString(), 200);
+        TraceOut("WriteFileChunkCompleteCopy", "RESULT = " + result.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
         switch (result)
         {
             // checksums did not match
             case 1:
-                TraceOut("WriteFileChunkCompleteCopy", _checksumMismatchTraceMessage, 2300);
+                TraceOut("WriteFileChunkCompleteCopy", _checksumMismatchTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                 throw new AosDatabaseProblemException(Res.DatabaseResources.ChecksumMismatch);
 
 			// asset with that name already exists
@@ -811,7 +812,7 @@ internal partial class ArchiveSqlServer : IArchiveDB
                     if (result == 2)
                     {
                         assetNameAlreadyExists = true;
-                        TraceOut("WriteFileChunkCompleteCopy", "Asset with that name already exists.", 1200);
+                        TraceOut("WriteFileChunkCompleteCopy", "Asset with that name already exists.", TraceConstants.VERBOSITY_WARNING_MEDIUM);
                     }
 
                     // Cleanup applies to the destination id, because that is the asset that
@@ -823,7 +824,7 @@ internal partial class ArchiveSqlServer : IArchiveDB
 
 			// database problem
 			default:
-                TraceOut("WriteFileChunkCompleteCopy", _databaseProblemTraceMessage, 2300);
+                TraceOut("WriteFileChunkCompleteCopy", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                 throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
         }
 	}
@@ -836,7 +837,7 @@ internal partial class ArchiveSqlServer : IArchiveDB
 		string parentId, string binderName, bool checkIfAssetNameAlreadyExists,
 		out bool assetNameAlreadyExists)
     {
-        TraceOut("WriteFileGroupChunkStart", 100);
+        TraceOut("WriteFileGroupChunkStart", TraceConstants.VERBOSITY_INFO_LOW);
 
         // Initialize output parameter value
         assetNameAlreadyExists = false;
@@ -877,14 +878,14 @@ internal partial class ArchiveSqlServer : IArchiveDB
                 // Get the result
                 result = Convert.ToInt32(cmd.Parameters["@Result"].Value);
 
-                TraceOut("WriteFileGroupChunkStart", "RESULT = " + result.ToString(), 200);
+                TraceOut("WriteFileGroupChunkStart", "RESULT = " + result.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
 
                 switch (result)
                 {
                     // asset with that name already exists
                     case 2:
                         assetNameAlreadyExists = true;
-                        TraceOut("WriteFileGroupChunkStart", "Asset with that name already exists.", 1200);
+                        TraceOut("WriteFileGroupChunkStart", "Asset with that name already exists.", TraceConstants.VERBOSITY_WARNING_MEDIUM);
                         break;
 
                     // database problem
@@ -892,7 +893,7 @@ internal partial class ArchiveSqlServer : IArchiveDB
                     // Result 1 or any unknown result aborts the loop. Files already started stay
                     // started; this method does not cancel them.
                     default:
-                        TraceOut("WriteFileGroupChunkStart", _databaseProblemTraceMessage, 2300);
+                        TraceOut("WriteFileGroupChunkStart", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                         throw new AosDatabaseProblemException(Res.DatabaseResources.DatabaseProblem);
 
                     // success

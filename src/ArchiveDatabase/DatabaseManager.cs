@@ -2,6 +2,7 @@ using TorvaZa.FactoryTalk.TraceDiagnostics; // Implement FactoryTalk Diagnostics
 using System.Diagnostics;
 using TorvaZa.FactoryTalk.ExceptionManagement; // Implements FactoryTalk Exception Management (SwallowException)
 using System;
+using TorvaZa.FTAssetCentre.Common;
 
 namespace TorvaZa.FTAssetCentre.ArchiveDatabase
 {
@@ -31,7 +32,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
         /// </summary>
         public DatabaseManager()
         {
-            TraceOut("DatabaseManager", 100);
+            TraceOut("DatabaseManager", TraceConstants.VERBOSITY_INFO_LOW);
 
             // CodeBase is the location of the ORIGINAL assembly. Shadow copies will have a different CodeBase than Location.
             string executingAssemblyPath = System.Reflection.Assembly.GetExecutingAssembly().CodeBase;
@@ -42,7 +43,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             // Instantiate and load config file
             TorvaZa.FTAssetCentre.DataSourceConfiguration.DataSourceConfig _dataSourceConfig = new TorvaZa.FTAssetCentre.DataSourceConfiguration.DataSourceConfig(configFilePath);
 
-            TraceOut("DatabaseManager", "Setting DataSourceConfig file to: " + configFilePath, 200);
+            TraceOut("DatabaseManager", "Setting DataSourceConfig file to: " + configFilePath, TraceConstants.VERBOSITY_INFO_MEDIUM);
 
             try
             {
@@ -50,7 +51,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             }
             catch (Exception eX)
             {
-                TraceOut("DatabaseManager", eX.Message, 2300);
+                TraceOut("DatabaseManager", eX.Message, TraceConstants.VERBOSITY_ERROR_HIGH);
                 Exception cloneEx = ExceptionManager.CloneException(Res.DatabaseResources.ErrorInitDataSourceConfig, eX);
                 throw cloneEx; // All exceptions are AOS exceptions by default (like AosException)
             }
