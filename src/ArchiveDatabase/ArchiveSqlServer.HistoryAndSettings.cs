@@ -27,9 +27,9 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             TraceOut("GetAsset", TraceConstants.VERBOSITY_INFO_LOW);
             SqlCommand aCommand = new SqlCommand("arch_GetAsset");
             aCommand.CommandType = CommandType.StoredProcedure;
-            aCommand.Parameters.Add("@AssetId", SqlDbType.NVarChar, 0x24).Value = assetId;
-            SqlParameter item = aCommand.Parameters.Add("@Result", SqlDbType.Int);
-            item.Direction = ParameterDirection.Output;
+            aCommand.Parameters.Add("@AssetId", SqlDbType.NVarChar, 36).Value = assetId;
+            SqlParameter resultParameter = aCommand.Parameters.Add("@Result", SqlDbType.Int);
+            resultParameter.Direction = ParameterDirection.Output;
             DataSet dataSet = GetDataSet(aCommand);
             // Tables are named only when the procedure returns exactly three result sets. With any
             // other count they keep their default names, so lookups by these names would fail.
@@ -39,18 +39,18 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 dataSet.Tables[1].TableName = "VersionedAssetProperties";
                 dataSet.Tables[2].TableName = "LinkAssetProperties";
             }
-            int num = Convert.ToInt32(aCommand.Parameters["@Result"].Value);
-            TraceOut("GetAsset", "RESULT = " + num.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
+            int result = Convert.ToInt32(aCommand.Parameters["@Result"].Value);
+            TraceOut("GetAsset", "RESULT = " + result.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
             // Result 1 is traced on its own first, then falls into the shared return below
             // together with 0.
-            switch (num)
+            switch (result)
             {
                 case 1:
                     TraceOut("GetAsset", _assetNotFoundInDatabaseTraceMessage, TraceConstants.VERBOSITY_INFO_MEDIUM);
                     break;
             }
             // Any result other than 0 or 1 is treated as a database problem.
-            switch (num)
+            switch (result)
             {
                 case 0:
                 case 1:
@@ -89,7 +89,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 aCommand = new SqlCommand("arch_GetLinkActivityLogHistory");
             }
             aCommand.CommandType = CommandType.StoredProcedure;
-            aCommand.Parameters.Add("@AssetId", SqlDbType.NVarChar, 0x24).Value = assetId;
+            aCommand.Parameters.Add("@AssetId", SqlDbType.NVarChar, 36).Value = assetId;
             aCommand.Parameters.Add("@RecordCount", SqlDbType.Int).Value = recordCount;
             aCommand.Parameters.Add("@FromDate", SqlDbType.DateTime).Value = null;
             aCommand.Parameters.Add("@ToDate", SqlDbType.DateTime).Value = null;
@@ -100,8 +100,8 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 aCommand.Parameters.Add("@VersionActivitiesOnly", SqlDbType.Bit).Value = versionActivitiesOnly;
             }
             aCommand.Parameters.Add("@LastId", SqlDbType.BigInt).Value = lastId;
-            SqlParameter item = aCommand.Parameters.Add("@Result", SqlDbType.Int);
-            item.Direction = ParameterDirection.Output;
+            SqlParameter resultParameter = aCommand.Parameters.Add("@Result", SqlDbType.Int);
+            resultParameter.Direction = ParameterDirection.Output;
             DataSet dataSet = GetDataSet(aCommand, 0);
             // The second result set carries the next cursor value. A DBNull there resets lastId to
             // 0. If the procedure does not return exactly two tables, lastId keeps the value the
@@ -117,11 +117,11 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                     lastId = 0L;
                 }
             }
-            int num = Convert.ToInt32(aCommand.Parameters["@Result"].Value);
-            TraceOut("GetAssetActivityLogHistory", "RESULT = " + num.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
+            int result = Convert.ToInt32(aCommand.Parameters["@Result"].Value);
+            TraceOut("GetAssetActivityLogHistory", "RESULT = " + result.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
             // Unlike GetAsset, a result of 1 here throws AssetNotFoundInDatabaseException instead
             // of returning data.
-            switch (num)
+            switch (result)
             {
                 case 1:
                     TraceOut("GetAssetActivityLogHistory", TorvaZa.FTAssetCentre.Res.DatabaseResources.AssetNotFoundInDb, TraceConstants.VERBOSITY_ERROR_HIGH);
@@ -161,7 +161,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 aCommand = new SqlCommand("arch_GetLinkActivityLogHistory");
             }
             aCommand.CommandType = CommandType.StoredProcedure;
-            aCommand.Parameters.Add("@AssetId", SqlDbType.NVarChar, 0x24).Value = assetId;
+            aCommand.Parameters.Add("@AssetId", SqlDbType.NVarChar, 36).Value = assetId;
             aCommand.Parameters.Add("@RecordCount", SqlDbType.Int).Value = recordCount;
             aCommand.Parameters.Add("@FromDate", SqlDbType.DateTime).Value = fromDate;
             aCommand.Parameters.Add("@ToDate", SqlDbType.DateTime).Value = toDate;
@@ -170,8 +170,8 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 aCommand.Parameters.Add("@VersionActivitiesOnly", SqlDbType.Bit).Value = versionActivitiesOnly;
             }
             aCommand.Parameters.Add("@LastId", SqlDbType.BigInt).Value = lastId;
-            SqlParameter item = aCommand.Parameters.Add("@Result", SqlDbType.Int);
-            item.Direction = ParameterDirection.Output;
+            SqlParameter resultParameter = aCommand.Parameters.Add("@Result", SqlDbType.Int);
+            resultParameter.Direction = ParameterDirection.Output;
             DataSet dataSet = GetDataSet(aCommand, 0);
             // The cursor update runs before the result check, so lastId may already be changed
             // when a not-found or problem exception is thrown.
@@ -186,9 +186,9 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                     lastId = 0L;
                 }
             }
-            int num = Convert.ToInt32(aCommand.Parameters["@Result"].Value);
-            TraceOut("GetAssetActivityLogHistory", "RESULT = " + num.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
-            switch (num)
+            int result = Convert.ToInt32(aCommand.Parameters["@Result"].Value);
+            TraceOut("GetAssetActivityLogHistory", "RESULT = " + result.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
+            switch (result)
             {
                 case 1:
                     TraceOut("GetAssetActivityLogHistory", _assetNotFoundInDatabaseTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
@@ -211,18 +211,18 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             TraceOut("GetItemLabels", TraceConstants.VERBOSITY_INFO_LOW);
             SqlCommand aCommand = new SqlCommand("arch_GetItemLabels");
             aCommand.CommandType = CommandType.StoredProcedure;
-            aCommand.Parameters.Add("@AssetId", SqlDbType.NVarChar, 0x24).Value = assetId;
-            SqlParameter item = aCommand.Parameters.Add("@Result", SqlDbType.Int);
-            item.Direction = ParameterDirection.Output;
+            aCommand.Parameters.Add("@AssetId", SqlDbType.NVarChar, 36).Value = assetId;
+            SqlParameter resultParameter = aCommand.Parameters.Add("@Result", SqlDbType.Int);
+            resultParameter.Direction = ParameterDirection.Output;
             DataSet dataSet = GetDataSet(aCommand);
             // The table is named "ItemLabels" only when exactly one result set comes back.
             if (dataSet.Tables.Count == 1)
             {
                 dataSet.Tables[0].TableName = "ItemLabels";
             }
-            int num = Convert.ToInt32(aCommand.Parameters["@Result"].Value);
-            TraceOut("GetItemLabels", "RESULT = " + num.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
-            switch (num)
+            int result = Convert.ToInt32(aCommand.Parameters["@Result"].Value);
+            TraceOut("GetItemLabels", "RESULT = " + result.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
+            switch (result)
             {
                 case 1:
                     TraceOut("GetItemLabels", _assetNotFoundInDatabaseTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
@@ -271,13 +271,13 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 aCommand.CommandType = CommandType.StoredProcedure;
                 // The container id here allows 64 characters, while asset ids elsewhere in this
                 // class are limited to 36.
-                aCommand.Parameters.Add("@AssetId", SqlDbType.NVarChar, 0x40).Value = containerAssetId;
+                aCommand.Parameters.Add("@AssetId", SqlDbType.NVarChar, 64).Value = containerAssetId;
                 aCommand.Parameters.Add("@User", SqlDbType.NVarChar, 260).Value = user;
-                aCommand.Parameters.Add("@ComputerName", SqlDbType.NVarChar, 0x80).Value = computerName;
-                SqlParameter item = aCommand.Parameters.Add("@SystemWorkingFolder", SqlDbType.NVarChar, 0x400);
-                item.Direction = ParameterDirection.Output;
-                SqlParameter parameter2 = aCommand.Parameters.Add("@PersonalWorkingFolder", SqlDbType.NVarChar, 0x400);
-                parameter2.Direction = ParameterDirection.Output;
+                aCommand.Parameters.Add("@ComputerName", SqlDbType.NVarChar, 128).Value = computerName;
+                SqlParameter systemWorkingFolderParameter = aCommand.Parameters.Add("@SystemWorkingFolder", SqlDbType.NVarChar, 1024);
+                systemWorkingFolderParameter.Direction = ParameterDirection.Output;
+                SqlParameter personalWorkingFolderParameter = aCommand.Parameters.Add("@PersonalWorkingFolder", SqlDbType.NVarChar, 1024);
+                personalWorkingFolderParameter.Direction = ParameterDirection.Output;
                 ExecuteNonQuery(aCommand);
                 if (aCommand.Parameters["@SystemWorkingFolder"].Value == DBNull.Value)
                 {
@@ -320,19 +320,19 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 // becomes "DWG". A null extension throws here, and that exception is wrapped as a
                 // database problem.
                 aCommand.Parameters.Add("@Extension", SqlDbType.NVarChar, 260).Value = extension.ToUpper().TrimStart(new char[] { '.' });
-                SqlParameter item = aCommand.Parameters.Add("@User", SqlDbType.NVarChar, 260);
-                item.Value = user;
-                item.Direction = ParameterDirection.InputOutput;
-                SqlParameter parameter2 = aCommand.Parameters.Add("@ApplicationExe", SqlDbType.NVarChar, 0x100);
-                parameter2.Direction = ParameterDirection.Output;
-                SqlParameter parameter3 = aCommand.Parameters.Add("@ApplicationName", SqlDbType.NVarChar, 0x100);
-                parameter3.Direction = ParameterDirection.Output;
-                SqlParameter parameter4 = aCommand.Parameters.Add("@AutoCheckIn", SqlDbType.Bit);
-                parameter4.Direction = ParameterDirection.Output;
-                SqlParameter parameter5 = aCommand.Parameters.Add("@MonitorType", SqlDbType.TinyInt);
-                parameter5.Direction = ParameterDirection.Output;
-                SqlParameter parameter6 = aCommand.Parameters.Add("@CommandArgument", SqlDbType.NVarChar, 0x100);
-                parameter6.Direction = ParameterDirection.Output;
+                SqlParameter userParameter = aCommand.Parameters.Add("@User", SqlDbType.NVarChar, 260);
+                userParameter.Value = user;
+                userParameter.Direction = ParameterDirection.InputOutput;
+                SqlParameter applicationExeParameter = aCommand.Parameters.Add("@ApplicationExe", SqlDbType.NVarChar, 256);
+                applicationExeParameter.Direction = ParameterDirection.Output;
+                SqlParameter applicationNameParameter = aCommand.Parameters.Add("@ApplicationName", SqlDbType.NVarChar, 256);
+                applicationNameParameter.Direction = ParameterDirection.Output;
+                SqlParameter autoCheckInParameter = aCommand.Parameters.Add("@AutoCheckIn", SqlDbType.Bit);
+                autoCheckInParameter.Direction = ParameterDirection.Output;
+                SqlParameter monitorTypeParameter = aCommand.Parameters.Add("@MonitorType", SqlDbType.TinyInt);
+                monitorTypeParameter.Direction = ParameterDirection.Output;
+                SqlParameter commandArgumentParameter = aCommand.Parameters.Add("@CommandArgument", SqlDbType.NVarChar, 256);
+                commandArgumentParameter.Direction = ParameterDirection.Output;
                 ExecuteNonQuery(aCommand);
                 if (aCommand.Parameters["@User"].Value == DBNull.Value)
                 {
@@ -464,16 +464,16 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             TraceOut("SetWorkingFolder", TraceConstants.VERBOSITY_INFO_LOW);
             SqlCommand aCommand = new SqlCommand("arch_SetWorkingFolder");
             aCommand.CommandType = CommandType.StoredProcedure;
-            aCommand.Parameters.Add("@ContainerAssetId", SqlDbType.NVarChar, 0x40).Value = containerAssetId;
-            aCommand.Parameters.Add("@WorkingFolder", SqlDbType.NVarChar, 0x400).Value = workingFolder;
+            aCommand.Parameters.Add("@ContainerAssetId", SqlDbType.NVarChar, 64).Value = containerAssetId;
+            aCommand.Parameters.Add("@WorkingFolder", SqlDbType.NVarChar, 1024).Value = workingFolder;
             aCommand.Parameters.Add("@User", SqlDbType.NVarChar, 260).Value = user;
-            aCommand.Parameters.Add("@ComputerName", SqlDbType.NVarChar, 0x80).Value = computerName;
-            SqlParameter item = aCommand.Parameters.Add("@Result", SqlDbType.Int);
-            item.Direction = ParameterDirection.Output;
+            aCommand.Parameters.Add("@ComputerName", SqlDbType.NVarChar, 128).Value = computerName;
+            SqlParameter resultParameter = aCommand.Parameters.Add("@Result", SqlDbType.Int);
+            resultParameter.Direction = ParameterDirection.Output;
             ExecuteNonQuery(aCommand);
-            int num = Convert.ToInt32(aCommand.Parameters["@Result"].Value);
-            TraceOut("SetWorkingFolder", "RESULT = " + num.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
-            if (num != 0)
+            int result = Convert.ToInt32(aCommand.Parameters["@Result"].Value);
+            TraceOut("SetWorkingFolder", "RESULT = " + result.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
+            if (result != 0)
             {
                 TraceOut("SetWorkingFolder", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                 throw new AosDatabaseProblemException(TorvaZa.FTAssetCentre.Res.DatabaseResources.DatabaseProblem);
@@ -490,21 +490,21 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             TraceOut("SetFileAssociation", TraceConstants.VERBOSITY_INFO_LOW);
             SqlCommand aCommand = new SqlCommand("arch_SetFileAssociation");
             aCommand.CommandType = CommandType.StoredProcedure;
-            aCommand.Parameters.Add("@Extension", SqlDbType.NVarChar, 0x28).Value = extension;
+            aCommand.Parameters.Add("@Extension", SqlDbType.NVarChar, 40).Value = extension;
             aCommand.Parameters.Add("@User", SqlDbType.NVarChar, 260).Value = user;
-            aCommand.Parameters.Add("@ApplicationExe", SqlDbType.NVarChar, 0x100).Value = applicationExe;
-            aCommand.Parameters.Add("@ApplicationName", SqlDbType.NVarChar, 0x100).Value = applicationName;
+            aCommand.Parameters.Add("@ApplicationExe", SqlDbType.NVarChar, 256).Value = applicationExe;
+            aCommand.Parameters.Add("@ApplicationName", SqlDbType.NVarChar, 256).Value = applicationName;
             aCommand.Parameters.Add("@AutoCheckIn", SqlDbType.Bit).Value = autoCheckIn;
             // Enum.Parse of the member's own name gives back the same enum value. It is then sent
             // as a TinyInt, so its underlying value must lie in the range 0 to 255.
             aCommand.Parameters.Add("@MonitorType", SqlDbType.TinyInt).Value = Enum.Parse(typeof(FileAssociationMonitorTypes), monitorType.ToString());
-            aCommand.Parameters.Add("@CommandArgument", SqlDbType.NVarChar, 0x100).Value = commandArgument;
-            SqlParameter item = aCommand.Parameters.Add("@Result", SqlDbType.Int);
-            item.Direction = ParameterDirection.Output;
+            aCommand.Parameters.Add("@CommandArgument", SqlDbType.NVarChar, 256).Value = commandArgument;
+            SqlParameter resultParameter = aCommand.Parameters.Add("@Result", SqlDbType.Int);
+            resultParameter.Direction = ParameterDirection.Output;
             ExecuteNonQuery(aCommand);
-            int num = Convert.ToInt32(aCommand.Parameters["@Result"].Value);
-            TraceOut("SetFileAssociation", "RESULT = " + num.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
-            switch (num)
+            int result = Convert.ToInt32(aCommand.Parameters["@Result"].Value);
+            TraceOut("SetFileAssociation", "RESULT = " + result.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
+            switch (result)
             {
                 case 0:
                     return;
@@ -522,25 +522,25 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             TraceOut("DeleteFileAssociation", TraceConstants.VERBOSITY_INFO_LOW);
             SqlCommand aCommand = new SqlCommand("arch_DeleteFileAssociation");
             aCommand.CommandType = CommandType.StoredProcedure;
-            aCommand.Parameters.Add("@Extension", SqlDbType.NVarChar, 0x28).Value = extension;
+            aCommand.Parameters.Add("@Extension", SqlDbType.NVarChar, 40).Value = extension;
             aCommand.Parameters.Add("@User", SqlDbType.NVarChar, 260).Value = user;
-            SqlParameter item = aCommand.Parameters.Add("@Result", SqlDbType.Int);
-            item.Direction = ParameterDirection.Output;
-            SqlParameter parameter2 = aCommand.Parameters.Add("@ApplicationExe", SqlDbType.NVarChar, 0x100);
-            parameter2.Direction = ParameterDirection.Output;
-            SqlParameter parameter3 = aCommand.Parameters.Add("@ApplicationName", SqlDbType.NVarChar, 0x100);
-            parameter3.Direction = ParameterDirection.Output;
-            SqlParameter parameter4 = aCommand.Parameters.Add("@AutoCheckIn", SqlDbType.Bit);
-            parameter4.Direction = ParameterDirection.Output;
-            SqlParameter parameter5 = aCommand.Parameters.Add("@MonitorType", SqlDbType.TinyInt);
-            parameter5.Direction = ParameterDirection.Output;
-            SqlParameter parameter6 = aCommand.Parameters.Add("@CommandArgument", SqlDbType.NVarChar, 0x100);
-            parameter6.Direction = ParameterDirection.Output;
+            SqlParameter resultParameter = aCommand.Parameters.Add("@Result", SqlDbType.Int);
+            resultParameter.Direction = ParameterDirection.Output;
+            SqlParameter applicationExeParameter = aCommand.Parameters.Add("@ApplicationExe", SqlDbType.NVarChar, 256);
+            applicationExeParameter.Direction = ParameterDirection.Output;
+            SqlParameter applicationNameParameter = aCommand.Parameters.Add("@ApplicationName", SqlDbType.NVarChar, 256);
+            applicationNameParameter.Direction = ParameterDirection.Output;
+            SqlParameter autoCheckInParameter = aCommand.Parameters.Add("@AutoCheckIn", SqlDbType.Bit);
+            autoCheckInParameter.Direction = ParameterDirection.Output;
+            SqlParameter monitorTypeParameter = aCommand.Parameters.Add("@MonitorType", SqlDbType.TinyInt);
+            monitorTypeParameter.Direction = ParameterDirection.Output;
+            SqlParameter commandArgumentParameter = aCommand.Parameters.Add("@CommandArgument", SqlDbType.NVarChar, 256);
+            commandArgumentParameter.Direction = ParameterDirection.Output;
             // Parameters are bound by name, so @Result being added before the other outputs does
             // not matter to the procedure.
             ExecuteNonQuery(aCommand);
-            int num = Convert.ToInt32(aCommand.Parameters["@Result"].Value);
-            TraceOut("DeleteFileAssociation", "RESULT = " + num.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
+            int result = Convert.ToInt32(aCommand.Parameters["@Result"].Value);
+            TraceOut("DeleteFileAssociation", "RESULT = " + result.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
             // All out values are filled before the result is checked. If the result is non-zero
             // they are still assigned, but the exception means the caller will not normally see
             // them.
@@ -584,7 +584,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             {
                 commandArgument = Convert.ToString(aCommand.Parameters["@CommandArgument"].Value);
             }
-            switch (num)
+            switch (result)
             {
                 case 0:
                     return;
@@ -602,13 +602,13 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             TraceOut("GetVersions", TraceConstants.VERBOSITY_INFO_LOW);
             SqlCommand aCommand = new SqlCommand("arch_GetVersions");
             aCommand.CommandType = CommandType.StoredProcedure;
-            aCommand.Parameters.Add("@AssetId", SqlDbType.NVarChar, 0x24).Value = assetId;
-            SqlParameter item = aCommand.Parameters.Add("@Result", SqlDbType.Int);
-            item.Direction = ParameterDirection.Output;
+            aCommand.Parameters.Add("@AssetId", SqlDbType.NVarChar, 36).Value = assetId;
+            SqlParameter resultParameter = aCommand.Parameters.Add("@Result", SqlDbType.Int);
+            resultParameter.Direction = ParameterDirection.Output;
             DataTable dataTable = GetDataTable(aCommand);
-            int num = Convert.ToInt32(aCommand.Parameters["@Result"].Value);
-            TraceOut("GetVersions", "RESULT = " + num.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
-            switch (num)
+            int result = Convert.ToInt32(aCommand.Parameters["@Result"].Value);
+            TraceOut("GetVersions", "RESULT = " + result.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
+            switch (result)
             {
                 case 1:
                     TraceOut("GetVersions", _assetNotFoundInDatabaseTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
@@ -627,20 +627,20 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
             TraceOut("DeleteWorkingFolder", TraceConstants.VERBOSITY_INFO_LOW);
             SqlCommand aCommand = new SqlCommand("arch_DeleteWorkingFolder");
             aCommand.CommandType = CommandType.StoredProcedure;
-            aCommand.Parameters.Add("@ContainerAssetId", SqlDbType.NVarChar, 0x40).Value = containerAssetId;
+            aCommand.Parameters.Add("@ContainerAssetId", SqlDbType.NVarChar, 64).Value = containerAssetId;
             aCommand.Parameters.Add("@User", SqlDbType.NVarChar, 260).Value = user;
-            aCommand.Parameters.Add("@ComputerName", SqlDbType.NVarChar, 0x80).Value = computerName;
-            SqlParameter item = aCommand.Parameters.Add("@WorkingFolder", SqlDbType.NVarChar, 0x400);
-            item.Direction = ParameterDirection.Output;
-            SqlParameter parameter2 = aCommand.Parameters.Add("@Result", SqlDbType.Int);
-            parameter2.Direction = ParameterDirection.Output;
+            aCommand.Parameters.Add("@ComputerName", SqlDbType.NVarChar, 128).Value = computerName;
+            SqlParameter workingFolderParameter = aCommand.Parameters.Add("@WorkingFolder", SqlDbType.NVarChar, 1024);
+            workingFolderParameter.Direction = ParameterDirection.Output;
+            SqlParameter resultParameter = aCommand.Parameters.Add("@Result", SqlDbType.Int);
+            resultParameter.Direction = ParameterDirection.Output;
             ExecuteNonQuery(aCommand);
-            int num = Convert.ToInt32(aCommand.Parameters["@Result"].Value);
-            TraceOut("DeleteWorkingFolder", "RESULT = " + num.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
+            int result = Convert.ToInt32(aCommand.Parameters["@Result"].Value);
+            TraceOut("DeleteWorkingFolder", "RESULT = " + result.ToString(), TraceConstants.VERBOSITY_INFO_MEDIUM);
             // This is read before the result check. Convert.ToString turns a DBNull output into
             // string.Empty, so workingFolder is never null.
             workingFolder = Convert.ToString(aCommand.Parameters["@WorkingFolder"].Value);
-            if (num != 0)
+            if (result != 0)
             {
                 TraceOut("DeleteWorkingFolder", _databaseProblemTraceMessage, TraceConstants.VERBOSITY_ERROR_HIGH);
                 throw new AosDatabaseProblemException(TorvaZa.FTAssetCentre.Res.DatabaseResources.DatabaseProblem);
