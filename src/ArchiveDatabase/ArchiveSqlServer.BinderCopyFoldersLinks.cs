@@ -375,7 +375,7 @@ namespace TorvaZa.FTAssetCentre.ArchiveDatabase
                 {
                     // Close connection.
                     if(conn != null)
-                        ((IDisposable)conn).Dispose();
+                        conn.Dispose();
                 }
                 // Database changes are now complete - cleanup 
                 CleanupOrphanedAssetImages(fileIds);
